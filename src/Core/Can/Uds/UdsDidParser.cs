@@ -1,0 +1,5 @@
+using System.Buffers.Binary;
+
+namespace BMS.Desktop.Core.Can.Uds
+{
+}

@@ -1,0 +1,24 @@
+using Avalonia.Controls;
+using Avalonia.VisualTree;
+
+namespace BMS.Desktop.UI.Views
+{
+    public partial class InverterView : UserControl
+    {
+        public InverterView()
+        {
+            InitializeComponent();
+        }
+
+        /// <summary>
+        /// Fires on every attach, not just the first.
+        /// </summary>
+        protected override void OnAttachedToVisualTree(Avalonia.VisualTreeAttachmentEventArgs e)
+        {
+            base.OnAttachedToVisualTree(e);
+            // No refresh if DataContext isn't yet the view model; the task isn't awaited.
+            if (this.DataContext is ViewModels.InverterViewModel vm)
+                _ = vm.TryRefreshOnTabOpenedAsync();
+        }
+    }
+}
