@@ -368,7 +368,7 @@ namespace BMS.Desktop.Core
         /// </summary>
         public async Task<BoardConsumptionResponse> GetBoardConsumptionAsync(ushort packSubIndex = 1)
         {
-            if (_config.BoardType != BmsBoardType.Standard)
+            if (_config.BoardType != BoardType.Standard)
             {
                 throw new InvalidOperationException("Board consumption commands are only supported by standard boards");
             }
@@ -378,7 +378,7 @@ namespace BMS.Desktop.Core
 
         public async Task<FirmwareStatusResponse> SetBoardConsumptionAsync(ushort packSubIndex, ushort normalModeConsumptionMa, ushort sleepModeConsumptionMa)
         {
-            if (_config.BoardType != BmsBoardType.Standard)
+            if (_config.BoardType != BoardType.Standard)
             {
                 throw new InvalidOperationException("Board consumption commands are only supported by standard boards");
             }

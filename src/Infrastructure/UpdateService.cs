@@ -69,7 +69,7 @@ namespace BMS.Desktop.Infrastructure
                     // GitHub repository format: "owner/repo"
                     _logger.LogInformation("Using GitHub update source: {Repo}", _config.GitHubRepo);
                     // Create GithubSource with repository identifier
-                    source = new GithubSource(_config.GitHubRepo);
+                    source = new GithubSource($"https://github.com/{_config.GitHubRepo}", null, false);
                 }
                 
                 _logger.LogInformation("Initializing UpdateManager...");
@@ -167,7 +167,7 @@ namespace BMS.Desktop.Infrastructure
                 {
                     _logger.LogInformation("Downloading from GitHub: {Repo}", _config.GitHubRepo);
                     // Create GithubSource with repository identifier
-                    source = new GithubSource(_config.GitHubRepo);
+                    source = new GithubSource($"https://github.com/{_config.GitHubRepo}", null, false);
                 }
                 
                 var updateManager = new UpdateManager(source);

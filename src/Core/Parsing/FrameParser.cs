@@ -1181,11 +1181,11 @@ public class FrameParser
         // divisor has been set from the product type.
         if (hasEvRealtimeHeader)
         {
-            snapshot.ChargerSenseV = ReadUInt16BE(payload, offset) / snapshot.PackVoltageDivisor!.Value;
+            snapshot.ChargerSenseV = ReadUInt16BE(payload, offset) / snapshot.PackVoltageDivisor;
             offset += 2;
-            snapshot.LoadSenseV = ReadUInt16BE(payload, offset) / snapshot.PackVoltageDivisor!.Value;
+            snapshot.LoadSenseV = ReadUInt16BE(payload, offset) / snapshot.PackVoltageDivisor;
             offset += 2;
-            snapshot.BatterySenseV = ReadUInt16BE(payload, offset) / snapshot.PackVoltageDivisor!.Value;
+            snapshot.BatterySenseV = ReadUInt16BE(payload, offset) / snapshot.PackVoltageDivisor;
             offset += 2;
         }
 
@@ -2164,7 +2164,7 @@ public class FrameParser
         if (offset + 9 > payload.Length) return response;
         response.SixSixFiveFailCounter = ReadUInt16BE(payload, offset); offset += 2;
         response.ContactorState = payload[offset++];
-        response.EltelioRequestCounter = ReadUInt16BE(payload, offset); offset += 2;
+        response.XbbRequestCounter = ReadUInt16BE(payload, offset); offset += 2;
         response.ChargerTriggerCounter = ReadUInt16BE(payload, offset); offset += 2;
         response.DischargeTriggerCounter = ReadUInt16BE(payload, offset); offset += 2;
 

@@ -118,7 +118,7 @@ public class TelemetryService : IDisposable
 
                     // If bits 22/23 set, fetch PF flags (0x46)
                     // Only for DaYa v1 boards. Other board types skip this fetch.
-                    if (snapshot is not null && _config.BoardType == BmsBoardType.DaYaV1 && (snapshot.Protections & PfFetchTriggerMask) != 0)
+                    if (snapshot is not null && _config.BoardType == BoardType.DaYaV1 && (snapshot.Protections & PfFetchTriggerMask) != 0)
                     {
                         await EnrichWithPfFlagsAsync(snapshot, SelectedPackSubIndex);
                     }

@@ -1485,7 +1485,7 @@ namespace BMS.Desktop.UI.ViewModels
             EvCoolingStatus = (debugInfo.ContactorState & 0x20) != 0;
             EvHeatingStatus = (debugInfo.ContactorState & 0x40) != 0;
 
-            EvEltelioRequestCounter = debugInfo.EltelioRequestCounter;
+            EvEltelioRequestCounter = debugInfo.XbbRequestCounter;
             EvChargerTriggerCounter = debugInfo.ChargerTriggerCounter;
             EvDischargeTriggerCounter = debugInfo.DischargeTriggerCounter;
 
@@ -1735,7 +1735,7 @@ namespace BMS.Desktop.UI.ViewModels
                 EvCoolingStatus = (snapshot.ContactorState & 0x20) != 0;
                 EvHeatingStatus = (snapshot.ContactorState & 0x40) != 0;
 
-                EvEltelioRequestCounter = snapshot.EltelioReqCnt;
+                EvEltelioRequestCounter = snapshot.XbbReqCnt;
                 EvChargerTriggerCounter = snapshot.ChargerTrigCnt;
                 EvDischargeTriggerCounter = snapshot.DischargeTrigCnt;
 

@@ -293,6 +293,11 @@ public class ParametersViewModel : ViewModelBase
     }
 
     /// <summary>
+    /// Called by the view when an interface radio is checked; the index is 0 = CAN, 1 = RS485.
+    /// </summary>
+    public void UpdateInverterSelectedInterface(int interfaceIndex) => InterfaceSelection = (byte)interfaceIndex;
+
+    /// <summary>
     /// Selected CAN protocol name (e.g., "NONE", "GOODWE", "GROWATT").
     /// </summary>
     public string SelectedCanProtocol

@@ -521,7 +521,7 @@ namespace BMS.Desktop.UI.ViewModels
             {
                 Timestamp = BmsRtcTime.ToUtc(snapshot.DeviceTimestamp)?.ToLocalTime() ?? DateTime.Now,
                 PackNumber = snapshot.PackNumber,
-                XbbProtocolVersion = snapshot.XbbProtocolVersion,
+                XbbProtocolVersion = snapshot.EltelioProtocolVersion,
                 CellCount = snapshot.CellCount,
                 TemperatureSensorCount = snapshot.TemperatureSensorCount,
                 Current = snapshot.Current,

@@ -4,7 +4,7 @@ using BMS.Desktop.UI.ViewModels;
 
 namespace BMS.Desktop.UI.Views;
 
-public class CanConnectionDialog : Window
+public partial class CanConnectionDialog : Window
 {
     public CanConnectionDialog()
     {

@@ -1,10 +1,6 @@
 using Avalonia.Controls;
 using Avalonia.Media;
 using Avalonia.Media.Immutable;
-using BMS.Desktop.Models;
-using BMS.Desktop.Modules.Dashboard;
-using BMS.Desktop.Services;
-using BMS.Desktop.UI.Charts;
 using SkiaSharp;
 
 namespace BMS.Desktop.UI.Views;

@@ -18,7 +18,7 @@ namespace BMS.Desktop.UI.Views
             base.OnAttachedToVisualTree(e);
             // No refresh if DataContext isn't yet the view model; the task isn't awaited.
             if (this.DataContext is ViewModels.InverterViewModel vm)
-                _ = vm.TryRefreshOnTabOpenedAsync();
+                vm.TryRefreshOnTabOpenedAsync();
         }
     }
 }

@@ -1,16 +1,20 @@
 using System;
+using System.Linq;
 using Avalonia;
 using Avalonia.Controls;
+using Avalonia.Controls.Notifications;
 using Avalonia.Controls.Presenters;
 using Avalonia.Controls.Primitives;
 using Avalonia.Controls.Templates;
 using Avalonia.Data;
+using Avalonia.Data.Converters;
 using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Media.Immutable;
 using Avalonia.Styling;
+using Avalonia.VisualTree;
 using BMS.Desktop.UI.Models;
 using BMS.Desktop.UI.ViewModels;
 
@@ -43,6 +47,64 @@ public partial class ParametersView : UserControl
     /// Two stacked shadows, each given as offset-x, offset-y, blur, spread and an ARGB colour.
     /// </summary>
     private const string CardShadow = "0 1 3 0 #00000010, 0 1 2 0 #0000000F";
+
+    private WindowNotificationManager? _notificationManager;
+    private ParametersViewModel? _subscribedVm;
+
+    public ParametersView()
+    {
+        InitializeComponent();
+        Loaded += OnLoaded;
+        Unloaded += OnUnloaded;
+    }
+
+    /// <summary>
+    /// Gives the view model the window its dialogs open over and the toasts it shows, and follows
+    /// its selection to mark the selected row.
+    /// </summary>
+    private void OnLoaded(object? sender, RoutedEventArgs e)
+    {
+        if (DataContext is not ParametersViewModel vm) return;
+
+        var topLevel = TopLevel.GetTopLevel(this);
+        vm.SetTopLevel(topLevel);
+        if (topLevel is not null)
+        {
+            _notificationManager ??= new WindowNotificationManager(topLevel) { Position = NotificationPosition.TopRight, MaxItems = 3 };
+            vm.SetNotificationManager(_notificationManager);
+        }
+
+        if (!ReferenceEquals(_subscribedVm, vm))
+        {
+            if (_subscribedVm is not null)
+                _subscribedVm.PropertyChanged -= OnViewModelPropertyChanged;
+            _subscribedVm = vm;
+            _subscribedVm.PropertyChanged += OnViewModelPropertyChanged;
+        }
+        UpdateSelectedRows();
+    }
+
+    private void OnUnloaded(object? sender, RoutedEventArgs e)
+    {
+        if (_subscribedVm is not null)
+        {
+            _subscribedVm.PropertyChanged -= OnViewModelPropertyChanged;
+            _subscribedVm = null;
+        }
+    }
+
+    private void OnViewModelPropertyChanged(object? sender, System.ComponentModel.PropertyChangedEventArgs e)
+    {
+        if (e.PropertyName == nameof(ParametersViewModel.SelectedParameter))
+            UpdateSelectedRows();
+    }
+
+    private void UpdateSelectedRows()
+    {
+        var selected = (DataContext as ParametersViewModel)?.SelectedParameter;
+        foreach (var row in this.GetVisualDescendants().OfType<Border>().Where(b => b.Classes.Contains("parameter-row")))
+            row.Classes.Set("selected", selected != null && ReferenceEquals(row.DataContext, selected));
+    }
 
     /// <summary>
     /// Builds the whole view in code and registers "RootGrid" and "ParameterScrollViewer" in a name
@@ -179,12 +241,12 @@ public partial class ParametersView : UserControl
         Grid.SetColumn(toolbar, 1);
         headerGrid.Children.Add(toolbar);
 
-        var readButton = CreatePrimaryButton("Read", "ReadParametersCommand");
+        var readButton = CreatePrimaryButton("Read", "ReadCommand");
         ToolTip.SetTip(readButton, "Read parameters from BMS");
         readButton.Styles.Add(CreatePointerOverStyle(AccentHoverBrush));
         toolbar.Children.Add(readButton);
 
-        var writeButton = CreateSecondaryButton("Write", "WriteParametersCommand");
+        var writeButton = CreateSecondaryButton("Write", "WriteCommand");
         ToolTip.SetTip(writeButton, "Write changed parameters to BMS");
         writeButton.Styles.Add(CreatePointerOverPresenterStyle(PageBackgroundBrush));
         writeButton.Styles.Add(CreateDisabledStyle());
@@ -219,10 +281,10 @@ public partial class ParametersView : UserControl
             Width = 160,
             VerticalAlignment = VerticalAlignment.Center
         };
-        searchBox.Bind(TextBox.TextProperty, new Binding("SearchText"));
+        searchBox.Bind(TextBox.TextProperty, new Binding("FindText"));
         toolbar.Children.Add(searchBox);
 
-        var findButton = CreateSecondaryButton("Find", "FindParameterCommand");
+        var findButton = CreateSecondaryButton("Find", "FindCommand");
         findButton.Styles.Add(CreatePointerOverStyle(PageBackgroundBrush));
         toolbar.Children.Add(findButton);
 
@@ -298,7 +360,7 @@ public partial class ParametersView : UserControl
         Grid.SetColumn(statusMessagePanel, 0);
         statusMessagePanel.Children.Add(CreateStatusText(SuccessBrush, "IsStatusSuccess"));
         statusMessagePanel.Children.Add(CreateStatusText(ErrorBrush, "IsStatusError"));
-        statusMessagePanel.Children.Add(CreateStatusText(LabelBrush, "IsStatusInfo"));
+        statusMessagePanel.Children.Add(CreateStatusText(LabelBrush, "IsStatusNeutral"));
         statusGrid.Children.Add(statusMessagePanel);
 
         var statusTimeText = new TextBlock
@@ -309,7 +371,6 @@ public partial class ParametersView : UserControl
             Margin = new Thickness(12, 0, 0, 0)
         };
         Grid.SetColumn(statusTimeText, 1);
-        statusTimeText.Bind(TextBlock.TextProperty, new Binding("StatusTimestamp"));
         statusGrid.Children.Add(statusTimeText);
 
         // Side panel
@@ -373,7 +434,7 @@ public partial class ParametersView : UserControl
             Foreground = TitleBrush,
             TextWrapping = TextWrapping.Wrap
         };
-        selectedNameText.Bind(TextBlock.TextProperty, new Binding("SelectedParameterName"));
+        selectedNameText.Bind(TextBlock.TextProperty, new Binding("SelectedParameterInfo"));
         selectedParameterPanel.Children.Add(selectedNameText);
 
         var selectedDetailsGrid = new Grid { ColumnDefinitions = new ColumnDefinitions("*,*") };
@@ -381,17 +442,17 @@ public partial class ParametersView : UserControl
 
         var selectedRangeText = new TextBlock { FontSize = 11, Foreground = SecondaryTextBrush };
         Grid.SetColumn(selectedRangeText, 0);
-        selectedRangeText.Bind(TextBlock.TextProperty, new Binding("SelectedParameterRange"));
+        selectedRangeText.Bind(TextBlock.TextProperty, new Binding("SelectedParameterMin"));
         selectedDetailsGrid.Children.Add(selectedRangeText);
 
         var selectedDefaultText = new TextBlock { FontSize = 11, Foreground = SecondaryTextBrush };
         Grid.SetColumn(selectedDefaultText, 1);
-        selectedDefaultText.Bind(TextBlock.TextProperty, new Binding("SelectedParameterDefault"));
+        selectedDefaultText.Bind(TextBlock.TextProperty, new Binding("SelectedParameterMax"));
         selectedDetailsGrid.Children.Add(selectedDefaultText);
 
         var editValueBox = new TextBox { Watermark = "Enter new value..." };
         editValueBox.Bind(TextBox.TextProperty, new Binding("EditValue"));
-        editValueBox.Bind(InputElement.IsEnabledProperty, new Binding("IsParameterSelected"));
+        editValueBox.Bind(InputElement.IsEnabledProperty, new Binding("CanEditSelectedParameter"));
         editPanel.Children.Add(editValueBox);
 
         var validationText = new TextBlock
@@ -400,14 +461,14 @@ public partial class ParametersView : UserControl
             Foreground = ValidationBrush,
             TextWrapping = TextWrapping.Wrap
         };
-        validationText.Bind(TextBlock.TextProperty, new Binding("ValidationMessage"));
+        validationText.Bind(TextBlock.TextProperty, new Binding("ValidationErrorMessage"));
         validationText.Bind(Visual.IsVisibleProperty, new Binding("HasValidationError"));
         editPanel.Children.Add(validationText);
 
         var editButtonsGrid = new Grid { ColumnDefinitions = new ColumnDefinitions("*,*") };
         editPanel.Children.Add(editButtonsGrid);
 
-        var applyButton = CreatePrimaryButton("Apply", "ApplyValueCommand");
+        var applyButton = CreatePrimaryButton("Apply", "ApplyCommand");
         Grid.SetColumn(applyButton, 0);
         applyButton.HorizontalAlignment = HorizontalAlignment.Stretch;
         applyButton.HorizontalContentAlignment = HorizontalAlignment.Center;
@@ -416,7 +477,7 @@ public partial class ParametersView : UserControl
         applyButton.Styles.Add(CreateDisabledStyle());
         editButtonsGrid.Children.Add(applyButton);
 
-        var resetButton = CreateSecondaryButton("Reset", "ResetValueCommand");
+        var resetButton = CreateSecondaryButton("Reset", "ResetCommand");
         Grid.SetColumn(resetButton, 1);
         resetButton.HorizontalAlignment = HorizontalAlignment.Stretch;
         resetButton.HorizontalContentAlignment = HorizontalAlignment.Center;
@@ -427,7 +488,7 @@ public partial class ParametersView : UserControl
 
         // Function control
         var functionCard = CreateCard();
-        functionCard.Bind(Visual.IsVisibleProperty, new Binding("IsFunctionControlVisible"));
+        functionCard.Bind(Visual.IsVisibleProperty, new Binding("ShowFunctionControl"));
         sidePanel.Children.Add(functionCard);
 
         var functionPanel = new StackPanel { Spacing = 12 };
@@ -450,15 +511,15 @@ public partial class ParametersView : UserControl
         };
         functionPanel.Children.Add(functionGrid);
 
-        functionGrid.Children.Add(CreateFeatureCheckBox("Heating Enable", "HeatingEnabled", 0, 0,
+        functionGrid.Children.Add(CreateFeatureCheckBox("Heating Enable", "HeatingEnable", 0, 0,
             new Thickness(0, 0, 8, 8), "Enable/disable heating control (bit 0)"));
-        functionGrid.Children.Add(CreateFeatureCheckBox("Current Limit", "CurrentLimitEnabled", 0, 1,
+        functionGrid.Children.Add(CreateFeatureCheckBox("Current Limit", "CurrentLimit", 0, 1,
             new Thickness(8, 0, 0, 8), "Enable/disable current limiting (bit 1)"));
-        functionGrid.Children.Add(CreateFeatureCheckBox("Anti Thief", "AntiThiefEnabled", 1, 0,
+        functionGrid.Children.Add(CreateFeatureCheckBox("Anti Thief", "AntiThief", 1, 0,
             new Thickness(0, 0, 8, 8), "Enable/disable anti-theft protection (bit 2)"));
-        functionGrid.Children.Add(CreateFeatureCheckBox("Cooling Enable", "CoolingEnabled", 1, 1,
+        functionGrid.Children.Add(CreateFeatureCheckBox("Cooling Enable", "CoolingEnable", 1, 1,
             new Thickness(8, 0, 0, 8), "Enable/disable cooling control (bit 3)"));
-        functionGrid.Children.Add(CreateFeatureCheckBox("Buzzer", "BuzzerEnabled", 2, 0,
+        functionGrid.Children.Add(CreateFeatureCheckBox("Buzzer", "Buzzer", 2, 0,
             new Thickness(0, 0, 8, 0), "Enable/disable buzzer alerts (bit 4)"));
 
         // Inverter protocol
@@ -490,7 +551,7 @@ public partial class ParametersView : UserControl
             GroupName = "Interface",
             Tag = "0"
         };
-        canInterfaceRadio.Bind(ToggleButton.IsCheckedProperty, new Binding("IsCanInterfaceSelected") { Mode = BindingMode.TwoWay });
+        canInterfaceRadio.Bind(ToggleButton.IsCheckedProperty, new Binding("IsCanInterface") { Mode = BindingMode.TwoWay });
         canInterfaceRadio.AddHandler(ToggleButton.CheckedEvent, OnInterfaceRadioButtonChecked,
             RoutingStrategies.Direct | RoutingStrategies.Bubble);
         interfaceOptions.Children.Add(canInterfaceRadio);
@@ -520,7 +581,7 @@ public partial class ParametersView : UserControl
         };
         Grid.SetRow(canProtocolCombo, 0);
         Grid.SetColumn(canProtocolCombo, 1);
-        canProtocolCombo.Bind(ItemsControl.ItemsSourceProperty, new Binding("CanProtocols"));
+        canProtocolCombo.Bind(ItemsControl.ItemsSourceProperty, new Binding("CanProtocolOptions"));
         canProtocolCombo.Bind(SelectingItemsControl.SelectedItemProperty, new Binding("SelectedCanProtocol"));
         protocolGrid.Children.Add(canProtocolCombo);
 
@@ -539,11 +600,11 @@ public partial class ParametersView : UserControl
         var versionCombo = new ComboBox { HorizontalAlignment = HorizontalAlignment.Stretch };
         Grid.SetRow(versionCombo, 0);
         Grid.SetColumn(versionCombo, 3);
-        versionCombo.Bind(ItemsControl.ItemsSourceProperty, new Binding("InverterVersions"));
-        versionCombo.Bind(SelectingItemsControl.SelectedItemProperty, new Binding("SelectedInverterVersion"));
+        versionCombo.Bind(ItemsControl.ItemsSourceProperty, new Binding("VersionOptions"));
+        versionCombo.Bind(SelectingItemsControl.SelectedItemProperty, new Binding("SelectedCanVersion"));
         protocolGrid.Children.Add(versionCombo);
 
-        protocolPanel.Children.Add(CreateReadWriteButtons("ReadInverterProtocolCommand", "WriteInverterProtocolCommand"));
+        protocolPanel.Children.Add(CreateReadWriteButtons("InverterReadCommand", "InverterWriteCommand"));
 
         // Balance control
         var balanceCard = CreateCard();
@@ -569,7 +630,7 @@ public partial class ParametersView : UserControl
         balancingPanel.Children.Add(balancingOptions);
 
         var balancingOffRadio = new RadioButton { Content = "OFF", GroupName = "Balancing" };
-        balancingOffRadio.Bind(ToggleButton.IsCheckedProperty, new Binding("IsBalancingEnabled")
+        balancingOffRadio.Bind(ToggleButton.IsCheckedProperty, new Binding("BalancingEnabled")
         {
             Converter = inverseBooleanConverter,
             Mode = BindingMode.TwoWay
@@ -577,10 +638,10 @@ public partial class ParametersView : UserControl
         balancingOptions.Children.Add(balancingOffRadio);
 
         var balancingOnRadio = new RadioButton { Content = "ON", GroupName = "Balancing" };
-        balancingOnRadio.Bind(ToggleButton.IsCheckedProperty, new Binding("IsBalancingEnabled") { Mode = BindingMode.TwoWay });
+        balancingOnRadio.Bind(ToggleButton.IsCheckedProperty, new Binding("BalancingEnabled") { Mode = BindingMode.TwoWay });
         balancingOptions.Children.Add(balancingOnRadio);
 
-        balancePanel.Children.Add(CreateReadWriteButtons("ReadBalanceCommand", "WriteBalanceCommand"));
+        balancePanel.Children.Add(CreateReadWriteButtons("BalanceReadCommand", "BalanceWriteCommand"));
 
         NameScope.SetNameScope(this, nameScope);
         nameScope.Complete();
@@ -798,6 +859,65 @@ public partial class ParametersView : UserControl
         };
     }
 
+    private static Panel CreateParameterGroupsPanel() => new StackPanel();
+
+    private static IValueConverter CreateInverseBooleanConverter() => new FuncValueConverter<bool, bool>(v => !v, v => !v);
+
+    /// <summary>
+    /// One expander per parameter group, its rows laid out on the same four columns as the header
+    /// ("60,*,100,120"); clicking a row selects its parameter for editing.
+    /// </summary>
+    private Control CreateParameterGroupItem(ParameterGroup group, INameScope nameScope)
+    {
+        var expander = new Expander();
+        expander.Bind(HeaderedContentControl.HeaderProperty, new Binding("Name"));
+        expander.Bind(Expander.IsExpandedProperty, new Binding("IsExpanded") { Mode = BindingMode.TwoWay });
+        expander.Bind(InputElement.IsEnabledProperty, new Binding("IsEnabled"));
+        expander.Classes.Set("disabled-group", group is { IsEnabled: false });
+
+        var rows = new ItemsControl
+        {
+            ItemTemplate = new FuncDataTemplate<ParameterItem>((parameter, _) =>
+            {
+                var grid = new Grid { ColumnDefinitions = new ColumnDefinitions("60,*,100,120") };
+                grid.Children.Add(CreateCellText("Index", 0));
+                grid.Children.Add(CreateCellText("Name", 1));
+                grid.Children.Add(CreateCellText("Unit", 2));
+                var valueText = CreateCellText("Value", 3);
+                valueText.HorizontalAlignment = HorizontalAlignment.Right;
+                grid.Children.Add(valueText);
+
+                var row = new Border
+                {
+                    Padding = new Thickness(12, 8),
+                    Cursor = new Cursor(StandardCursorType.Hand),
+                    Child = grid
+                };
+                // Below the style triggers, so the "selected" style can paint over it.
+                row.SetValue(Border.BackgroundProperty, WhiteBrush, BindingPriority.Template);
+                row.Classes.Add("parameter-row");
+                row.Classes.Set("selected", parameter != null && ReferenceEquals((DataContext as ParametersViewModel)?.SelectedParameter, parameter));
+                row.PointerPressed += (_, _) =>
+                {
+                    if (DataContext is ParametersViewModel vm && row.DataContext is ParameterItem item)
+                        vm.SelectedParameter = item;
+                };
+                return row;
+            })
+        };
+        rows.Bind(ItemsControl.ItemsSourceProperty, new Binding("Parameters"));
+        expander.Content = rows;
+        return expander;
+    }
+
+    private static TextBlock CreateCellText(string path, int column)
+    {
+        var text = new TextBlock { FontSize = 12, Foreground = LabelBrush, VerticalAlignment = VerticalAlignment.Center };
+        text.Bind(TextBlock.TextProperty, new Binding(path));
+        Grid.SetColumn(text, column);
+        return text;
+    }
+
     /// <summary>
     /// Runs when the CAN radio is checked; the radio's Tag carries the interface index as a string,
     /// so a missing or non-numeric Tag, a non-checked state or a DataContext other than
@@ -811,7 +931,7 @@ public partial class ParametersView : UserControl
             int.TryParse(tagString, out int interfaceIndex) &&
             DataContext is ParametersViewModel vm)
         {
-            vm.UpdateInverterSelectedInterface(interfaceIndex);
+            vm.InterfaceSelection = (byte)interfaceIndex;
         }
     }
 }

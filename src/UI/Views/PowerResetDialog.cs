@@ -3,7 +3,7 @@ using Avalonia.Controls;
 
 namespace BMS.Desktop.UI.Views;
 
-public class PowerResetDialog : Window
+public partial class PowerResetDialog : Window
 {
     public PowerResetDialog()
     {
@@ -16,14 +16,5 @@ public class PowerResetDialog : Window
     private void OkButton_Click(object? sender, Avalonia.Interactivity.RoutedEventArgs e)
     {
         Close();
-    }
-
-    [ExcludeFromCodeCoverage]
-    public void InitializeComponent(bool loadXaml = true)
-    {
-        if (loadXaml)
-        {
-            global::Avalonia.Markup.Xaml.AvaloniaXamlLoader.Load(this);
-        }
     }
 }

@@ -199,7 +199,7 @@ public static class BmsDebugDecoder
                 r = r with
                 {
                     ContactorState = (byte)Intel(data, 8, 8),
-                    EltelioReqCnt = (ushort)Intel(data, 16, 16),
+                    XbbReqCnt = (ushort)Intel(data, 16, 16),
                     ChargerTrigCnt = (ushort)Intel(data, 32, 16),
                     DischargeTrigCnt = (ushort)Intel(data, 48, 16),
                 };

@@ -61,11 +61,11 @@ public sealed class CanCommandService : ICanCommandService
         // Values wider than the field length depend on how SetBits masks them. Mode is expected in
         // the range 0–3.
         DbcMotorolaBitPacking.SetBits(data, Bit_RequestBmsMode, Len_RequestBmsMode, (byte)request.Mode);
-        DbcMotorolaBitPacking.SetBits(data, Bit_ResetPersistentFlags, Len_ResetPersistentFlags, request.ResetPersistentFlags ? 1u : 0u);
+        DbcMotorolaBitPacking.SetBits(data, Bit_ResetPersistentFlags, Len_ResetPersistentFlags, request.ResetPersistentFlags ? 1 : 0);
         DbcMotorolaBitPacking.SetBits(data, Bit_IndicatePrechargeType, Len_IndicatePrechargeType, (byte)request.PrechargeType);
-        DbcMotorolaBitPacking.SetBits(data, Bit_ChargerConnected, Len_ChargerConnected, request.ChargerConnected ? 1u : 0u);
-        DbcMotorolaBitPacking.SetBits(data, Bit_DisableInsulationMonitoring, Len_DisableInsulationMonitoring, request.DisableInsulationMonitoring ? 1u : 0u);
-        DbcMotorolaBitPacking.SetBits(data, Bit_ActivateBalancing, Len_ActivateBalancing, request.ActivateBalancing ? 1u : 0u);
+        DbcMotorolaBitPacking.SetBits(data, Bit_ChargerConnected, Len_ChargerConnected, request.ChargerConnected ? 1 : 0);
+        DbcMotorolaBitPacking.SetBits(data, Bit_DisableInsulationMonitoring, Len_DisableInsulationMonitoring, request.DisableInsulationMonitoring ? 1 : 0);
+        DbcMotorolaBitPacking.SetBits(data, Bit_ActivateBalancing, Len_ActivateBalancing, request.ActivateBalancing ? 1 : 0);
         // The threshold is an 8-bit field, so only 0–255 mV can be represented.
         DbcMotorolaBitPacking.SetBits(data, Bit_SetBalancingThreshold, Len_SetBalancingThreshold, request.SetBalancingThresholdMv);
         return data;
@@ -75,7 +75,7 @@ public sealed class CanCommandService : ICanCommandService
     /// This writes synchronously through the PCAN driver. The Task is already completed and reports
     /// false only on a driver error, without throwing.
     /// </summary>
-    public Task<bool> SendFrameAsync(uint id, byte[] data, FwUpgradeTxLog? fwTxLog = null)
+    public Task<bool> SendFrameAsync(uint id, byte[] data, FwUpgradeTxLog? fwTxLog = null, bool extended = false)
     {
         if (data is null) throw new ArgumentNullException(nameof(data));
         if (data.Length > 8) throw new ArgumentException("CAN data must be 8 bytes or fewer.", nameof(data));
@@ -88,7 +88,7 @@ public sealed class CanCommandService : ICanCommandService
         var msg = new PcanApi.TPCANMsg
         {
             ID      = id,
-            MSGTYPE = PcanApi.PCAN_MESSAGE_STANDARD,
+            MSGTYPE = extended ? PcanApi.PCAN_MESSAGE_EXTENDED : PcanApi.PCAN_MESSAGE_STANDARD,
             LEN     = (byte)data.Length,
             DATA    = padded,
         };
@@ -103,7 +103,7 @@ public sealed class CanCommandService : ICanCommandService
 
         if (fwTxLog is { } log)
         {
-            if (log.Kind == FwUpgradeTxLogKind.Trigger)
+            if (log.Kind == FwUpgradeTxKind.Trigger)
                 _logger.LogInformation("[FW][TX][TRIGGER] id=0x{Id:X3} packets={TotalPackets}", id, log.TotalPackets);
             else
                 _logger.LogDebug("[FW][TX][DATA] id=0x{Id:X3} seq={Seq}", id, log.Seq);

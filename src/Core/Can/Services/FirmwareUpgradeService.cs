@@ -1,5 +1,6 @@
 using BMS.Desktop.Core.Can.Models;
 using BMS.Desktop.Core.Can.Transport;
+using static BMS.Desktop.Core.Can.CanConfig;
 using Microsoft.Extensions.Logging;
 
 namespace BMS.Desktop.Core.Can.Services

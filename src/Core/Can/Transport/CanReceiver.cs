@@ -1,7 +1,6 @@
 using System;
 using System.Threading;
 using System.Threading.Tasks;
-using BMS.Desktop.Core.Can.Uds;
 using Microsoft.Extensions.Logging;
 
 namespace BMS.Desktop.Core.Can.Transport;
@@ -52,7 +51,7 @@ public sealed class CanReceiver : IDisposable
             _pcan.Channel, _pcan.BaudRate);
 
         var init = PcanApi.CAN_Initialize(_pcan.Channel, _pcan.BaudRate);
-        if (init != PcanApi.TPCANStatus.PCAN_ERROR_OK)
+        if (init != PcanApi.PCAN_ERROR_OK)
         {
             var desc = PcanApi.DescribeError(init);
             _logger.LogError("CAN receiver: CAN_Initialize failed – {Description}", desc);
@@ -118,17 +117,17 @@ public sealed class CanReceiver : IDisposable
                 out _);   // timestamp is available but not needed here
 
             // An empty receive queue is the normal idle case and is not logged.
-            if (status == PcanApi.TPCANStatus.PCAN_ERROR_QRCVEMPTY)
+            if (status == PcanApi.PCAN_ERROR_QRCVEMPTY)
             {
                 // No frame ready – back off briefly to avoid 100 % CPU spin.
                 Thread.Sleep(1);
                 continue;
             }
 
-            if (status != PcanApi.TPCANStatus.PCAN_ERROR_OK)
+            if (status != PcanApi.PCAN_ERROR_OK)
             {
                 // Status is a bit mask, so bus-off is tested with AND rather than equality.
-                if ((status & PcanApi.TPCANStatus.PCAN_ERROR_BUSOFF) != 0)
+                if ((status & PcanApi.PCAN_ERROR_BUSOFF) != 0)
                 {
                     _logger.LogWarning(
                         "CAN receiver: bus OFF – {Error}",

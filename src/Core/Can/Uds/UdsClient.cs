@@ -5,7 +5,6 @@ using System.Runtime.InteropServices;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
-using BMS.Desktop.Core.Uds;
 using Microsoft.Extensions.Logging;
 using Peak.Can.IsoTp;
 using Peak.Can.Uds;

@@ -97,3 +97,24 @@ public class ProvisioningCompleteRequest
     [JsonPropertyName("result")]
     public string Result { get; set; } = string.Empty;
 }
+
+/// <summary>
+/// Verify response from cloud server; ProvisioningPayload is set only when Status is "APPROVED".
+/// </summary>
+public class ProvisioningVerifyResponse
+{
+    [JsonPropertyName("status")]
+    public string Status { get; set; } = string.Empty;
+
+    [JsonPropertyName("provisioningPayload")]
+    public ProvisioningPayload? ProvisioningPayload { get; set; }
+}
+
+/// <summary>
+/// Completion response from cloud server; Status is "PROVISIONED" on success.
+/// </summary>
+public class ProvisioningCompleteResponse
+{
+    [JsonPropertyName("status")]
+    public string Status { get; set; } = string.Empty;
+}

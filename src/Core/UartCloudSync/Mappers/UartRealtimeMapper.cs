@@ -28,7 +28,7 @@ public static class UartRealtimeMapper
         var data = new UartRealtimeData
         {
             PackNumber = snapshot.PackNumber,
-            XbbProtocolVersion = snapshot.XbbProtocolVersion,
+            XbbProtocolVersion = snapshot.EltelioProtocolVersion,
             CellVoltages = snapshot.CellVoltages,
             Temperatures = snapshot.Temperatures.Select(t => (float)Math.Round(t / 100.0, 2)).ToArray(),
             Current = (float)Math.Round(snapshot.Current / 100.0, 2),

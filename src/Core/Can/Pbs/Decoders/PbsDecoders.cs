@@ -39,10 +39,10 @@ public static class PbsDecoders
         // Example: raw SOC 5000 gives 50.00 %, raw current 0xFFF6 (-10) gives -1.0 A
         // (discharging), and raw voltage 4000 gives 400.0 V.
         return new PbsOperationInfo(
-            U(d, 7, 16) * 0.01,
-            S(d, 23, 16) * 0.1,
-            U(d, 39, 16) * 0.1,
-            (byte)U(d, 55, 8));
+            SocPercent: U(d, 7, 16) * 0.01,
+            PackCurrentA: S(d, 23, 16) * 0.1,
+            PackVoltageV: U(d, 39, 16) * 0.1,
+            SohPercent: (byte)U(d, 55, 8));
     }
 
     // ---------- Operation Limits (system level) ----------

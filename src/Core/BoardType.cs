@@ -1,0 +1,12 @@
+namespace BMS.Desktop.Core
+{
+    public enum BoardType
+    {
+        Standard,
+        EV,
+        Full,
+        UART,
+        DaYaV1,
+        LV
+    }
+}

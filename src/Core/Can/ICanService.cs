@@ -1,0 +1,6 @@
+namespace BMS.Desktop.Core.Can;
+
+/// <summary>The CAN connection as registered by the application.</summary>
+public interface ICanService
+{
+}

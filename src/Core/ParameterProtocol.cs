@@ -1,0 +1,8 @@
+namespace BMS.Desktop.Core
+{
+    public enum ParameterProtocol
+    {
+        Standard,
+        Ev110
+    }
+}

@@ -1,0 +1,7 @@
+namespace BMS.Desktop.Core.Parsing.Models;
+
+public enum BatteryType : byte
+{
+    LFP,
+    NMC
+}

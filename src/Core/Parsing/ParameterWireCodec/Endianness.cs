@@ -1,0 +1,8 @@
+namespace BMS.Desktop.Core.Parsing.ParameterWireCodec
+{
+    public enum Endianness
+    {
+        Big,
+        BigEndian = Big
+    }
+}

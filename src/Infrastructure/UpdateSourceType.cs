@@ -1,0 +1,8 @@
+namespace BMS.Desktop.Infrastructure
+{
+    public enum UpdateSourceType
+    {
+        Http,
+        GitHub
+    }
+}

@@ -1,0 +1,8 @@
+namespace BMS.Desktop.UI;
+
+public enum ConnectionType
+{
+    Uart,
+    Can,
+    CanUds
+}

@@ -1,0 +1,11 @@
+using Avalonia.Controls;
+
+namespace BMS.Desktop.UI.Views;
+
+public partial class FirmwareUpdateConfirmOverlay : UserControl
+{
+    public FirmwareUpdateConfirmOverlay()
+    {
+        InitializeComponent();
+    }
+}

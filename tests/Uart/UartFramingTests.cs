@@ -1,0 +1,77 @@
+using BMS.Desktop.Core;
+using BMS.Desktop.Core.Parsing;
+using BMS.Desktop.Core.Parsing.Models;
+using Microsoft.Extensions.DependencyInjection;
+using Xunit;
+using static BMS.Desktop.Tests.Uart.ScriptedSerialService;
+
+namespace BMS.Desktop.Tests.Uart;
+
+/// <summary>The rules the UART jobs rest on: CRC, framing over chunks, timeout, transport gate.</summary>
+public sealed class UartFramingTests : IDisposable
+{
+    private readonly ScriptedSerialService _bms = new();
+    private readonly ServiceProvider _services;
+
+    public UartFramingTests() => _services = UartServices.Build(_bms);
+
+    private BmsClient Client => _services.GetRequiredService<BmsClient>();
+
+    public void Dispose() => _services.Dispose();
+
+    private static byte[] Rtc(byte seconds) => Frame(0x32, 1, 25, 3, 5, 14, 15, 9, seconds);
+
+    [Fact]
+    public void Crc8_is_poly_07_init_00_unreflected()
+    {
+        // The standard check value of CRC-8 (poly 0x07) over "123456789".
+        Assert.Equal(0xF4, Crc8.ComputeCrc("123456789"u8));
+    }
+
+    [Fact]
+    public async Task Frame_with_bad_crc_is_dropped()
+    {
+        var bad = Rtc(11);
+        bad[^1] ^= 0xFF;
+        _bms.On(0x32, _ => new[] { (byte[])[.. bad, .. Rtc(22)] });
+
+        var rtc = await Client.GetRtcTimeAsync(1);
+
+        Assert.Equal(22, rtc.Seconds);
+    }
+
+    [Theory]
+    [InlineData(1)]    // every byte its own chunk
+    [InlineData(4)]    // frames split across chunks
+    [InlineData(100)]  // both frames in one chunk
+    public void Frames_are_parsed_whatever_the_chunking(int chunkSize)
+    {
+        _ = Client; // joins the parser to the serial line
+        var parsed = new List<IParsedFrame?>();
+        _services.GetRequiredService<FrameParser>().FrameReceived += (_, f) => parsed.Add(f);
+        byte[] stream = [.. Rtc(22), .. StatusFrame(0x31, 0)];
+
+        foreach (var chunk in stream.Chunk(chunkSize))
+            _bms.Receive(chunk);
+
+        Assert.Collection(parsed,
+            f => Assert.Equal(22, Assert.IsType<GetRtcResponse>(f).Seconds),
+            f => Assert.True(Assert.IsType<SetRtcResponse>(f).IsSuccess));
+    }
+
+    [Fact]
+    public async Task Request_without_reply_times_out()
+    {
+        await Assert.ThrowsAsync<TimeoutException>(
+            () => Client.GetHistoryDataAsync(1, 0, 0xFFFF, TimeSpan.FromMilliseconds(150)));
+    }
+
+    [Fact]
+    public async Task Uart_call_is_refused_on_can_transport()
+    {
+        _services.GetRequiredService<BmsCommunicationConfig>().IsCanTransport = true;
+
+        await Assert.ThrowsAsync<InvalidOperationException>(() => Client.GetRtcTimeAsync(1));
+        Assert.Empty(_bms.Sent);
+    }
+}
