@@ -197,6 +197,7 @@ namespace BMS.Desktop.UI.ViewModels
             _pbsTelemetryService.Enabled = active;
             if (!active) _pbsTelemetryService.Reset();
             _dashboardViewModel.IsPbsMode = active;
+            _bmsControlViewModel.IsPbsMode = active;
             OnPropertyChanged(nameof(IsPbsActive));
         }
 

@@ -931,7 +931,7 @@ public partial class ParametersView : UserControl
             int.TryParse(tagString, out int interfaceIndex) &&
             DataContext is ParametersViewModel vm)
         {
-            vm.InterfaceSelection = (byte)interfaceIndex;
+            vm.UpdateInverterSelectedInterface(interfaceIndex);
         }
     }
 }
