@@ -1,4 +1,5 @@
 using BMS.Desktop.Core;
+using BMS.Desktop.Core.Can.Uds;
 using BMS.Desktop.Core.InternalApi;
 using BMS.Desktop.Core.OTA;
 using BMS.Desktop.Core.Parsing;
@@ -46,6 +47,11 @@ internal static class AppHttpServices
         });
         services.AddSingleton<HttpClient>(_ => new HttpClient(new HttpClientHandler { UseProxy = true }) { Timeout = TimeSpan.FromMinutes(10) });
         services.AddSingleton<OtaServerConfig>();
+        services.AddSingleton<BMS.Desktop.Core.Can.PcanConnectionSettings>();
+        services.AddSingleton(new UdsConfig());
+        services.AddSingleton<UdsClient>();
+        services.AddSingleton<CanUdsTelemetryService>();
+        services.AddSingleton<CanUdsFirmwareUpgradeService>();
         services.AddSingleton<FirmwareOtaService>();
         more?.Invoke(services);
         return services.BuildServiceProvider();

@@ -1,5 +1,6 @@
 using System.Net;
 using System.Net.Http.Json;
+using BMS.Desktop.Core.Can.Uds;
 using BMS.Desktop.Core.OTA.Models;
 using BMS.Desktop.Core.Parsing.Models;
 using Microsoft.Extensions.Logging;
@@ -8,7 +9,8 @@ namespace BMS.Desktop.Core.OTA;
 
 /// <summary>
 /// Asks the OTA server for the latest firmware of a device type and flashes it over the UART
-/// firmware commands (0x14 trigger, 0x11 start, 0x12 data, 0x13 stop, 0x15 upgrade).
+/// firmware commands (0x14 trigger, 0x11 start, 0x12 data, 0x13 stop, 0x15 upgrade), or over UDS
+/// when the connection is CAN UDS.
 /// </summary>
 public class FirmwareOtaService
 {
@@ -21,13 +23,18 @@ public class FirmwareOtaService
     private readonly HttpClient _httpClient;
     private readonly OtaServerConfig _config;
     private readonly BmsClient _bmsClient;
+    private readonly ConnectionContext _connectionContext;
+    private readonly CanUdsFirmwareUpgradeService _udsFirmware;
     private readonly ILogger<FirmwareOtaService> _logger;
 
-    public FirmwareOtaService(HttpClient httpClient, OtaServerConfig config, BmsClient bmsClient, ILogger<FirmwareOtaService> logger)
+    public FirmwareOtaService(HttpClient httpClient, OtaServerConfig config, BmsClient bmsClient,
+        ConnectionContext connectionContext, CanUdsFirmwareUpgradeService udsFirmware, ILogger<FirmwareOtaService> logger)
     {
         _httpClient = httpClient ?? throw new ArgumentNullException(nameof(httpClient));
         _config = config ?? throw new ArgumentNullException(nameof(config));
         _bmsClient = bmsClient ?? throw new ArgumentNullException(nameof(bmsClient));
+        _connectionContext = connectionContext;
+        _udsFirmware = udsFirmware;
         _logger = logger ?? throw new ArgumentNullException(nameof(logger));
     }
 
@@ -61,6 +68,8 @@ public class FirmwareOtaService
             var image = await _httpClient.GetByteArrayAsync(new Uri(new Uri(_config.BaseUrl), metadata.DownloadUrl));
             _logger.LogInformation("OTA: downloaded firmware {Version} ({Bytes} bytes) to replace {Current}",
                 metadata.Version, image.Length, currentVersion);
+            if (_connectionContext.CurrentConnectionType == UI.ConnectionType.CanUds)
+                return await FlashOverUdsAsync(image, progress);
             return await FlashAsync(image, metadata.Version, progress, CancellationToken.None);
         }
         catch (Exception ex)
@@ -103,6 +112,25 @@ public class FirmwareOtaService
 
         progress.Report(new FirmwareFlashProgress { ProgressPercent = 100, StatusMessage = "Firmware update complete - device rebooting" });
         return true;
+    }
+
+    /// <summary>Flashes an image through the UDS firmware upgrade, which reads it from a file.</summary>
+    private async Task<bool> FlashOverUdsAsync(byte[] image, IProgress<FirmwareFlashProgress> progress)
+    {
+        var path = Path.GetTempFileName();
+        void OnProgress(Can.Models.FirmwareUpgradeProgress p) =>
+            progress.Report(new FirmwareFlashProgress { ProgressPercent = p.ProgressPercent, StatusMessage = p.StatusMessage });
+        _udsFirmware.UpgradeProgressChanged += OnProgress;
+        try
+        {
+            await File.WriteAllBytesAsync(path, image);
+            return await _udsFirmware.StartUpgradeAsync(path);
+        }
+        finally
+        {
+            _udsFirmware.UpgradeProgressChanged -= OnProgress;
+            File.Delete(path);
+        }
     }
 
     private bool Check(FirmwareStatusResponse response, IProgress<FirmwareFlashProgress> progress)
