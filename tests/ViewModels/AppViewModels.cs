@@ -37,17 +37,12 @@ internal static class AppViewModels
         services.AddSingleton<ICanTelemetryService, CanTelemetryService>();
         services.AddSingleton<ICanCommandService, CanCommandService>();
         services.AddSingleton<IFirmwareUpgradeService, FirmwareUpgradeService>();
-        services.AddSingleton<PcanConnectionSettings>();
         services.AddSingleton<PcanChannelDiscovery>();
         services.AddSingleton<PbsStateStore>();
         services.AddSingleton<PbsTelemetryService>();
         services.AddSingleton<PbsIgnitionService>();
-        services.AddSingleton(new UdsConfig());
-        services.AddSingleton<UdsClient>();
-        services.AddSingleton<CanUdsTelemetryService>();
         services.AddSingleton<UdsParameterService>();
         services.AddSingleton<UdsBmsControlService>();
-        services.AddSingleton<CanUdsFirmwareUpgradeService>();
         services.AddSingleton<UdsSystemService>();
         services.AddSingleton<UdsCalibrationService>();
         services.AddSingleton<UdsHistoryService>();

@@ -5,24 +5,24 @@ using BMS.Desktop.UI.ViewModels;
 using Microsoft.Extensions.DependencyInjection;
 using Xunit;
 using static BMS.Desktop.Tests.Uart.ScriptedSerialService;
-using static BMS.Desktop.Tests.ViewModels.Vm3Services;
+using static BMS.Desktop.Tests.ViewModels.AppViewModels;
 
 namespace BMS.Desktop.Tests.ViewModels;
 
 /// <summary>The Firmware tab flashing a file over UART, as MainViewModel sets it up.</summary>
-public sealed class Vm3FirmwareTests : IDisposable
+public sealed class FirmwareViewModelTests : IDisposable
 {
     private readonly ScriptedSerialService _bms = new();
     private readonly ServiceProvider _services;
     private readonly FirmwareViewModel _firmware;
     private readonly string _file = Path.GetTempFileName();
 
-    public Vm3FirmwareTests()
+    public FirmwareViewModelTests()
     {
         File.WriteAllBytes(_file, Enumerable.Range(0, 300).Select(i => (byte)i).ToArray());
         foreach (byte command in new byte[] { 0x11, 0x12, 0x13, 0x15 })
             _bms.On(command, StatusFrame(command, 0));
-        _services = Vm3Services.Build(_bms);
+        _services = AppViewModels.Build(_bms);
         _firmware = _services.GetRequiredService<FirmwareViewModel>();
         _firmware.SetConnectionType(ConnectionType.Uart);
         _firmware.OnConnectionStateChanged(AppConnectionState.Connected(BmsConnectionTransport.Uart));

@@ -9,12 +9,12 @@ using Xunit;
 
 namespace BMS.Desktop.Tests.ViewModels;
 
-public sealed class Vm3DashboardTests
+public sealed class DashboardViewModelTests
 {
     [AvaloniaFact]
     public void Dashboard_shows_the_latest_snapshot_and_clears_when_it_is_dropped()
     {
-        using var services = Vm3Services.Build(new ScriptedSerialService());
+        using var services = AppViewModels.Build(new ScriptedSerialService());
         var telemetry = services.GetRequiredService<TelemetryService>();
         var dashboard = services.GetRequiredService<DashboardViewModel>();
 

@@ -8,13 +8,13 @@ using Microsoft.Extensions.DependencyInjection;
 using Xunit;
 using static BMS.Desktop.Tests.Services.LoopbackHttpServer;
 using static BMS.Desktop.Tests.Uart.ScriptedSerialService;
-using static BMS.Desktop.Tests.ViewModels.Vm3Services;
+using static BMS.Desktop.Tests.ViewModels.AppViewModels;
 
 namespace BMS.Desktop.Tests.ViewModels;
 
 /// <summary>The UUID-provisioning tool against a loopback internal API and a scripted board.</summary>
 [Collection(HttpServerCollection.Name)]
-public sealed class Vm3UuidProvisioningTests : IDisposable
+public sealed class UuidProvisioningViewModelTests : IDisposable
 {
     private const string Uuid = "10111213-1415-1617-1819-1A1B1C1D1E1F";
 
@@ -24,7 +24,7 @@ public sealed class Vm3UuidProvisioningTests : IDisposable
     // The board's production record (0x50 payload): pack, then UUID, endpoint, device id, key, each length-prefixed.
     private byte[] _stored = [1, 16, .. new byte[16], 0, 0, 0];
 
-    public Vm3UuidProvisioningTests()
+    public UuidProvisioningViewModelTests()
     {
         _server = new LoopbackHttpServer((request, _) => request switch
         {
@@ -39,7 +39,7 @@ public sealed class Vm3UuidProvisioningTests : IDisposable
         _bms.On(0x27, Frame(0x27, [1, .. Ascii16("Bellatra"), .. Ascii16("Energy"),
             3, 1, 1, 2, 3, 0, .. Ascii16("Pack A"), .. Ascii16("PS-0001"), 0x00, 0x02]));
         _bms.On(0x31, StatusFrame(0x31, 0));
-        _services = Vm3Services.Build(_bms);
+        _services = AppViewModels.Build(_bms);
     }
 
     public void Dispose()
