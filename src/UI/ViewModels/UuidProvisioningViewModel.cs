@@ -270,7 +270,7 @@ public class UuidProvisioningViewModel : ViewModelBase
         }
         OnPropertyChanged(nameof(ShowRtcNotSyncedWarning));
         RaiseCommands();
-        if (state.IsConnected)
+        if (state.IsConnected && state.Transport == BmsConnectionTransport.Uart)
             _ = RefreshAsync();
     }
 

@@ -16,7 +16,7 @@ namespace BMS.Desktop.UI.Views
         protected override void OnAttachedToVisualTree(Avalonia.VisualTreeAttachmentEventArgs e)
         {
             base.OnAttachedToVisualTree(e);
-            // No refresh if DataContext isn't yet the view model; the task isn't awaited.
+            // No refresh if DataContext isn't yet the view model.
             if (this.DataContext is ViewModels.InverterViewModel vm)
                 vm.TryRefreshOnTabOpenedAsync();
         }
