@@ -16,7 +16,7 @@ namespace BMS.Desktop.Tests.Services;
 /// </summary>
 internal static class AppHttpServices
 {
-    public static ServiceProvider Build(ISerialService serial, Action<IServiceCollection>? more = null)
+    public static ServiceProvider Build(ISerialService serial, Action<IServiceCollection>? more = null, string? provisioningApiUrl = null)
     {
         var services = new ServiceCollection();
         services.AddLogging();
@@ -26,7 +26,7 @@ internal static class AppHttpServices
         services.AddSingleton<TelemetryService>();
         services.AddSingleton<BmsCommunicationConfig>();
         services.AddSingleton<ConnectionContext>();
-        services.AddSingleton<ProvisioningConfiguration>();
+        services.AddSingleton(provisioningApiUrl == null ? new ProvisioningConfiguration() : new ProvisioningConfiguration { ApiBaseUrl = provisioningApiUrl });
         services.AddSingleton<BmsProvisioningCommands>();
         services.AddSingleton<DeviceLabelGenerator>();
         services.AddSingleton<ProvisioningService>(sp =>

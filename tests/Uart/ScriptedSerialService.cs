@@ -54,7 +54,7 @@ public sealed class ScriptedSerialService : ISerialService
 
     public Task SendDataAsync(byte[] data)
     {
-        Sent.Add(data);
+        lock (Sent) Sent.Add(data);
         if (data.Length > 1 && _handlers.TryGetValue(data[1], out var reply))
         {
             foreach (var chunk in reply(data))

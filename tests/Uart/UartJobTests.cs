@@ -190,7 +190,7 @@ public sealed class UartJobTests : IDisposable
     [Fact]
     public async Task Manufacturer_info_gives_versions_serial_and_battery_type()
     {
-        _bms.On(0x27, Frame(0x27, [1, .. Ascii16("Bellatra"), .. Ascii16("Energy"),
+        _bms.On(0x27, Frame(0x27, [1, .. Ascii16("SampleMfr"), .. Ascii16("Energy"),
             3, 1, 1, 2, 3, (byte)BatteryType.NMC, .. Ascii16("Pack A"), .. Ascii16("PS-0001"), 0x00, 0x02]));
 
         var info = await Client.ReadManufacturerInfoAsync(1);

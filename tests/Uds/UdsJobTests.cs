@@ -40,7 +40,7 @@ public sealed class UdsJobTests : IDisposable
     public async Task Device_id_and_system_info_are_read_from_their_dids()
     {
         _ecu[0xF198] = Encoding.ASCII.GetBytes("EV110-0042\0\0");
-        _ecu[0xF187] = Encoding.ASCII.GetBytes("Bellatra ");
+        _ecu[0xF187] = Encoding.ASCII.GetBytes("SampleMfr ");
         _ecu[0xF189] = new byte[] { 2, 0, 15 };
         _ecu[0xF18C] = Encoding.ASCII.GetBytes("SN123");
         _ecu[0xF192] = new byte[] { 1, 10 };
@@ -53,7 +53,7 @@ public sealed class UdsJobTests : IDisposable
 
         Assert.Equal("EV110-0042", await system.ReadDeviceIdAsync());
         var info = await system.ReadSystemInfoAsync();
-        Assert.Equal(("Bellatra", "2.0.15", "SN123", "1.10", "ACME", "EV110-0042", (byte?)1, "PACK-A", (ushort)258),
+        Assert.Equal(("SampleMfr", "2.0.15", "SN123", "1.10", "ACME", "EV110-0042", (byte?)1, "PACK-A", (ushort)258),
             (info.ManufacturerName, info.FwVersion, info.PackSerial, info.HwVersion, info.CompanyInfo, info.DeviceId, info.BatteryTypeCode, info.PackName, info.PackVersion));
     }
 

@@ -25,7 +25,7 @@ namespace BMS.Desktop.Tests.ViewModels;
 /// </summary>
 internal static class AppViewModels
 {
-    public static ServiceProvider Build(ISerialService serial) => AppHttpServices.Build(serial, services =>
+    public static ServiceProvider Build(ISerialService serial, string? provisioningApiUrl = null) => AppHttpServices.Build(serial, services =>
     {
         services.AddSingleton<ICanService, CanService>();
         services.AddSingleton<Lazy<IFirmwareUpgradeService>>(sp =>
@@ -120,7 +120,7 @@ internal static class AppViewModels
         services.AddTransient<ProvisioningViewModel>();
         services.AddTransient<UuidProvisioningViewModel>();
         services.AddTransient<MainViewModel>();
-    });
+    }, provisioningApiUrl);
 
     public static async Task Until(Func<bool> condition)
     {

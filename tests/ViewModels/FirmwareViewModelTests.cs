@@ -35,7 +35,7 @@ public sealed class FirmwareViewModelTests : IDisposable
         File.Delete(_file);
     }
 
-    private byte[] SentCommands() => _bms.Sent.ToArray().Select(f => f[1]).ToArray();
+    private byte[] SentCommands() { lock (_bms.Sent) return _bms.Sent.Select(f => f[1]).ToArray(); }
 
     [Fact]
     public async Task Flash_sends_the_file_over_uart_to_completion()

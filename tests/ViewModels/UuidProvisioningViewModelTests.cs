@@ -33,20 +33,18 @@ public sealed class UuidProvisioningViewModelTests : IDisposable
             "POST /api/internal/devices" => Json(200, """{"deviceId":"BMS-03-0042","endpoint":"mqtt://127.0.0.1","accessKey":"key"}"""),
             _ => Json(404, "{}")
         });
-        Environment.SetEnvironmentVariable("BMS_PROVISIONING_API_URL", _server.BaseUrl);
         _bms.On(0x51, _ => new[] { Frame(0x51, [_stored[0], 0, .. _stored[1..]]) });
         _bms.On(0x50, req => { _stored = PayloadOf(req); return new[] { StatusFrame(0x50, 0) }; });
-        _bms.On(0x27, Frame(0x27, [1, .. Ascii16("Bellatra"), .. Ascii16("Energy"),
+        _bms.On(0x27, Frame(0x27, [1, .. Ascii16("SampleMfr"), .. Ascii16("Energy"),
             3, 1, 1, 2, 3, 0, .. Ascii16("Pack A"), .. Ascii16("PS-0001"), 0x00, 0x02]));
         _bms.On(0x31, StatusFrame(0x31, 0));
-        _services = AppViewModels.Build(_bms);
+        _services = AppViewModels.Build(_bms, _server.BaseUrl);
     }
 
     public void Dispose()
     {
         _services.Dispose();
         _server.Dispose();
-        Environment.SetEnvironmentVariable("BMS_PROVISIONING_API_URL", null);
     }
 
     private static byte[] Ascii16(string text) => Encoding.ASCII.GetBytes(text.PadRight(16));

@@ -17,7 +17,7 @@ public class ProvisioningConfiguration
     public int TimeoutSeconds { get; } = 30;
 
     /// <summary>
-    /// Absolute base URL of the provisioning API; BMS_PROVISIONING_API_URL overrides the default.
+    /// Absolute base URL of the provisioning API.
     /// </summary>
-    public string ApiBaseUrl => Environment.GetEnvironmentVariable("BMS_PROVISIONING_API_URL") ?? DefaultApiBaseUrl;
+    public string ApiBaseUrl { get; init; } = DefaultApiBaseUrl;
 }

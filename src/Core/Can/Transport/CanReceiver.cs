@@ -1,6 +1,7 @@
 using System;
 using System.Threading;
 using System.Threading.Tasks;
+using BMS.Desktop.Core.Can.Uds;
 using Microsoft.Extensions.Logging;
 
 namespace BMS.Desktop.Core.Can.Transport;
