@@ -102,6 +102,7 @@ public class HistoryEventsViewModel : ViewModelBase
                 // them.
                 OnPropertyChanged(nameof(CanRead));
                 OnPropertyChanged(nameof(CanClear));
+                RaiseCommandCanExecuteChanged();
             }
         }
     }
