@@ -22,20 +22,20 @@ public sealed class RawCanJobTests
 
         bus.Send(0x245, 0x22, 0x3D);                                     // SOC 87.65 %
         bus.Send(0x235, 0x26, 0x34);                                     // SOH 97.80 %
-        bus.Send(0x220, 0x02, 0x04, 0, 0, 0, 0, 0, 0);                   // state 2, error flag
+        bus.Send(0x220, 0x02, 0x04, 0, 0x10, 0, 0, 0, 0);                // state 2, error flag, NVRAM CRC error (no 0x240)
         bus.Send(0x250, CellVoltages(3300, 3310, 3320, 3330));           // mux 0, cells 1-4
         bus.Send(0x260, 0x00, 0x3F, 25, 0xFB, 30, 0, 0, 0);              // 25, -5, 30 °C
         bus.Send(0x270, 0x00, 0x03, 40, 41, 0, 0, 0, 0);
         bus.Send(0x231, 0x01, 22, 23, 35, 45, 0, 0, 0);                  // env 22/23, PCB min 35 max 45
-        bus.Send(0x233, 0x00, 0x00, 0xC8, 0x22, 0xFF, 0xFF, 0xCF, 0x2C); // 51.234 V, -12.5 A
+        bus.Send(0x233, 0x00, 0x00, 0xC5, 0x18, 0xFF, 0xFF, 0xD9, 0x72); // 50.456 V, -9.870 A
 
-        await CanServices.Until(() => telemetry.LatestSnapshot?.PackVoltage == 5123);
+        await CanServices.Until(() => telemetry.LatestSnapshot?.PackVoltage == 5046);
         var s = telemetry.LatestSnapshot!;
-        Assert.Equal(-1250, s.Current);
+        Assert.Equal(-987, s.Current);
         Assert.Equal(87, s.Soc);
         Assert.Equal(97, s.Soh);
         Assert.Equal((byte)2, s.BmsState);
-        Assert.Contains("ERR-001: General Error", s.ActiveErrors);
+        Assert.Equal(new[] { "ERR-001: General Error", "ERR-030: NVRAM CRC Error" }, s.ActiveErrors);
         Assert.Equal(new ushort[] { 3300, 3310, 3320, 3330 }, s.CellVoltages);
         Assert.Equal(new short[] { 2500, -500, 3000, 0, 0, 0 }, s.Temperatures);
         Assert.Equal(new short[] { 4000, 4100, 0, 0, 0, 0 }, s.PcbTemperatures);

@@ -60,6 +60,20 @@ public sealed class UartFramingTests : IDisposable
     }
 
     [Fact]
+    public void A_reply_that_fails_to_parse_comes_out_raw_and_later_replies_still_arrive()
+    {
+        _ = Client;
+        var parsed = new List<IParsedFrame?>();
+        _services.GetRequiredService<FrameParser>().FrameReceived += (_, f) => parsed.Add(f);
+
+        _bms.Receive([.. Frame(0x60, 1), .. Rtc(22)]); // history info needs 7 bytes, not 1
+
+        Assert.Collection(parsed,
+            f => Assert.Equal(new byte[] { 1 }, Assert.IsType<RawFrame>(f).Payload),
+            f => Assert.Equal(22, Assert.IsType<GetRtcResponse>(f).Seconds));
+    }
+
+    [Fact]
     public async Task Request_without_reply_times_out()
     {
         await Assert.ThrowsAsync<TimeoutException>(

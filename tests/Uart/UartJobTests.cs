@@ -200,4 +200,14 @@ public sealed class UartJobTests : IDisposable
         Assert.Equal("PS-0001", info.PackSerial);
         Assert.Equal(BatteryType.NMC, info.BatteryType);
     }
+
+    [Fact]
+    public async Task Board_consumption_is_read_on_a_standard_board()
+    {
+        _bms.On(0x34, Frame(0x34, 1, 0x01, 0x2C, 0x00, 0x32, 0, 0, 0, 0));
+
+        var consumption = await Client.GetBoardConsumptionAsync(1);
+
+        Assert.Equal((300, 50), ((int)consumption.NormalModeConsumptionMa, (int)consumption.SleepModeConsumptionMa));
+    }
 }

@@ -25,12 +25,14 @@ public sealed class UdsErrorTests : IDisposable
     private void Answer(byte sid, Func<byte[], byte[]?> respond) => _ecu.Respond = q => q[0] == sid ? respond(q) : _ecu.DefaultResponse(q);
 
     [Fact]
-    public async Task Refused_session_fails_the_connect()
+    public async Task Refused_session_fails_the_connect_and_a_retry_asks_for_it_again()
     {
-        Answer(0x10, _ => new byte[] { 0x7F, 0x10, 0x12 });
+        Answer(0x10, q => q[1] == 0x03 ? new byte[] { 0x7F, 0x10, 0x12 } : _ecu.DefaultResponse(q));
 
         var ex = await Assert.ThrowsAsync<InvalidOperationException>(() => Get<UdsClient>().InitializeAsync());
         Assert.Contains("diagnostic session 0x03", ex.Message);
+        await Assert.ThrowsAsync<InvalidOperationException>(() => Get<UdsClient>().InitializeAsync());
+        Assert.Equal(2, _ecu.Requests.Count(r => r == "1003"));
     }
 
     [Fact]

@@ -61,12 +61,9 @@ public static class CanAlertMapper
             list.Add("ERR-008: Pack Overcurrent Discharge Error");
         }
 
-        // When limits is null, only ERR-001 to ERR-008 can appear. ERR-028 to ERR-031 come from
-        // state but are tested below this return, so they are dropped as well.
-        if (limits is null)
-        {
-            return list;
-        }
+        // When limits is null, no limit flag is set: ERR-001 to ERR-008 and ERR-028 to ERR-031,
+        // which come from state, are still listed in their order.
+        limits ??= new Models.PackLimitsData();
 
         // PackLimits — MSL error flags
         if (limits.OvertemperatureChargeMslError)

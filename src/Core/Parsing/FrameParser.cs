@@ -297,7 +297,7 @@ public class FrameParser
         bool hasDataLength =
             commandId is 0x22 or 0x26 or 0x27 or 0x29 or 0x30 or 0x32 or 0x40 or 0x42 or 0x46 or 0x57
                 or 0x51 or 0x52 or 0x53 or 0x54 or 0x60 or 0x61 or 0x71
-                || (commandId == 0x34 && _config.BoardType == BoardType.Full);
+                || (commandId == 0x34 && _config.BoardType == BoardType.Standard);
 
         // Responses to 0x81 use two layouts under one command id. The 5-byte error layout is tried
         // first and accepted only when byte 3 is the end marker and the CRC matches. Otherwise
@@ -526,86 +526,94 @@ public class FrameParser
                 Array.Copy(backupFrameBytes, 4, backupPayload, 0, actualDataLength);
             }
             
-            if (commandId == 0x22)
+            try
             {
-                frame = ParseInverterProtocol(backupPayload);
-            }
-            else if (commandId == 0x26)
-            {
-                frame = ParseBalanceControl(backupPayload);
-            }
-            else if (commandId == 0x27)
-            {
-                frame = ParseManufacturerInfo(backupPayload);
-            }
-            else if (commandId == 0x29 || commandId == 0x30)
-            {
-                frame = ParseParameterConfig(commandId, backupPayload);
-            }
-            else if (commandId == 0x32)
-            {
-                frame = ParseGetRtcResponse(backupPayload);
-            }
-            else if (commandId == 0x34)
-            {
-                frame = ParseBoardConsumption(backupPayload);
-            }
-            else if (commandId == 0x40)
-            {
-                frame = ParseSocLimits(backupPayload);
-            }
-            else if (commandId == 0x42)
-            {
-                frame = ParseSocCalibration(backupPayload);
-            }
-            else if (commandId == 0x46)
-            {
-                frame = ParsePfFlags(backupPayload);
-            }
-            else if (commandId == 0x57)
-            {
-                frame = ParseCalibrationThresholds(backupPayload);
-            }
-            else if (commandId == 0x51)
-            {
-                frame = ParseProductionInfoResponse(backupPayload);
-            }
-            else if (commandId == 0x52)
-            {
-                frame = ParseProvisioningInfo(backupPayload);
-            }
-            else if (commandId == 0x53)
-            {
-                frame = ParseActivateProvisioning(backupPayload);
-            }
-            else if (commandId == 0x54)
-            {
-                // The 0x54 layout is chosen by configuration, not by anything in the payload.
-                if (_config.DebugInfoProtocol == DebugInfoProtocol.EV)
+                if (commandId == 0x22)
                 {
-                    frame = ParseEvDebugInfo(backupPayload);
+                    frame = ParseInverterProtocol(backupPayload);
+                }
+                else if (commandId == 0x26)
+                {
+                    frame = ParseBalanceControl(backupPayload);
+                }
+                else if (commandId == 0x27)
+                {
+                    frame = ParseManufacturerInfo(backupPayload);
+                }
+                else if (commandId == 0x29 || commandId == 0x30)
+                {
+                    frame = ParseParameterConfig(commandId, backupPayload);
+                }
+                else if (commandId == 0x32)
+                {
+                    frame = ParseGetRtcResponse(backupPayload);
+                }
+                else if (commandId == 0x34)
+                {
+                    frame = ParseBoardConsumption(backupPayload);
+                }
+                else if (commandId == 0x40)
+                {
+                    frame = ParseSocLimits(backupPayload);
+                }
+                else if (commandId == 0x42)
+                {
+                    frame = ParseSocCalibration(backupPayload);
+                }
+                else if (commandId == 0x46)
+                {
+                    frame = ParsePfFlags(backupPayload);
+                }
+                else if (commandId == 0x57)
+                {
+                    frame = ParseCalibrationThresholds(backupPayload);
+                }
+                else if (commandId == 0x51)
+                {
+                    frame = ParseProductionInfoResponse(backupPayload);
+                }
+                else if (commandId == 0x52)
+                {
+                    frame = ParseProvisioningInfo(backupPayload);
+                }
+                else if (commandId == 0x53)
+                {
+                    frame = ParseActivateProvisioning(backupPayload);
+                }
+                else if (commandId == 0x54)
+                {
+                    // The 0x54 layout is chosen by configuration, not by anything in the payload.
+                    if (_config.DebugInfoProtocol == DebugInfoProtocol.EV)
+                    {
+                        frame = ParseEvDebugInfo(backupPayload);
+                    }
+                    else
+                    {
+                        frame = ParseDebugInfo(backupPayload);
+                    }
+                }
+                else if (commandId == 0x60)
+                {
+                    frame = ParseHistoryInfo(backupPayload);
+                }
+                else if (commandId == 0x61)
+                {
+                    frame = ParseHistoryData(backupPayload);
+                }
+                else if (commandId == 0x71)
+                {
+                    frame = ParseInverterInputRegisters(backupPayload);
                 }
                 else
                 {
-                    frame = ParseDebugInfo(backupPayload);
+                    // A command added to hasDataLength without its own branch arrives as a RawFrame
+                    // carrying the payload as sent.
+                    frame = new RawFrame { CommandId = commandId, Payload = backupPayload };
                 }
             }
-            else if (commandId == 0x60)
+            catch (Exception ex)
             {
-                frame = ParseHistoryInfo(backupPayload);
-            }
-            else if (commandId == 0x61)
-            {
-                frame = ParseHistoryData(backupPayload);
-            }
-            else if (commandId == 0x71)
-            {
-                frame = ParseInverterInputRegisters(backupPayload);
-            }
-            else
-            {
-                // A command added to hasDataLength without its own branch arrives as a RawFrame
-                // carrying the payload as sent.
+                _logger.LogError(ex, "Failed to parse command 0x{Cmd:X2}, returning raw frame", commandId);
                 frame = new RawFrame { CommandId = commandId, Payload = backupPayload };
             }
             return true;
@@ -730,7 +738,7 @@ public class FrameParser
     }
     
     /// <summary>
-    /// Data starts after the 6-byte header. Unlike the length-prefixed path, a parser exception
+    /// Data starts after the 6-byte header. As on the length-prefixed path, a parser exception
     /// here is logged and turned into a RawFrame.
     /// </summary>
     private IParsedFrame? ParseStandardFrame(byte[] frameBytes, byte commandId, ushort dataLength)

@@ -332,11 +332,10 @@ namespace BMS.Desktop.Core.Can.Services
             _logger.LogInformation("[FW] verify wait timeoutMs={Timeout}", VerifyTimeoutMs);
             EmitProgress(_totalPackets, _totalPackets, "Verifying firmware...", FwUpgradeOutcome.InProgress);
 
-            int elapsed = 0;
-            // Elapsed time is counted per poll, not measured. Each wait adds VerifyPollMs even
-            // when a frame arrives early, so with constant status traffic the phase can end before
-            // 60 s of real time has passed.
-            while (elapsed < VerifyTimeoutMs)
+            // Elapsed time is measured, so status frames that end a poll early do not shorten
+            // the phase.
+            var elapsed = System.Diagnostics.Stopwatch.StartNew();
+            while (elapsed.ElapsedMilliseconds < VerifyTimeoutMs)
             {
                 ct.ThrowIfCancellationRequested();
                 // A new completion source is made for every poll, so each poll sees only the
@@ -344,7 +343,6 @@ namespace BMS.Desktop.Core.Can.Services
                 SetNewAckTcs();
 
                 FwStatusFrame? ack = await WaitForAckAsync(VerifyPollMs, ct).ConfigureAwait(false);
-                elapsed += VerifyPollMs;
 
                 if (ack == null) continue;
 

@@ -97,13 +97,13 @@ public sealed class BmsStateStore
     {
         lock (_lock)
         {
-            // Scaled to centi-amps and clamped to the short range before the cast, so it cannot
-            // wrap. For example, 12.345 A becomes 1234, and 400 A would be 40000 and is clamped to
-            // 32767.
-            _currentCentiA = (short)Math.Clamp(v.CurrentA * 100.0, short.MinValue, short.MaxValue);
-            // Negative voltages are floored to 0 because the field is unsigned. For example,
-            // 812.34 V becomes 81234 cV.
-            _packVoltageCentiV = (uint)Math.Max(0.0, v.VoltageV * 100.0);
+            // Scaled to centi-amps, rounded to the nearest count and clamped to the short range
+            // before the cast, so it cannot wrap. For example, 12.345 A becomes 1234, -9.870 A
+            // becomes -987, and 400 A would be 40000 and is clamped to 32767.
+            _currentCentiA = (short)Math.Clamp(Math.Round(v.CurrentA * 100.0), short.MinValue, short.MaxValue);
+            // Rounded the same way; negative voltages are floored to 0 because the field is
+            // unsigned. For example, 812.34 V becomes 81234 cV.
+            _packVoltageCentiV = (uint)Math.Max(0.0, Math.Round(v.VoltageV * 100.0));
             LastUpdated_PackValues = DateTime.UtcNow;
         }
         // These values are read after the lock is released, so the log line may show a later

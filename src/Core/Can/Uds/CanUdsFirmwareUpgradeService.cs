@@ -307,9 +307,9 @@ public sealed class CanUdsFirmwareUpgradeService : IDisposable
             _state = UpgradeState.WaitingForReboot;
             _logger.LogInformation("[UDS FW] Waiting {Ms} ms for ECU reboot", PostUpgradeRebootWaitMs);
             EmitProgress(_totalBlocks, _totalBlocks, "Waiting for device to reboot...", FwUpgradeOutcome.InProgress);
-            // The reboot wait honours cancellation, so aborting here reports Aborted even though
-            // the image has already been flashed and the reset has been sent.
-            await Task.Delay(PostUpgradeRebootWaitMs, ct).ConfigureAwait(false);
+            // The reboot wait does not take the cancellation: the image is flashed and the reset
+            // has been sent, so an abort here cannot undo the upgrade.
+            await Task.Delay(PostUpgradeRebootWaitMs).ConfigureAwait(false);
 
             // Mark state Complete and emit the terminal success Progress event BEFORE
             // tearing down the transport. The host subscribes to UpgradeProgressChanged;

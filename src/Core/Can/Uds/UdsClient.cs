@@ -97,10 +97,11 @@ public class UdsClient : IDisposable
         if (_config.ExtendedDiagnosticSession.HasValue)
         {
             var sessionChanged = await ChangeSessionAsync(_config.ExtendedDiagnosticSession.Value);
-            // If the configured session is refused, the channel remains initialized and
-            // _isInitialized stays true, even though this method throws.
+            // If the configured session is refused, the channel is uninitialized before this
+            // method throws, so a retry initializes again.
             if (!sessionChanged)
             {
+                await UninitializeAsync();
                 throw new InvalidOperationException($"UDS: Failed to enter diagnostic session 0x{_config.ExtendedDiagnosticSession.Value:X2}");
             }
 
