@@ -119,6 +119,8 @@ internal static class AppViewModels
             sp.GetService<ILogger<CalibrationViewModel>>()));
         services.AddTransient<ProvisioningViewModel>();
         services.AddTransient<UuidProvisioningViewModel>();
+        services.AddTransient<UuidProvisioningShellViewModel>();
+        services.AddSingleton<BMS.Desktop.Infrastructure.SettingsStore>();
         services.AddTransient<MainViewModel>();
     }, provisioningApiUrl);
 

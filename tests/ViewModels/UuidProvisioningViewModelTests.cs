@@ -80,5 +80,8 @@ public sealed class UuidProvisioningViewModelTests : IDisposable
         Assert.Equal((Uuid, "BMS-03-0042"), (vm.ExistingUuid, vm.ExistingDeviceId));
         Assert.Contains("BMS-03-0042", vm.RegistrationResult);
         Assert.True(vm.ShowQrLabelCommand.CanExecute(null));
+
+        vm.OnConnectionStateChanged(AppConnectionState.Disconnected);
+        Assert.False(vm.HasGeneratedUuid); // the next board does not get this UUID
     }
 }

@@ -48,11 +48,13 @@ public sealed class ViewModelJobTests : IDisposable
         return Frame(0x57, payload);
     }
 
-    [AvaloniaFact]
-    public async Task Calibration_wizard_fits_gain_and_offset_from_captured_points_and_writes_them()
+    [AvaloniaTheory]
+    [InlineData(0, "Applied successfully. Wizard closed.")]
+    [InlineData(1, "Apply failed: Write failed — device status 0x01")] // the captured points stay
+    public async Task Calibration_wizard_fits_gain_and_offset_from_captured_points_and_writes_them(byte writeStatus, string outcome)
     {
         _bms.On(0x57, Thresholds(1.0f, 0f));
-        _bms.On(0x55, StatusFrame(0x55, 0));
+        _bms.On(0x55, StatusFrame(0x55, writeStatus));
         var telemetry = Get<TelemetryService>();
         var vm = Get<CalibrationViewModel>();
 
@@ -64,10 +66,10 @@ public sealed class ViewModelJobTests : IDisposable
         vm.StartCalibrationWizardCommand.Execute(null);
         Assert.Equal(new[] { 0.0, -5.0, -10.0 }, vm.CalibrationPoints.Select(p => p.ReferenceCurrentA));
 
-        // The pack reads 0.10, -4.80 and -9.70 A at the three reference loads.
-        foreach (var (point, raw) in vm.CalibrationPoints.Zip(new short[] { 10, -480, -970 }))
+        // The pack reads 0.10, -4.80 and -9.70 A at the three reference loads, in tenths of an amp.
+        foreach (var (point, raw) in vm.CalibrationPoints.Zip(new short[] { 1, -48, -97 }))
         {
-            telemetry.InjectSnapshot(new DashboardSnapshotResponse { Current = raw });
+            telemetry.InjectSnapshot(new DashboardSnapshotResponse { Current = raw, CurrentDivisor = 10 });
             Dispatcher.UIThread.RunJobs();
             vm.CapturePointCommand.Execute(point);
         }
@@ -79,7 +81,8 @@ public sealed class ViewModelJobTests : IDisposable
         Assert.All(vm.CalibrationPoints, p => Assert.Equal(p.ReferenceCurrentA, p.CorrectedCurrentA!.Value, 3));
 
         vm.ApplyCalibrationCommand.Execute(null);
-        await AppViewModels.Until(() => vm.CalibrationWizardStatus.StartsWith("Applied"));
+        await AppViewModels.Until(() => vm.CalibrationWizardStatus == outcome);
+        Assert.All(vm.CalibrationPoints, p => Assert.True(p.IsCaptured));
         var written = SentPayload(0x55);
         Assert.Equal(3650, BinaryPrimitives.ReadUInt16BigEndian(written.AsSpan(1)));
         Assert.Equal(20, written[9]);

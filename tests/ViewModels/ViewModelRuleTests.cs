@@ -1,5 +1,8 @@
 using Avalonia.Headless.XUnit;
 using BMS.Desktop.Core;
+using BMS.Desktop.Core.Connection;
+using BMS.Desktop.Core.Parsing.ParameterWireCodec;
+using BMS.Desktop.Core.Telemetry;
 using BMS.Desktop.Tests.Uart;
 using BMS.Desktop.UI.ViewModels;
 using Microsoft.Extensions.DependencyInjection;
@@ -81,5 +84,56 @@ public sealed class ViewModelRuleTests : IDisposable
         Assert.Equal(20, row.CellVoltages.Count);
         Assert.Equal((3319.0, 20, 19.0), (row.MaxVoltage, row.MaxVoltageCell, row.VoltageDifference));
         Assert.Equal((-1.0, 26.0), (row.CellTempMin, row.CellTempMax));
+    }
+
+    [AvaloniaFact]
+    public void Picking_a_port_re_checks_connect_in_the_main_and_provisioning_windows()
+    {
+        _bms.IsConnected = false;
+        var main = Get<MainViewModel>();
+        var shell = Get<UuidProvisioningShellViewModel>();
+        main.SelectedPort = shell.SelectedPort = "";
+        var rechecked = new List<object?>();
+        main.ConnectCommand.CanExecuteChanged += (sender, _) => rechecked.Add(sender);
+        shell.ConnectCommand.CanExecuteChanged += (sender, _) => rechecked.Add(sender);
+
+        main.SelectedPort = "/dev/ttyUSB0";
+        shell.SelectedPort = "/dev/ttyUSB0";
+
+        Assert.Equal(new[] { main.ConnectCommand, shell.ConnectCommand }, rechecked);
+        Assert.True(main.ConnectCommand.CanExecute(null) && shell.ConnectCommand.CanExecute(null));
+    }
+
+    [AvaloniaFact]
+    public async Task A_manual_parameter_read_counts_as_the_initial_read_so_coming_back_to_the_tab_keeps_edits()
+    {
+        var values = new int[121];
+        values[1] = 4; // parameter version 4
+        _bms.On(0x29, Frame(0x29, [1, .. new StandardParameterWireCodec().Encode(values, Endianness.Big)]));
+        var vm = Get<ParametersViewModel>();
+        vm.ReadCommand.Execute(null);
+        await AppViewModels.Until(() => vm.StatusMessage.StartsWith("Successfully read"));
+
+        vm.OnTabActivated();
+        await Task.Delay(200);
+
+        Assert.Single(_bms.Sent, f => f[1] == 0x29);
+    }
+
+    [AvaloniaFact]
+    public async Task On_a_standard_board_with_new_enough_firmware_the_inverter_tab_reads_the_protocol_for_live_polling()
+    {
+        var config = Get<BmsCommunicationConfig>();
+        config.SetHardwareVersion(3, 0);
+        config.SetFirmwareVersion(1, 1, 0);
+        var telemetry = Get<TelemetryService>();
+        var vm = Get<InverterViewModel>();
+        telemetry.Start(TimeSpan.FromMinutes(1));
+        vm.OnConnectionStateChanged(AppConnectionState.Connected(BmsConnectionTransport.Uart));
+
+        await AppViewModels.Until(() => _bms.Sent.Any(f => f[1] == 0x22));
+
+        vm.OnConnectionStateChanged(AppConnectionState.Disconnected);
+        telemetry.Stop();
     }
 }

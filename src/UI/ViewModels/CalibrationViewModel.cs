@@ -1277,10 +1277,10 @@ namespace BMS.Desktop.UI.ViewModels
             if (snapshot == null || !IsCalibrationWizardActive)
                 return;
 
-            // Snapshot current arrives in hundredths of an amp, so 1234 becomes 12.34 A. The value
-            // is posted to the UI thread because the telemetry event may be raised on another
+            // The snapshot's own scaled current, whatever divisor its parser set. The value is
+            // posted to the UI thread because the telemetry event may be raised on another
             // thread.
-            var currentA = snapshot.Current / 100.0;
+            var currentA = snapshot.CurrentA;
             Dispatcher.UIThread.Post(() => LiveCurrentA = currentA);
         }
 
@@ -1361,8 +1361,13 @@ namespace BMS.Desktop.UI.ViewModels
 
                 CalibrationWizardStatus = "Writing calibration...";
                 // SetThresholdsAsync reports failure only through ThresholdsStatus and does not
-                // throw, so reaching the next line does not prove the write succeeded.
+                // throw, so that status decides; a failed write keeps the captured points.
                 await SetThresholdsAsync();
+                if (ThresholdsStatus != "Write OK")
+                {
+                    CalibrationWizardStatus = $"Apply failed: {ThresholdsStatus}";
+                    return;
+                }
 
                 CalibrationWizardStatus = "Applied successfully. Wizard closed.";
                 // The success message stays visible for two seconds before ClearCalibration wipes

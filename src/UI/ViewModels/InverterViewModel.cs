@@ -326,7 +326,7 @@ public class InverterViewModel : ViewModelBase
     private async Task ResolveReadModeAsync(CancellationToken token)
     {
         var firmware = _config.FirmwareVersion;
-        var eligibleBoard = _config.BoardType == BoardType.LV && !_config.IsHvPowerwallDevice;
+        var eligibleBoard = _config.BoardType == BoardType.Standard && !_config.IsHvPowerwallDevice;
         // Hardware major version 3 and above needs firmware 1.1.0 for live polling; older boards
         // need 2.0.4. A null firmware version always forces Passive.
         var minFirmware = _config.HardwareMajorVersion >= 3 ? MinLiveFirmwareHwV3 : MinLiveFirmwareLegacy;

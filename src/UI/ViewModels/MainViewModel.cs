@@ -242,7 +242,16 @@ namespace BMS.Desktop.UI.ViewModels
 
         public string CanConnectPanelLabel => IsCanUdsMode ? "PCAN UDS" : "PCAN USB";
 
-        public string? SelectedPort { get => _selectedPort; set => SetProperty(ref _selectedPort, value); }
+        public string? SelectedPort
+        {
+            get => _selectedPort;
+            // A port change re-checks the commands whose CanExecute reads the port.
+            set
+            {
+                if (SetProperty(ref _selectedPort, value))
+                    RaiseCommandCanExecuteChanged();
+            }
+        }
         public string? Version { get => _version; set => SetProperty(ref _version, value); }
         public string? SerialNumber { get => _serialNumber; set => SetProperty(ref _serialNumber, value); }
 
@@ -706,9 +715,9 @@ namespace BMS.Desktop.UI.ViewModels
                     FirmwareMetadataResponse? updateAvailable = null;
                     try
                     {
-                        // This reads from SelectedPack again rather than packSubIndex, so a pack
-                        // change during the connect flow would target the new pack here.
-                        var manufacturerInfo = await _bmsClient.ReadManufacturerInfoAsync(SelectedPack?.SubIndex ?? 1);
+                        // The same pack as the rest of the connect flow, even if the selection
+                        // changes meanwhile.
+                        var manufacturerInfo = await _bmsClient.ReadManufacturerInfoAsync(packSubIndex);
                         currentVersion = manufacturerInfo.FormatFirmwareVersion();
                         // Keep _config in sync for UI (FirmwareVersionText) and any header building
                         _config.FirmwareVersionText = currentVersion;
@@ -784,9 +793,12 @@ namespace BMS.Desktop.UI.ViewModels
                             _config.IsCanTransport = false;
                         IsConnected = _serialService.IsConnected;
                         // If the port dropped during the earlier reads, OTA, telemetry and cloud
-                        // sync are all skipped.
+                        // sync are all skipped, and RTC auto-refresh is no longer held paused.
                         if (!IsConnected)
+                        {
+                            _systemViewModel.ResumeAutoRefresh();
                             return;
+                        }
 
                         try
                         {
@@ -794,11 +806,12 @@ namespace BMS.Desktop.UI.ViewModels
                             {
                                 _logger?.LogInformation("OTA update available: {Version}", updateAvailable.Version);
 
-                                // A decline leaves RTC auto-refresh paused on this path. Only the
-                                // accepted path and the catch below resume it.
+                                // A decline, the accepted path and the catch below each resume
+                                // RTC auto-refresh.
                                 if (!await ShowOtaUpdateConfirmationAsync(updateAvailable, currentVersion))
                                 {
                                     _logger?.LogInformation("User declined OTA update");
+                                    _systemViewModel.ResumeAutoRefresh();
                                 }
                                 else
                                 {
@@ -828,8 +841,7 @@ namespace BMS.Desktop.UI.ViewModels
                                         // Disconnect after successful OTA update to allow device reboot and reconnection
                                         _logger?.LogInformation("UART: OTA update completed - disconnecting to allow device reboot");
                                         // After a successful flash the UART session is closed so
-                                        // the device can reboot. Telemetry start and cloud sync
-                                        // below then act on a connection that is being torn down.
+                                        // the device can reboot, and nothing more is started below.
                                         DisconnectAsync();
                                         StatusMessage = "Firmware updated successfully - please reconnect to device";
                                         _logger?.LogInformation("UART: OTA update completed successfully - user should reconnect");
@@ -842,6 +854,8 @@ namespace BMS.Desktop.UI.ViewModels
                                     // The status line is cleared after 10 seconds. A newer message
                                     // set in the meantime is cleared too.
                                     _ = Task.Delay(10000).ContinueWith(_ => Dispatcher.UIThread.Post(() => StatusMessage = null));
+                                    if (success)
+                                        return;
                                 }
                             }
                             else
@@ -1777,6 +1791,8 @@ namespace BMS.Desktop.UI.ViewModels
                         _logger?.LogInformation("ShowProvisioningDialogAsync: Setting PackSubIndex={PackSubIndex}, UUID={Uuid}", packSubIndex, cachedUuid);
                         provisioningViewModel.PackSubIndex = packSubIndex;
                         provisioningViewModel.Uuid = cachedUuid ?? string.Empty; // UUID from caller (no duplicate GetUuid)
+                        // The device info is read for that pack, with that UUID.
+                        _ = provisioningViewModel.InitializeDeviceInfoAsync();
 
                         _logger?.LogInformation("ShowProvisioningDialogAsync: Creating ProvisioningDialog...");
                         var dialog = new Views.ProvisioningDialog(provisioningViewModel);

@@ -1204,8 +1204,9 @@ public class ParametersViewModel : ViewModelBase
     }
 
     /// <summary>
-    /// Reads at most once per connection or layout. _hasInitialRead is set before the read starts,
-    /// so a failed read is not retried automatically.
+    /// Reads at most once per connection or layout; a successful manual read or restore counts as
+    /// that read. _hasInitialRead is set before the read starts, so a failed read is not retried
+    /// automatically.
     /// </summary>
     public void TryInitialReadAsync()
     {
@@ -1361,7 +1362,8 @@ public class ParametersViewModel : ViewModelBase
             {
                 var detectedVersion = GetStandardVersionFromValues(parameterValues);
                 // If the version changes, this rebuilds Parameters, clears the baseline and resets
-                // _hasInitialRead. The value loop below then fills the new items.
+                // _hasInitialRead, which is set again once this read succeeds. The value loop
+                // below then fills the new items.
                 EnsureParametersForLayout(detectedVersion);
             }
 
@@ -1402,6 +1404,7 @@ public class ParametersViewModel : ViewModelBase
             UpdateFunctionControlsFromParameter();
             RefreshDisplayedParameters();
             SaveBaseline(); // Save baseline after reading from BMS
+            _hasInitialRead = true; // a successful read counts as the initial read
             SetStatusMessage($"Successfully read {DisplayedParameters.Count} parameters.", showToast, "Read");
             _logger?.LogInformation("[ParametersViewModel] ReadParametersAsync completed successfully");
         }
@@ -1850,6 +1853,7 @@ public class ParametersViewModel : ViewModelBase
             UpdateFunctionControlsFromParameter();
             RefreshDisplayedParameters();
             SaveBaseline(); // Save baseline after restoring defaults
+            _hasInitialRead = true; // so does a successful restore
             SetStatusMessage($"Successfully restored {DisplayedParameters.Count} parameters to defaults.", true, "Restore");
             _logger?.LogInformation("[ParametersViewModel] RestoreDefaults completed successfully");
         }

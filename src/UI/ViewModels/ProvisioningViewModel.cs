@@ -214,22 +214,22 @@ namespace BMS.Desktop.UI.ViewModels
             ToolVersion = assemblyVersion != null
                 ? $"{assemblyVersion.Major}.{assemblyVersion.Minor}.{assemblyVersion.Build}"
                 : "1.0.0";
-
-            // Fire-and-forget, so the constructor returns before the unit is read. Failures are
-            // caught inside and surface as ErrorMessage with CanRetry set.
-            _ = InitializeDeviceInfoAsync();
         }
 
         #endregion
 
-        private async Task InitializeDeviceInfoAsync()
+        /// <summary>
+        /// Reads the unit once the caller has set PackSubIndex and Uuid. Failures are caught inside
+        /// and surface as ErrorMessage with CanRetry set.
+        /// </summary>
+        public async Task InitializeDeviceInfoAsync()
         {
             try
             {
                 StatusMessage = "Loading device information...";
                 
-                // The current, initially empty, Uuid is passed in. The values that come back
-                // replace the form's Uuid, firmware and installer fields.
+                // The Uuid set by the caller (empty when it has none) is passed in. The values
+                // that come back replace the form's Uuid, firmware and installer fields.
                 var (uuid, fwVersion, installerId) = await _bmsCommands.GetDeviceInfoAsync(_packSubIndex, _uuid);
                 
                 Uuid = uuid;

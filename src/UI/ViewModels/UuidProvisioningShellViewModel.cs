@@ -65,9 +65,12 @@ public class UuidProvisioningShellViewModel : ViewModelBase
     public string SelectedPort
     {
         get => _selectedPort;
-        // A port change does not re-raise CanExecuteChanged, so the Connect button can stay
-        // disabled after a port is first selected.
-        set => SetProperty(ref _selectedPort, value);
+        // A port change re-checks the commands, so Connect turns on once a port is selected.
+        set
+        {
+            if (SetProperty(ref _selectedPort, value))
+                RaiseCommandCanExecuteChanged();
+        }
     }
 
     /// <summary>

@@ -267,6 +267,7 @@ public class UuidProvisioningViewModel : ViewModelBase
             RtcErrorMessage = null;
             ExistingUuid = ExistingDeviceId = ExistingSku = string.Empty;
             HardwareRevision = FirmwareVersion = string.Empty;
+            GeneratedUuid = string.Empty;
         }
         OnPropertyChanged(nameof(ShowRtcNotSyncedWarning));
         RaiseCommands();
