@@ -664,11 +664,13 @@ namespace BMS.Desktop.Core
         }
 
         /// <summary>
-        /// Only the lock is disposed. The DataReceived and FrameReceived handlers stay subscribed,
-        /// and any request still waiting is neither cancelled nor removed.
+        /// The DataReceived and FrameReceived handlers are unsubscribed and the lock is disposed.
+        /// Any request still waiting is neither cancelled nor removed.
         /// </summary>
         public void Dispose()
         {
+            _serialService.DataReceived -= OnSerialDataReceived;
+            _frameParser.FrameReceived -= OnFrameReceived;
             _requestLock?.Dispose();
         }
     }
