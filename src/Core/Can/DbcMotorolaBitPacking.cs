@@ -10,7 +10,8 @@ public static class DbcMotorolaBitPacking
     /// </summary>
     public static void SetBits(byte[] data, int startBit, int length, int value)
     {
-        // The field is written MSB first at startBit, then each further bit one position lower.
+        // The field is written MSB first at startBit, then each further bit one position lower,
+        // continuing at bit 7 of the next byte after bit 0.
         // Bits outside the field are left unchanged.
         ArgumentNullException.ThrowIfNull(data);
 
@@ -36,7 +37,8 @@ public static class DbcMotorolaBitPacking
         {
             // Example: startBit 7, length 4, value 0b1010 writes bits 7, 6, 5 and 4 of byte 0 as
             // 1, 0, 1, 0, so byte 0 becomes 0xA0 when it started as 0.
-            var frameBit = startBit - i;
+            var msbIndex = startBit / 8 * 8 + 7 - startBit % 8 + i;
+            var frameBit = msbIndex / 8 * 8 + 7 - msbIndex % 8;
             var bitValue = (value >> (length - 1 - i)) & 1;
             SetFrameBit(data, frameBit, bitValue);
         }
