@@ -41,10 +41,10 @@ public static class PbsDecoders
     public static PbsOperationInfo? DecodeOperationInfo(byte[] d)
     {
         if (!Valid(d)) return null;
-        // Current is read unsigned here, so this field cannot come out negative. SoH is signed.
+        // Current is read signed here, so discharge comes out negative. SoH is signed.
         // Example: raw 1234 becomes 12.34 A.
         return new PbsOperationInfo(
-            CurrentA: U(d, 7, 16) * 0.01,
+            CurrentA: S(d, 7, 16) * 0.01,
             SohPercent: S(d, 23, 16) * 0.1,
             SoeKwh: U(d, 39, 16) * 0.1,
             EquilibriumState: (byte)U(d, 55, 8));
