@@ -156,11 +156,11 @@ public static class PbsDecoders
     public static PbsSlavePresence? DecodeSlavePresence(byte[] d)
     {
         if (!Valid(d)) return null;
-        // Result bit i set means slave i is present.
+        // Result bit i set means slave i is not present (comms lost).
         ulong bits = 0;
         for (int i = 0; i < 64; i++)
         {
-            if (Bit(d, i)) bits |= 1UL << i;
+            if (!Bit(d, i)) bits |= 1UL << i;
         }
         return new PbsSlavePresence(bits);
     }
