@@ -22,7 +22,7 @@ public static class PbsFrameResolver
             case 0x18F0F300u: return Aggregate(PbsFrameKind.AggregateCellVoltageSummary);
             case 0x18F0F400u: return Aggregate(PbsFrameKind.AggregateCellTempSummary);
             case 0x18F0F500u: return Aggregate(PbsFrameKind.AggregateErrorWarning);
-            case 0x18F0FFFFu: return new PbsFrameInfo(PbsFrameKind.SerialSeeking);
+            case 0x18F0FFFFu: return new PbsFrameInfo(PbsFrameKind.SerialSeeking, default, default);
         }
 
         // The casts truncate, so bits above 23 are dropped and have no effect on the kind.
@@ -83,10 +83,10 @@ public static class PbsFrameResolver
     /// <summary>
     /// Aggregate frames carry no node or index.
     /// </summary>
-    private static PbsFrameInfo Aggregate(PbsFrameKind kind) => new PbsFrameInfo(kind);
+    private static PbsFrameInfo Aggregate(PbsFrameKind kind) => new PbsFrameInfo(kind, default, default);
 
     /// <summary>
     /// Only the node is set, so the index keeps its default.
     /// </summary>
-    private static PbsFrameInfo PerPack(PbsFrameKind kind, byte node) => new PbsFrameInfo(kind, Node: node);
+    private static PbsFrameInfo PerPack(PbsFrameKind kind, byte node) => new PbsFrameInfo(kind, node, default);
 }
