@@ -45,9 +45,9 @@ public static class PcanApi
     public const uint PCAN_ERROR_QOVERRUN = 0x00040;
     public const uint PCAN_ERROR_QXMTFULL = 0x00080;
     public const uint PCAN_ERROR_REGTEST = 0x00100;
-    public const uint PCAN_ERROR_NODRIVER = 0x00400;
-    public const uint PCAN_ERROR_HWINUSE = 0x00800;
-    public const uint PCAN_ERROR_NETINUSE = 0x01000;
+    public const uint PCAN_ERROR_NODRIVER = 0x00200;
+    public const uint PCAN_ERROR_HWINUSE = 0x00400;
+    public const uint PCAN_ERROR_NETINUSE = 0x00800;
     public const uint PCAN_ERROR_ILLHW = 0x01400;
     public const uint PCAN_ERROR_ILLNET = 0x01800;
     public const uint PCAN_ERROR_ILLCLIENT = 0x01C00;
