@@ -406,7 +406,14 @@ public sealed class CanTelemetryService : ICanTelemetryService, IDisposable
         if (age > CanConfig.SnapshotFallbackInterval)
         {
             _logger.LogDebug("CanTelemetryService: fallback snapshot (no PackValues for {Ms:F0}ms)", age.TotalMilliseconds);
-            FireSnapshot();
+            try
+            {
+                FireSnapshot();
+            }
+            catch (Exception ex)
+            {
+                _logger.LogError(ex, "CanTelemetryService: unhandled exception in fallback snapshot");
+            }
         }
     }
 }
