@@ -152,7 +152,7 @@ public sealed class BmsStateStore
 
             // The cell count only grows. For example, a chunk with base 48 and 12 values raises it
             // to at least 60, and later chunks with lower bases never shrink it.
-            int end = c.BaseIndex + c.VoltagesMv.Length;
+            int end = Math.Min(c.BaseIndex + c.VoltagesMv.Length, _voltages.Length);
             if (end > _cellCount) _cellCount = end;
 
             // Track received mux indices
@@ -204,7 +204,7 @@ public sealed class BmsStateStore
                 }
             }
 
-            int end = t.BaseIndex + t.TempsC.Length;
+            int end = Math.Min(t.BaseIndex + t.TempsC.Length, _temps.Length);
             if (end > _tempCount) _tempCount = end;
 
             // Track received mux indices
@@ -303,7 +303,7 @@ public sealed class BmsStateStore
                 }
             }
 
-            int end = t.BaseIndex + t.TempsC.Length;
+            int end = Math.Min(t.BaseIndex + t.TempsC.Length, _pcbTemps.Length);
             if (end > _pcbTempCount) _pcbTempCount = end;
 
             // Track received mux indices
