@@ -547,13 +547,8 @@ public sealed class CanUdsFirmwareUpgradeService : IDisposable
             offset += chunkSize;
             blockCounter++;
 
-            // The block counter is a byte and wraps from 255 to 0, so it restarts at 1 rather than
-            // 0. Chunk 256 is therefore sent with counter 1 again, after chunk 255 was sent with
-            // 255.
-            if (blockCounter == 0)
-            {
-                blockCounter = 1;
-            }
+            // The block counter is a byte and wraps from 255 to 0, as the sequence requires. Chunk
+            // 256 is therefore sent with counter 0, after chunk 255 was sent with 255.
         }
 
         _logger.LogInformation("[UDS FW] All {Blocks} blocks transferred successfully", _totalBlocks);
