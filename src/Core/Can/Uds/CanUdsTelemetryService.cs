@@ -24,6 +24,7 @@ public class CanUdsTelemetryService : IDisposable
     private Task? _pollTask;
     private volatile bool _isRunning;
     private volatile bool _isPaused;
+    private readonly SemaphoreSlim _lifecycleLock = new SemaphoreSlim(1, 1);
 
     public event Action<DashboardSnapshotResponse>? OnDashboardUpdated;
 
@@ -38,58 +39,74 @@ public class CanUdsTelemetryService : IDisposable
 
     public async Task StartAsync()
     {
-        if (_isRunning) return;
+        await _lifecycleLock.WaitAsync();
+        try
+        {
+            if (_isRunning) return;
 
-        // A second call while running returns here, so only one poll loop exists per start; the
-        // flag is set only after the client initializes, so a failed initialize leaves the service
-        // stopped and a retry will initialize again.
-        _logger.LogInformation("CAN UDS telemetry: Starting (poll interval={Interval}s)", _config.PollInterval.TotalSeconds);
+            // A second call while running returns here, so only one poll loop exists per start; the
+            // flag is set only after the client initializes, so a failed initialize leaves the service
+            // stopped and a retry will initialize again.
+            _logger.LogInformation("CAN UDS telemetry: Starting (poll interval={Interval}s)", _config.PollInterval.TotalSeconds);
 
-        // Initialize UDS client
-        await _udsClient.InitializeAsync();
+            // Initialize UDS client
+            await _udsClient.InitializeAsync();
 
-        _isRunning = true;
-        _isPaused = false;
-        _cts = new CancellationTokenSource();
-        // The loop runs on the thread pool, so OnDashboardUpdated fires off the UI thread and
-        // subscribers must marshal to it themselves.
-        _pollTask = Task.Run(() => PollLoopAsync(_cts.Token), _cts.Token);
+            _isRunning = true;
+            _isPaused = false;
+            _cts = new CancellationTokenSource();
+            // The loop runs on the thread pool, so OnDashboardUpdated fires off the UI thread and
+            // subscribers must marshal to it themselves.
+            _pollTask = Task.Run(() => PollLoopAsync(_cts.Token), _cts.Token);
 
-        _logger.LogInformation("CAN UDS telemetry: Started");
+            _logger.LogInformation("CAN UDS telemetry: Started");
+        }
+        finally
+        {
+            _lifecycleLock.Release();
+        }
     }
 
     public async Task StopAsync()
     {
-        if (!_isRunning) return;
-
-        _logger.LogInformation("CAN UDS telemetry: Stopping");
-
-        // Cleared before cancelling so IsRunning reads false while the loop drains; a Start issued
-        // before this method finishes would see false and begin a second loop.
-        _isRunning = false;
-        _cts?.Cancel();
-
-        if (_pollTask != null)
+        await _lifecycleLock.WaitAsync();
+        try
         {
-            try
+            if (!_isRunning) return;
+
+            _logger.LogInformation("CAN UDS telemetry: Stopping");
+
+            // Cleared before cancelling so IsRunning reads false while the loop drains; a Start issued
+            // before this method finishes waits until it has completed.
+            _isRunning = false;
+            _cts?.Cancel();
+
+            if (_pollTask != null)
             {
-                await _pollTask;
+                try
+                {
+                    await _pollTask;
+                }
+                catch (OperationCanceledException)
+                {
+                    // Expected during cancellation
+                }
             }
-            catch (OperationCanceledException)
-            {
-                // Expected during cancellation
-            }
+
+            // The client is uninitialized only after the loop has exited, so no read is in flight on a
+            // closed channel.
+            await _udsClient.UninitializeAsync();
+
+            _cts?.Dispose();
+            _cts = null;
+            _pollTask = null;
+
+            _logger.LogInformation("CAN UDS telemetry: Stopped");
         }
-
-        // The client is uninitialized only after the loop has exited, so no read is in flight on a
-        // closed channel.
-        await _udsClient.UninitializeAsync();
-
-        _cts?.Dispose();
-        _cts = null;
-        _pollTask = null;
-
-        _logger.LogInformation("CAN UDS telemetry: Stopped");
+        finally
+        {
+            _lifecycleLock.Release();
+        }
     }
 
     public void Pause()
