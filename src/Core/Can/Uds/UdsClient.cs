@@ -1142,10 +1142,10 @@ public class UdsClient : IDisposable
             if (data == null || data.Length == 0)
                 throw new ArgumentNullException(nameof(data), "Data cannot be null or empty");
 
-            // Block counter 0 is refused. Callers wrapping past 255 must restart at 1, since a
+            // Block counter 0 is accepted. The counter starts at 1 and wraps from 255 to 0, since a
             // byte increment of 255 gives 0.
             if (blockCounter == 0)
-                throw new ArgumentException("Block counter must not be 0", nameof(blockCounter));
+                _logger.LogDebug("UDS: TransferData block counter wrapped to 0");
 
             // Build request: SID 0x36 + blockSequenceCounter + transferRequestParameterRecord
             var requestPayload = new byte[2 + data.Length];
