@@ -306,7 +306,7 @@ namespace BMS.Desktop.Core.Parsing
             var list = new List<string>();
             if ((errors & (1 << 0)) != 0) list.Add("Cell voltage abnormal");
             if ((errors & (1 << 1)) != 0) list.Add("Cell imbalance detected");
-            if ((errors & (1 << 2)) != 0) list.Add("Constant current charging error");
+            if ((errors & (1 << 2)) != 0) list.Add("Over-current charging error");
             if ((errors & (1 << 3)) != 0) list.Add("Cell temperature error");
             if ((errors & (1 << 4)) != 0) list.Add("Environment temperature error");
             if ((errors & (1 << 5)) != 0) list.Add("Crash input error");
