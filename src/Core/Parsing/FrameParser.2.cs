@@ -465,10 +465,17 @@ namespace BMS.Desktop.Core.Parsing
                     Array.Copy(frameBytes, 4, payload, 0, dataLength);
                 }
 
-                // Exceptions from the payload parsers are not caught here. They leave
-                // TryExtractFrame and AddBytes before RemoveRange, so the offending frame stays at
-                // the buffer head.
-                frame = ParseDashboardSnapshot(payload);
+                // Parser exceptions are caught here. The frame is then returned as null, so its
+                // bytes are still consumed by RemoveRange.
+                try
+                {
+                    frame = ParseDashboardSnapshot(payload);
+                }
+                catch (InvalidOperationException ex)
+                {
+                    _logger.LogWarning(ex, "Discarding dashboard snapshot frame");
+                    frame = null;
+                }
                 return true;
             }
 
@@ -588,7 +595,15 @@ namespace BMS.Desktop.Core.Parsing
                 }
                 else if (commandId == 0x60)  // GET History Info response
                 {
-                    frame = ParseHistoryInfo(payload);
+                    try
+                    {
+                        frame = ParseHistoryInfo(payload);
+                    }
+                    catch (InvalidOperationException ex)
+                    {
+                        _logger.LogWarning(ex, "Discarding history info frame");
+                        frame = null;
+                    }
                 }
                 else if (commandId == 0x61)  // GET History Data response
                 {
@@ -1629,8 +1644,8 @@ namespace BMS.Desktop.Core.Parsing
         /// </summary>
         private HistoryInfoResponse ParseHistoryInfo(byte[] payload)
         {
-            // This throws rather than returning a default. The exception leaves AddBytes, and the
-            // frame stays buffered.
+            // This throws rather than returning a default. The caller catches the exception and
+            // discards the frame.
             if (payload.Length < 7)
             {
                 throw new System.InvalidOperationException(
