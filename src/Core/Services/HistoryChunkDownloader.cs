@@ -66,7 +66,11 @@ public class HistoryChunkDownloader
             if (response.ChunkIndex == ChunkIndex_EOF)
             {
                 // EOF is checked before success, so the download ends here even after failed
-                // attempts.
+                // attempts. The chunk being fetched is then recorded as failed.
+                if (!success)
+                {
+                    failedChunks.Add(expectedChunkNumber);
+                }
                 _logger.LogDebug(
                     "Received EOF for fileIndex={FileIndex} after {ChunkCount} chunks",
                     fileIndex,
@@ -261,7 +265,7 @@ public class HistoryChunkDownloader
                 chunkNumber);
 
             // Success is false even if the reply carries data. The caller records the chunk as
-            // failed unless the reply is EOF or SKIP-ACK.
+            // failed whatever the reply is.
             return (false, skipResponse);
         }
         catch (Exception ex)
