@@ -210,7 +210,7 @@ public class UartCloudApiClient
             // Local and unspecified kinds are both shifted to UTC before formatting, so an
             // unspecified value is read as local time. The output always ends in Z with
             // millisecond precision, e.g. 2024-03-05T14:07:09.123Z.
-            writer.WriteStringValue(value.ToUniversalTime().ToString("yyyy-MM-ddTHH:mm:ss.fffZ"));
+            writer.WriteStringValue(value.ToUniversalTime().ToString("yyyy-MM-ddTHH:mm:ss.fffZ", System.Globalization.CultureInfo.InvariantCulture));
         }
     }
 }
