@@ -315,12 +315,13 @@ public sealed class BmsControlViewModel : ViewModelBase
 
         try
         {
-            var success = await _canCommandService.SendBmsStateRequestAsync(_currentState);
+            var requestedState = _currentState;
+            var success = await _canCommandService.SendBmsStateRequestAsync(requestedState);
             if (success)
             {
                 // Recorded only on success, so after a failure the same state stays sendable for a
                 // retry.
-                _lastSentState = _currentState;
+                _lastSentState = requestedState;
                 StatusMessage = "Command sent";
                 _logger.LogInformation(
                     "BmsControl: f_BmsStateRequest sent successfully");
@@ -357,14 +358,15 @@ public sealed class BmsControlViewModel : ViewModelBase
 
         try
         {
-            var response = await _bmsClient.SetBmsOperatingModeAsync(Mode);
+            var requestedMode = Mode;
+            var response = await _bmsClient.SetBmsOperatingModeAsync(requestedMode);
             if (response.IsSuccess)
             {
                 // Only an accepted response counts as sent; a rejected status leaves the same mode
                 // sendable again.
-                _lastSentUartMode = Mode;
+                _lastSentUartMode = requestedMode;
                 StatusMessage = "BMS mode sent (UART)";
-                _logger.LogInformation("BmsControl: BMS mode {Mode} sent via UART command 0x34", Mode);
+                _logger.LogInformation("BmsControl: BMS mode {Mode} sent via UART command 0x34", requestedMode);
             }
             else
             {
@@ -397,15 +399,16 @@ public sealed class BmsControlViewModel : ViewModelBase
         {
             // Telemetry polling is paused for the write, presumably so its requests do not
             // interleave with the mode write on the same UDS channel.
+            var requestedMode = Mode;
             await WithPausedUdsTelemetryAsync(
-                async () => await _udsBmsControlService.WriteBmsModeAsync(Mode));
+                async () => await _udsBmsControlService.WriteBmsModeAsync(requestedMode));
 
             // Reached only if the write did not throw; there is no success flag on this path.
-            _lastSentUdsMode = Mode;
+            _lastSentUdsMode = requestedMode;
             StatusMessage = "BMS mode sent (CAN-UDS)";
             _logger.LogInformation(
                 "BmsControl: BMS mode {Mode} written via DID 0x{Did:X4}",
-                Mode,
+                requestedMode,
                 (ushort)0x4061);
         }
         catch (System.Exception ex)
