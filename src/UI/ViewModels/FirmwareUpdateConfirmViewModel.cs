@@ -108,14 +108,14 @@ public class FirmwareUpdateConfirmViewModel : ViewModelBase
     private void OnUpdate()
     {
         IsVisible = false;
-        // SetResult throws if the task is already completed, so a second press before the dialog
-        // hides would throw.
-        _responseTask?.SetResult(true);
+        // TrySetResult ignores a task that is already completed, so a second press before the dialog
+        // hides has no effect.
+        _responseTask?.TrySetResult(true);
     }
 
     private void OnSkip()
     {
         IsVisible = false;
-        _responseTask?.SetResult(false);
+        _responseTask?.TrySetResult(false);
     }
 }
