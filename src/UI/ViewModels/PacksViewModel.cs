@@ -279,10 +279,11 @@ public class PacksViewModel : ViewModelBase, IDisposable
                         break;
                     }
 
+                    ushort currentPack = packNum;
                     try
                     {
                         // Marshal CurrentPackNumber update to UI thread
-                        Avalonia.Threading.Dispatcher.UIThread.Post(() => CurrentPackNumber = packNum);
+                        Avalonia.Threading.Dispatcher.UIThread.Post(() => CurrentPackNumber = currentPack);
 
                         // No token is passed here, so a request already in flight finishes even
                         // after Stop. Its result is still posted to the grid.
@@ -290,19 +291,19 @@ public class PacksViewModel : ViewModelBase, IDisposable
                         
                         // Update the column for this pack
                         // Marshal property updates to UI thread
-                        Avalonia.Threading.Dispatcher.UIThread.Post(() => UpdatePackColumn(packNum, snapshot));
+                        Avalonia.Threading.Dispatcher.UIThread.Post(() => UpdatePackColumn(currentPack, snapshot));
 
                         _logger.LogDebug("Successfully polled pack {PackNumber}", packNum);
                     }
                     catch (TimeoutException)
                     {
                         _logger.LogWarning("Timeout polling pack {PackNumber}", packNum);
-                        Avalonia.Threading.Dispatcher.UIThread.Post(() => UpdatePackColumnWithError(packNum, "Timeout"));
+                        Avalonia.Threading.Dispatcher.UIThread.Post(() => UpdatePackColumnWithError(currentPack, "Timeout"));
                     }
                     catch (Exception ex)
                     {
                         _logger.LogError(ex, "Error polling pack {PackNumber}", packNum);
-                        Avalonia.Threading.Dispatcher.UIThread.Post(() => UpdatePackColumnWithError(packNum, "Error"));
+                        Avalonia.Threading.Dispatcher.UIThread.Post(() => UpdatePackColumnWithError(currentPack, "Error"));
                     }
 
                     // Small delay between pack requests (50ms)
@@ -392,10 +393,9 @@ public class PacksViewModel : ViewModelBase, IDisposable
             ? snapshot.Temperatures[4] / 100.0
             : 0.0;
 
-        // Rows were added as Environment Temp then MOSFET Temp, but MOSFET is written first here.
-        // The two values therefore land in each other's rows.
-        SetPackValue(Rows[rowIndex++], packNum, mosfetTemp.ToString("F1"));
+        // Rows were added as Environment Temp then MOSFET Temp, so they are written in that order.
         SetPackValue(Rows[rowIndex++], packNum, environmentTemp.ToString("F1"));
+        SetPackValue(Rows[rowIndex++], packNum, mosfetTemp.ToString("F1"));
 
         // Cell Temp Min and Max
         SetPackValue(Rows[rowIndex++], packNum, minTemp.ToString("F1"));
