@@ -808,11 +808,11 @@ namespace BMS.Desktop.UI.ViewModels
                 row.TemperatureSensorCount.ToString(),
                 row.Soc.ToString(),
                 row.Soh.ToString(),
-                row.PackCurrent.ToString("F1"),
-                row.ScaledPackVoltage.ToString("F1"),
-                row.PackPower.ToString("F0"),
-                row.ScaledStoredCapacity.ToString("F1"),
-                row.ScaledFullCapacity.ToString("F1"),
+                row.PackCurrent.ToString("F1", CultureInfo.InvariantCulture),
+                row.ScaledPackVoltage.ToString("F1", CultureInfo.InvariantCulture),
+                row.PackPower.ToString("F0", CultureInfo.InvariantCulture),
+                row.ScaledStoredCapacity.ToString("F1", CultureInfo.InvariantCulture),
+                row.ScaledFullCapacity.ToString("F1", CultureInfo.InvariantCulture),
                 row.CycleCount.ToString(),
                 row.BmsStateString,
                 row.InverterChargeLimit?.ToString() ?? "",
@@ -834,7 +834,7 @@ namespace BMS.Desktop.UI.ViewModels
                 // lines up.
                 if (i < row.Temperatures.Count)
                 {
-                    values.Add((row.Temperatures[i] / 100.0).ToString("F1"));
+                    values.Add((row.Temperatures[i] / 100.0).ToString("F1", CultureInfo.InvariantCulture));
                 }
                 else
                 {
@@ -844,13 +844,13 @@ namespace BMS.Desktop.UI.ViewModels
 
             values.AddRange(new[]
             {
-                row.CellTempMin.ToString("F1"),
-                row.CellTempMax.ToString("F1"),
-                row.MaxVoltage.ToString("F2"),
+                row.CellTempMin.ToString("F1", CultureInfo.InvariantCulture),
+                row.CellTempMax.ToString("F1", CultureInfo.InvariantCulture),
+                row.MaxVoltage.ToString("F2", CultureInfo.InvariantCulture),
                 row.MaxVoltageCell.ToString(),
-                row.MinVoltage.ToString("F2"),
+                row.MinVoltage.ToString("F2", CultureInfo.InvariantCulture),
                 row.MinVoltageCell.ToString(),
-                row.VoltageDifference.ToString("F2")
+                row.VoltageDifference.ToString("F2", CultureInfo.InvariantCulture)
             });
 
             // Add cell voltages
@@ -859,7 +859,7 @@ namespace BMS.Desktop.UI.ViewModels
                 // Cell voltages are in millivolts. For example, 3312 is written as 3.312.
                 if (i < row.CellVoltages.Count)
                 {
-                    values.Add((row.CellVoltages[i] / 1000.0).ToString("F3"));
+                    values.Add((row.CellVoltages[i] / 1000.0).ToString("F3", CultureInfo.InvariantCulture));
                 }
                 else
                 {
