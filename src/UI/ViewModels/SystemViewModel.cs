@@ -393,13 +393,10 @@ public class SystemViewModel : ViewModelBase, IDisposable
     /// </summary>
     public void PauseAutoRefresh()
     {
-        // The flag is set before the lock is taken, so a refresh in flight bails out at its next
-        // pause check instead of writing to the display.
+        // A refresh in flight is not waited for, since it may need this thread to finish; it bails
+        // out at its next pause check instead of writing to the display.
         _isPaused = true;
         StopAutoRefresh();
-        // Wait for any in-flight refresh to complete
-        _refreshLock.Wait();
-        _refreshLock.Release();
     }
 
     /// <summary>
