@@ -10,7 +10,7 @@ using Avalonia.Markup.Xaml;
 using Avalonia.Media;
 using Avalonia.Media.Immutable;
 
-public class DebugInfoView : UserControl
+public partial class DebugInfoView : UserControl
 {
     public DebugInfoView()
     {
