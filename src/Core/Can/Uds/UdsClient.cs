@@ -1130,7 +1130,7 @@ public class UdsClient : IDisposable
     /// TransferData (SID 0x36) to send a block of data to ECU.
     /// Returns positive response or throws if rejected.
     /// </summary>
-    /// <param name="blockCounter">Block sequence counter (1-255, wraps)</param>
+    /// <param name="blockCounter">Block sequence counter (starts at 1, wraps from 255 to 0)</param>
     /// <param name="data">Data block to transfer</param>
     public async Task<byte[]> TransferDataAsync(byte blockCounter, byte[] data)
     {
@@ -1396,16 +1396,13 @@ public class UdsClient : IDisposable
     /// Returns the data block bytes (excluding SID and block sequence counter echo).
     /// When ECU has no more data, it sends a response with 0-length data payload (reported as EOF).
     /// </summary>
-    /// <param name="blockSeq">Block sequence counter (1-255); the ECU must echo it in its response.</param>
+    /// <param name="blockSeq">Block sequence counter (starts at 1, wraps from 255 to 0); the ECU must echo it in its response.</param>
     public async Task<(bool success, bool isEof, byte[] data)> TransferDataUploadAsync(byte blockSeq)
     {
         return await Task.Run(() =>
         {
             if (!_isInitialized)
                 throw new InvalidOperationException("UDS client not initialized");
-
-            if (blockSeq == 0)
-                throw new ArgumentException("Block sequence counter must not be 0", nameof(blockSeq));
 
             // Build request: SID 0x36 + blockSequenceCounter (no data payload)
             var requestPayload = new byte[] { 0x36, blockSeq };

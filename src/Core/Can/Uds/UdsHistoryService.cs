@@ -67,8 +67,8 @@ public class UdsHistoryService
 
             data.AddRange(block);
             reportStatus?.Invoke($"Uploading file 0x{fileIndex:X4}: {data.Count} bytes...");
-            // The counter restarts at 1 after 255, as the firmware download does.
-            blockSeq = blockSeq == 255 ? (byte)1 : (byte)(blockSeq + 1);
+            // The counter wraps from 255 to 0, as the firmware download does.
+            blockSeq++;
         }
 
         await _udsClient.RequestTransferExitAsync();
