@@ -470,7 +470,17 @@ public class FrameParser
                 Array.Copy(snapFrameBytes, 4, snapPayload, 0, actualDataLength);
             }
             
-            frame = ParseDashboardSnapshot(snapPayload);
+            // As on the other paths, a parser exception is logged and turned into a RawFrame, so
+            // the frame's bytes are still removed.
+            try
+            {
+                frame = ParseDashboardSnapshot(snapPayload);
+            }
+            catch (Exception ex)
+            {
+                _logger.LogError(ex, "Failed to parse command 0x{Cmd:X2}, returning raw frame", commandId);
+                frame = new RawFrame { CommandId = commandId, Payload = snapPayload };
+            }
             return true;
         }
         else if (hasDataLength)
