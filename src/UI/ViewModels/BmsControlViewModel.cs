@@ -265,11 +265,13 @@ public sealed class BmsControlViewModel : ViewModelBase
 
         try
         {
-            var result = await _canCommandService.SendBmsStateRequestAsync(_currentState).ConfigureAwait(true);
+            var requestedState = _currentState;
+            var result = await _canCommandService.SendBmsStateRequestAsync(requestedState).ConfigureAwait(true);
             if (result)
             {
-                // Recorded only on success, so after a failure Send stays enabled for a retry.
-                _lastSentState = _currentState;
+                // Recorded only on success, so after a failure Send stays enabled for a retry. The
+                // state sent is recorded, not one changed while the send was awaited.
+                _lastSentState = requestedState;
                 StatusMessage = "Command sent";
                 _logger.LogInformation("BmsControl: f_BmsStateRequest sent successfully");
             }
@@ -299,12 +301,13 @@ public sealed class BmsControlViewModel : ViewModelBase
         }
         try
         {
-            var response = await _bmsClient.SetBmsOperatingModeAsync(Mode).ConfigureAwait(true);
+            var requestedMode = Mode;
+            var response = await _bmsClient.SetBmsOperatingModeAsync(requestedMode).ConfigureAwait(true);
             if (response.IsSuccess)
             {
-                _lastSentUartMode = Mode;
+                _lastSentUartMode = requestedMode;
                 StatusMessage = "BMS mode sent (UART)";
-                _logger.LogInformation("BmsControl: BMS mode {Mode} sent via UART command 0x34", Mode);
+                _logger.LogInformation("BmsControl: BMS mode {Mode} sent via UART command 0x34", requestedMode);
             }
             else
             {
@@ -334,15 +337,16 @@ public sealed class BmsControlViewModel : ViewModelBase
         {
             // Telemetry polling is paused while the mode is written and resumed even if the write
             // throws.
+            var requestedMode = Mode;
             await WithPausedUdsTelemetryAsync(async () =>
             {
-                await _udsBmsControlService.WriteBmsModeAsync(Mode).ConfigureAwait(true);
+                await _udsBmsControlService.WriteBmsModeAsync(requestedMode).ConfigureAwait(true);
             }).ConfigureAwait(true);
             // This path has no result value; completing without an exception is treated as
             // success.
-            _lastSentUdsMode = Mode;
+            _lastSentUdsMode = requestedMode;
             StatusMessage = "BMS mode sent (CAN-UDS)";
-            _logger.LogInformation("BmsControl: BMS mode {Mode} written via DID 0x{Did:X4}", Mode, (ushort)0x4061);
+            _logger.LogInformation("BmsControl: BMS mode {Mode} written via DID 0x{Did:X4}", requestedMode, (ushort)0x4061);
         }
         catch (Exception ex)
         {
