@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
@@ -852,26 +853,26 @@ public class HistoryEventsViewModel : ViewModelBase
                     row.CellCount.ToString(),
                     row.TemperatureSensorCount.ToString(),
                     row.Soc.ToString(),
-                    row.ScaledPackVoltage.ToString("F2"),
-                    row.PackCurrent.ToString("F1"),
-                    row.PackPower.ToString("F0"),
+                    row.ScaledPackVoltage.ToString("F2", CultureInfo.InvariantCulture),
+                    row.PackCurrent.ToString("F1", CultureInfo.InvariantCulture),
+                    row.PackPower.ToString("F0", CultureInfo.InvariantCulture),
                     row.Soh.ToString(),
                     row.StoredCapacity.ToString(),
                     row.FullCapacity.ToString(),
                     row.CycleCount.ToString(),
                     row.Humidity.ToString(),
-                    row.CellTempMin.ToString("F1"),
-                    row.CellTempMax.ToString("F1"),
+                    row.CellTempMin.ToString("F1", CultureInfo.InvariantCulture),
+                    row.CellTempMax.ToString("F1", CultureInfo.InvariantCulture),
                     row.PcbTemperature.ToString(),
                     row.FetTemperature.ToString(),
                     $"\"{row.WarningState}\"",
                     $"\"{row.ProtectionState}\"",
                     $"\"{row.BalancingState}\"",
-                    row.MaxVoltage.ToString("F2"),
+                    row.MaxVoltage.ToString("F2", CultureInfo.InvariantCulture),
                     row.MaxVoltageCell.ToString(),
-                    row.MinVoltage.ToString("F2"),
+                    row.MinVoltage.ToString("F2", CultureInfo.InvariantCulture),
                     row.MinVoltageCell.ToString(),
-                    row.VoltageDifference.ToString("F2")
+                    row.VoltageDifference.ToString("F2", CultureInfo.InvariantCulture)
                 };
 
                 // Add temperature values (using display strings when available, fallback to raw values)
@@ -911,7 +912,7 @@ public class HistoryEventsViewModel : ViewModelBase
         }
         if (index < row.Temperatures.Count)
         {
-            return row.Temperatures[index].ToString("F1");
+            return row.Temperatures[index].ToString("F1", CultureInfo.InvariantCulture);
         }
         return "";
     }
@@ -928,7 +929,7 @@ public class HistoryEventsViewModel : ViewModelBase
         if (index < row.CellVoltages.Count)
         {
             // Example: 3325 mV becomes "3.325".
-            return (row.CellVoltages[index] / 1000.0).ToString("F3"); // Convert mV to V
+            return (row.CellVoltages[index] / 1000.0).ToString("F3", CultureInfo.InvariantCulture); // Convert mV to V
         }
         return "";
     }
