@@ -1,6 +1,7 @@
 using BMS.Desktop.Core;
 using BMS.Desktop.Core.Parsing;
 using BMS.Desktop.Core.Parsing.Models;
+using BMS.Desktop.Core.Services;
 using Microsoft.Extensions.DependencyInjection;
 using Xunit;
 using static BMS.Desktop.Tests.Uart.ScriptedSerialService;
@@ -66,11 +67,22 @@ public sealed class UartFramingTests : IDisposable
         var parsed = new List<IParsedFrame?>();
         _services.GetRequiredService<FrameParser>().FrameReceived += (_, f) => parsed.Add(f);
 
-        _bms.Receive([.. Frame(0x60, 1), .. Rtc(22)]); // history info needs 7 bytes, not 1
+        // A snapshot and history info need more than 1 byte.
+        _bms.Receive([.. Frame(0x20, 1), .. Frame(0x60, 1), .. Rtc(22)]);
 
         Assert.Collection(parsed,
+            f => Assert.Equal(0x20, Assert.IsType<RawFrame>(f).CommandId),
             f => Assert.Equal(new byte[] { 1 }, Assert.IsType<RawFrame>(f).Payload),
             f => Assert.Equal(22, Assert.IsType<GetRtcResponse>(f).Seconds));
+    }
+
+    [Fact]
+    public async Task A_history_chunk_that_a_silent_device_never_sends_is_recorded_as_failed()
+    {
+        var file = await _services.GetRequiredService<HistoryChunkDownloader>().DownloadFileIndexAsync(1, 7, TimeSpan.FromMilliseconds(50));
+
+        Assert.Equal([0], file.FailedChunks);
+        Assert.Empty(file.Data);
     }
 
     [Fact]

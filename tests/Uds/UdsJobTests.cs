@@ -199,10 +199,12 @@ public sealed class UdsJobTests : IDisposable
         Assert.Equal((25.0, "C2"), (row.CellTempMax, row.BalancingState));
     }
 
-    [Fact]
-    public async Task Firmware_flash_runs_every_step_and_completes()
+    [Theory]
+    [InlineData(300)]
+    [InlineData(257 * 128)] // the block counter wraps from 255 to 0
+    public async Task Firmware_flash_runs_every_step_and_completes(int size)
     {
-        var image = Enumerable.Range(0, 300).Select(i => (byte)i).ToArray();
+        var image = Enumerable.Range(0, size).Select(i => (byte)i).ToArray();
         var path = Path.GetTempFileName();
         File.WriteAllBytes(path, image);
         var firmware = Get<CanUdsFirmwareUpgradeService>();
@@ -219,7 +221,8 @@ public sealed class UdsJobTests : IDisposable
         }
 
         Assert.Equal(image, _ecu.Downloaded);
-        Assert.Equal(new[] { "1003", "1002", "2701", "2702", "3101FF00", "340044005900000000012C", "3601", "3602", "3603", "37", "3101FF01", "1101" },
+        var blocks = Enumerable.Range(1, (size + 127) / 128).Select(i => $"36{(byte)i:X2}");
+        Assert.Equal((string[])["1003", "1002", "2701", "2702", "3101FF00", $"34004400590000{size:X8}", .. blocks, "37", "3101FF01", "1101"],
             _ecu.Requests.Select(r => r.StartsWith("27") || r.StartsWith("36") ? r[..4] : r));
         Assert.Equal(FwUpgradeOutcome.Complete, progress.Last().Outcome);
     }
