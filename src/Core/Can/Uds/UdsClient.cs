@@ -1407,8 +1407,8 @@ public class UdsClient : IDisposable
             // Build request: SID 0x36 + blockSequenceCounter (no data payload)
             var requestPayload = new byte[] { 0x36, blockSeq };
 
-            // The argument checks above sit outside the try, so a zero counter or an uninitialized
-            // client still throws.
+            // The initialization check above sits outside the try, so an uninitialized client still
+            // throws.
             try
             {
                 var response = SendRawUdsRequestAsync(requestPayload).GetAwaiter().GetResult();
