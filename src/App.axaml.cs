@@ -272,7 +272,7 @@ public class App : Application
                 sp.GetRequiredService<CanDeviceInfoStore>()));
         services.AddTransient<BmsControlViewModel>(sp => 
         {
-            // CAN-only (R2.3): BMS Control uses CanCommandService and CAN_CTRL_EXT only.
+            // CAN-only: BMS Control uses CanCommandService and CAN_CTRL_EXT only.
             var canCommandService = sp.GetRequiredService<ICanCommandService>(); // Required for CAN control
             var connectionContext = sp.GetRequiredService<ConnectionContext>();
             var logger = sp.GetRequiredService<ILogger<BmsControlViewModel>>();
@@ -316,7 +316,7 @@ public class App : Application
                 sp.GetRequiredService<BmsCommunicationConfig>(), // Comm config for frame count calculation
                 sp.GetService<UdsHistoryService>(), // UDS history service for CAN
                 sp.GetService<UdsClient>(), // UDS client for session management
-                sp.GetService<CanUdsTelemetryService>()) // CAN telemetry service for diagnostic session G2-8.7.2-S1
+                sp.GetService<CanUdsTelemetryService>()) // CAN telemetry service for diagnostic session
         );
         
         // Download Service

@@ -52,7 +52,7 @@ public class UartCloudDebugSyncService
             return Task.CompletedTask;
         }
 
-        // MVP: Skip UART cloud sync for EV boards (monitoring only, no debug endpoint)
+        // Skip UART cloud sync for EV boards (monitoring only, no debug endpoint)
         if (_communicationConfig.BoardType == BoardType.EV)
         {
             _logger.LogInformation("UART CLOUD SYNC: EV board detected, UART cloud sync skipped");

@@ -67,7 +67,7 @@ public class UartCloudRealtimeSyncService
             return Task.CompletedTask;
         }
 
-        // MVP: Skip UART cloud sync for EV boards (monitoring only, no control/diagnostics)
+        // Skip UART cloud sync for EV boards (monitoring only, no control/diagnostics)
         if (_communicationConfig.BoardType == BoardType.EV)
         {
             _logger.LogInformation("UART CLOUD SYNC: EV board detected, UART cloud sync skipped");

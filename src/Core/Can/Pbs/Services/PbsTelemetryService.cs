@@ -17,7 +17,7 @@ public sealed class PbsTelemetryService : IDisposable
     private readonly PbsStateStore _store;
     private readonly ILogger<PbsTelemetryService> _logger;
 
-    // L-4：300 ms 时间合并，批量处理帧后节流发布 UI 事件
+    // 300 ms 时间合并，批量处理帧后节流发布 UI 事件
     private static readonly TimeSpan SnapshotInterval = TimeSpan.FromMilliseconds(300);
     private readonly Timer _snapshotTimer;
     private volatile bool _dirty;
