@@ -413,12 +413,12 @@ namespace BMS.Desktop.UI.ViewModels
         {
             get
             {
-                var ct = _getConnectionType();
+                var connectionType = _getConnectionType();
 
                 // Standard boards support factory reset over UART only.
                 if (!_config.UsesEvFactoryResetLevels)
-                    return ct == ConnectionType.Uart && IsBmsConnected(ct);
-                return IsBmsConnected(ct);
+                    return connectionType == ConnectionType.Uart && IsBmsConnected(connectionType);
+                return IsBmsConnected(connectionType);
             }
         }
 

@@ -411,8 +411,8 @@ public class DashboardViewModel : ViewModelBase
             AddPbs("Operating mode", ((byte)status.Mode).ToString());
             AddPbs("Charge permit", YesNo(status.ChargePermit));
             AddPbs("Discharge permit", YesNo(status.DischargePermit));
-            AddPbs("Contactors K1/K2/K3", $"{OnOff(status.K1Closed)}/{OnOff(status.K2Closed)}/{OnOff(status.K3Closed)}");
-            AddPbs("Precharge", OnOff(status.PrechargeClosed));
+            AddPbs("Contactors K1/K2/K3", $"{OpenOrClosed(status.K1Closed)}/{OpenOrClosed(status.K2Closed)}/{OpenOrClosed(status.K3Closed)}");
+            AddPbs("Precharge", OpenOrClosed(status.PrechargeClosed));
         }
         if (pack.OperationInfo?.Value is { } info)
         {
@@ -456,7 +456,7 @@ public class DashboardViewModel : ViewModelBase
 
     private static string YesNo(bool value) => value ? "Yes" : "No";
 
-    private static string OnOff(bool closed) => closed ? "Closed" : "Open";
+    private static string OpenOrClosed(bool closed) => closed ? "Closed" : "Open";
 
     public class BalancingCellInfo
     {

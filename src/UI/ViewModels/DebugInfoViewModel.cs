@@ -1135,27 +1135,27 @@ namespace BMS.Desktop.UI.ViewModels
 
         /// <summary>
         /// Picks one transport, checked in this order: the UDS request path, then the CAN stream,
-        /// then serial. isCanUds reflects the telemetry stream connection. isCanBus reflects a
+        /// then serial. isCanConnected reflects the telemetry stream connection. isCanUdsConnected reflects a
         /// CanUds connection type with a UDS client present. When both hold, the UDS request wins
         /// because it is tested first.
         /// </summary>
         private async Task FetchDebugInfoAsync()
         {
-            var isCanUds = _canTelemetryService.IsConnected;
+            var isCanConnected = _canTelemetryService.IsConnected;
             var isSerial = _serialService.IsConnected;
-            var isCanBus = _connectionContext.CurrentConnectionType == ConnectionType.CanUds
+            var isCanUdsConnected = _connectionContext.CurrentConnectionType == ConnectionType.CanUds
                 && _udsClient != null;
 
             // With no transport at all, nothing is fetched and the lists keep whatever they last
             // showed. Only the status text and HasData change.
-            if (!isCanUds && !isSerial && !isCanBus)
+            if (!isCanConnected && !isSerial && !isCanUdsConnected)
             {
                 StatusMessage = "Not connected - please connect to BMS first";
                 HasData = false;
                 return;
             }
 
-            if (isCanBus)
+            if (isCanUdsConnected)
             {
                 // Over the UDS path only the EV layout exists, so the board type is switched to EV
                 // before fetching.
@@ -1200,7 +1200,7 @@ namespace BMS.Desktop.UI.ViewModels
 
             // On the CAN stream no request is sent. Data arrives through OnCanDebugUpdated. In EV
             // mode HasData is left as it is, so an already streamed view stays visible.
-            if (isCanUds)
+            if (isCanConnected)
             {
                 if (IsEvMode)
                 {

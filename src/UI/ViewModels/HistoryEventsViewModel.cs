@@ -237,21 +237,21 @@ public class HistoryEventsViewModel : ViewModelBase
             // Calculate estimated total records for progress
             var ramRecords = historyInfo.Ongoing / 77;
             var iterator = new HistoryIndexIterator(historyInfo.WI, historyInfo.RI);
-            var totalNorRecords = iterator.GetTotalCount();
+            var totalNorSectors = iterator.GetTotalCount();
             // Ongoing is a byte count, so the RAM estimate uses integer division: 770 bytes give
             // 10 records, and anything under 77 gives 0 even though the RAM download still runs.
             // Each committed sector counts as 53 records, so 3 sectors give 159. This total is
             // only logged; progress runs on units.
-            var estimatedFlashRecords = totalNorRecords * 53;
+            var estimatedFlashRecords = totalNorSectors * 53;
             _estimatedTotalRecords = ramRecords + estimatedFlashRecords;
 
             _logger.LogInformation("Estimated records: RAM={RamRecords}, Flash sectors={FlashSectors}, Total={Total}",
-                ramRecords, totalNorRecords, _estimatedTotalRecords);
+                ramRecords, totalNorSectors, _estimatedTotalRecords);
 
             // One progress unit for the RAM download when Ongoing is nonzero, plus one per
             // committed sector. Example: Ongoing 500 bytes and 4 sectors give 5 units of 20
             // percent each.
-            ResetProgressTracking((historyInfo.Ongoing > 0 ? 1 : 0) + totalNorRecords);
+            ResetProgressTracking((historyInfo.Ongoing > 0 ? 1 : 0) + totalNorSectors);
 
             // Skip the RAM download if Ongoing is empty
             if (historyInfo.Ongoing > 0)

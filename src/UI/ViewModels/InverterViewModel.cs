@@ -210,7 +210,7 @@ public class InverterViewModel : ViewModelBase
         }
     }
 
-    public void TryRefreshOnTabOpenedAsync()
+    public void TryRefreshOnTabOpened()
     {
         // Without an open port there is no loop to wake, so the request would only stay pending.
         if (!_serialService.IsConnected)

@@ -667,7 +667,7 @@ public class ParametersViewModel : ViewModelBase
             return 1;
 
         var version = parameterValues[1];
-        return version is 2 or 3 ? parameterValues[1] : 1;
+        return version is 2 or 3 ? version : 1;
     }
 
     private void EnsureParametersForProtocol()
@@ -1977,8 +1977,8 @@ public class ParametersViewModel : ViewModelBase
             // Always use CAN interface (InterfaceSelection = 0)
             InterfaceSelection = 0;
 
-            // Create logic from UI properties
-            var logic = new BMS.Desktop.Core.Parsing.Models.InverterProtocolConfig
+            // Build the inverter protocol config from UI properties
+            var protocolConfig = new BMS.Desktop.Core.Parsing.Models.InverterProtocolConfig
             {
                 InterfaceSelection = InterfaceSelection,
                 CanProtocolId = CanProtocolMap.TryGetValue(SelectedCanProtocol, out var canProtId) ? canProtId : (byte)0x01,
@@ -1989,7 +1989,7 @@ public class ParametersViewModel : ViewModelBase
 
             // A status of any other type, or null, is treated as accepted. Only an explicit
             // IsSuccess of false is reported as a rejection.
-            var firmwareStatus = await _bmsClient.WriteInverterProtocolAsync(1, logic) as Core.Parsing.Models.FirmwareStatusResponse;
+            var firmwareStatus = await _bmsClient.WriteInverterProtocolAsync(1, protocolConfig) as Core.Parsing.Models.FirmwareStatusResponse;
             if (firmwareStatus is { IsSuccess: false })
             {
                 SetStatusMessage($"Inverter protocol write rejected: {firmwareStatus.StatusMessage}", true, "Inverter Protocol");

@@ -272,7 +272,7 @@ public class SystemViewModel : ViewModelBase, IDisposable
     /// <summary>
     /// Called by the host when this tab is activated — reloads when connected over CAN-UDS.
     /// </summary>
-    public void TryRefreshOnTabOpenedAsync()
+    public void TryRefreshOnTabOpened()
     {
         // The refresh on tab open only applies to CAN-UDS. It is skipped while the telemetry
         // service exists but is not running, which treats a stopped poller as no live link.

@@ -18,7 +18,7 @@ namespace BMS.Desktop.UI.Views
             base.OnAttachedToVisualTree(e);
             // No refresh if DataContext isn't yet the view model.
             if (this.DataContext is ViewModels.InverterViewModel vm)
-                vm.TryRefreshOnTabOpenedAsync();
+                vm.TryRefreshOnTabOpened();
         }
     }
 }

@@ -440,15 +440,15 @@ public partial class ParametersView : UserControl
         var selectedDetailsGrid = new Grid { ColumnDefinitions = new ColumnDefinitions("*,*") };
         selectedParameterPanel.Children.Add(selectedDetailsGrid);
 
-        var selectedRangeText = new TextBlock { FontSize = 11, Foreground = SecondaryTextBrush };
-        Grid.SetColumn(selectedRangeText, 0);
-        selectedRangeText.Bind(TextBlock.TextProperty, new Binding("SelectedParameterMin"));
-        selectedDetailsGrid.Children.Add(selectedRangeText);
+        var selectedMinText = new TextBlock { FontSize = 11, Foreground = SecondaryTextBrush };
+        Grid.SetColumn(selectedMinText, 0);
+        selectedMinText.Bind(TextBlock.TextProperty, new Binding("SelectedParameterMin"));
+        selectedDetailsGrid.Children.Add(selectedMinText);
 
-        var selectedDefaultText = new TextBlock { FontSize = 11, Foreground = SecondaryTextBrush };
-        Grid.SetColumn(selectedDefaultText, 1);
-        selectedDefaultText.Bind(TextBlock.TextProperty, new Binding("SelectedParameterMax"));
-        selectedDetailsGrid.Children.Add(selectedDefaultText);
+        var selectedMaxText = new TextBlock { FontSize = 11, Foreground = SecondaryTextBrush };
+        Grid.SetColumn(selectedMaxText, 1);
+        selectedMaxText.Bind(TextBlock.TextProperty, new Binding("SelectedParameterMax"));
+        selectedDetailsGrid.Children.Add(selectedMaxText);
 
         var editValueBox = new TextBox { Watermark = "Enter new value..." };
         editValueBox.Bind(TextBox.TextProperty, new Binding("EditValue"));

@@ -30,7 +30,7 @@ namespace BMS.Desktop.UI.Views
             {
                 // Not awaited, so attaching isn't held up; it runs on every attach, so reopening
                 // the tab refreshes again.
-                vm.TryRefreshOnTabOpenedAsync();
+                vm.TryRefreshOnTabOpened();
             }
         }
     }
