@@ -21,15 +21,15 @@ public sealed class PcanChannelDiscovery
         {
             // Two-step query: first the count, then an array of exactly that size to fill with
             // channel information.
-            var count = PCANBasic.GetValue(
+            var countStatus = PCANBasic.GetValue(
                 PCANBasic.PCAN_NONEBUS,
                 TPCANParameter.AttachedChannelsCount,
                 out uint attachedCount,
                 sizeof(uint));
 
-            if (count != TPCANStatus.PCAN_ERROR_OK)
+            if (countStatus != TPCANStatus.PCAN_ERROR_OK)
             {
-                _logger?.LogWarning("PCAN: AttachedChannelsCount failed with {Status}", count);
+                _logger?.LogWarning("PCAN: AttachedChannelsCount failed with {Status}", countStatus);
                 // Every failure path returns an empty list instead of throwing, so the UI shows no
                 // channels rather than an error.
                 return [];

@@ -49,29 +49,29 @@ namespace BMS.Desktop.Core.Parsing
             if (voltages.Length == 0) return;
 
             bool hasAny = false;
-            ushort mnv = ushort.MaxValue;
-            ushort mxv = 0;
-            int mni = -1;
-            int mxi = -1;
+            ushort minVoltage = ushort.MaxValue;
+            ushort maxVoltage = 0;
+            int minIndex = -1;
+            int maxIndex = -1;
 
             for (int i = 0; i < voltages.Length; i++)
             {
                 if (!IsConsidered(i, considered)) continue;
 
                 hasAny = true;
-                // Strict comparisons keep the first index on ties. The mni < 0 check makes sure
+                // Strict comparisons keep the first index on ties. The minIndex < 0 check makes sure
                 // the first considered cell seeds both the min and the max.
-                if (mni < 0 || voltages[i] < mnv) { mnv = voltages[i]; mni = i; }
-                if (mxi < 0 || voltages[i] > mxv) { mxv = voltages[i]; mxi = i; }
+                if (minIndex < 0 || voltages[i] < minVoltage) { minVoltage = voltages[i]; minIndex = i; }
+                if (maxIndex < 0 || voltages[i] > maxVoltage) { maxVoltage = voltages[i]; maxIndex = i; }
             }
 
             if (!hasAny) return;
 
-            minMv = mnv;
-            maxMv = mxv;
+            minMv = minVoltage;
+            maxMv = maxVoltage;
             // Converts the index to one-based. Worked number: array index 0 is reported as cell 1.
-            minCellOneBased = mni + 1;
-            maxCellOneBased = mxi + 1;
+            minCellOneBased = minIndex + 1;
+            maxCellOneBased = maxIndex + 1;
         }
     }
 }

@@ -505,126 +505,126 @@ public class FrameParser
             }
             
             // Validate end byte at position after payload
-            byte[] backupFrameBytes = _buffer.GetRange(0, totalFrameLength).ToArray();
+            byte[] frameBytes = _buffer.GetRange(0, totalFrameLength).ToArray();
             frameLength = totalFrameLength;
             
             int endBytePosition = totalFrameLength - 2;  // Second from end (before CRC)
-            if (backupFrameBytes[endBytePosition] != EndByte)
+            if (frameBytes[endBytePosition] != EndByte)
             {
                 _logger.LogWarning("Invalid parameter command frame: end byte not at expected position {Pos} (got 0x{Byte:X2})", 
-                    endBytePosition, backupFrameBytes[endBytePosition]);
+                    endBytePosition, frameBytes[endBytePosition]);
                 frameLength = 1;
                 return true;
             }
             
             // Validate CRC (calculated over everything up to but not including the CRC byte)
-            byte backupReceivedCrc = backupFrameBytes[totalFrameLength - 1];
-            byte backupCalculatedCrc = Crc8.ComputeCrc(backupFrameBytes.AsSpan(0, totalFrameLength - 1));
+            byte receivedCrc = frameBytes[totalFrameLength - 1];
+            byte calculatedCrc = Crc8.ComputeCrc(frameBytes.AsSpan(0, totalFrameLength - 1));
             
-            if (backupReceivedCrc != backupCalculatedCrc)
+            if (receivedCrc != calculatedCrc)
             {
                 _logger.LogWarning("CRC mismatch for parameter command 0x{Cmd:X2}: received=0x{Received:X2}, calculated=0x{Calculated:X2}", 
-                    commandId, backupReceivedCrc, backupCalculatedCrc);
+                    commandId, receivedCrc, calculatedCrc);
                 frameLength = 1;
                 return true;
             }
             
             // Extract payload (without start byte, command ID, length, end byte, CRC)
-            byte[] backupPayload = new byte[actualDataLength];
+            byte[] payload = new byte[actualDataLength];
             if (actualDataLength > 0)
             {
-                Array.Copy(backupFrameBytes, 4, backupPayload, 0, actualDataLength);
+                Array.Copy(frameBytes, 4, payload, 0, actualDataLength);
             }
             
             try
             {
                 if (commandId == 0x22)
                 {
-                    frame = ParseInverterProtocol(backupPayload);
+                    frame = ParseInverterProtocol(payload);
                 }
                 else if (commandId == 0x26)
                 {
-                    frame = ParseBalanceControl(backupPayload);
+                    frame = ParseBalanceControl(payload);
                 }
                 else if (commandId == 0x27)
                 {
-                    frame = ParseManufacturerInfo(backupPayload);
+                    frame = ParseManufacturerInfo(payload);
                 }
                 else if (commandId == 0x29 || commandId == 0x30)
                 {
-                    frame = ParseParameterConfig(commandId, backupPayload);
+                    frame = ParseParameterConfig(commandId, payload);
                 }
                 else if (commandId == 0x32)
                 {
-                    frame = ParseGetRtcResponse(backupPayload);
+                    frame = ParseGetRtcResponse(payload);
                 }
                 else if (commandId == 0x34)
                 {
-                    frame = ParseBoardConsumption(backupPayload);
+                    frame = ParseBoardConsumption(payload);
                 }
                 else if (commandId == 0x40)
                 {
-                    frame = ParseSocLimits(backupPayload);
+                    frame = ParseSocLimits(payload);
                 }
                 else if (commandId == 0x42)
                 {
-                    frame = ParseSocCalibration(backupPayload);
+                    frame = ParseSocCalibration(payload);
                 }
                 else if (commandId == 0x46)
                 {
-                    frame = ParsePfFlags(backupPayload);
+                    frame = ParsePfFlags(payload);
                 }
                 else if (commandId == 0x57)
                 {
-                    frame = ParseCalibrationThresholds(backupPayload);
+                    frame = ParseCalibrationThresholds(payload);
                 }
                 else if (commandId == 0x51)
                 {
-                    frame = ParseProductionInfoResponse(backupPayload);
+                    frame = ParseProductionInfoResponse(payload);
                 }
                 else if (commandId == 0x52)
                 {
-                    frame = ParseProvisioningInfo(backupPayload);
+                    frame = ParseProvisioningInfo(payload);
                 }
                 else if (commandId == 0x53)
                 {
-                    frame = ParseActivateProvisioning(backupPayload);
+                    frame = ParseActivateProvisioning(payload);
                 }
                 else if (commandId == 0x54)
                 {
                     // The 0x54 layout is chosen by configuration, not by anything in the payload.
                     if (_config.DebugInfoProtocol == DebugInfoProtocol.EV)
                     {
-                        frame = ParseEvDebugInfo(backupPayload);
+                        frame = ParseEvDebugInfo(payload);
                     }
                     else
                     {
-                        frame = ParseDebugInfo(backupPayload);
+                        frame = ParseDebugInfo(payload);
                     }
                 }
                 else if (commandId == 0x60)
                 {
-                    frame = ParseHistoryInfo(backupPayload);
+                    frame = ParseHistoryInfo(payload);
                 }
                 else if (commandId == 0x61)
                 {
-                    frame = ParseHistoryData(backupPayload);
+                    frame = ParseHistoryData(payload);
                 }
                 else if (commandId == 0x71)
                 {
-                    frame = ParseInverterInputRegisters(backupPayload);
+                    frame = ParseInverterInputRegisters(payload);
                 }
                 else
                 {
                     // A command added to hasDataLength without its own branch arrives as a RawFrame
                     // carrying the payload as sent.
-                    frame = new RawFrame { CommandId = commandId, Payload = backupPayload };
+                    frame = new RawFrame { CommandId = commandId, Payload = payload };
                 }
             }
             catch (Exception ex)
             {
                 _logger.LogError(ex, "Failed to parse command 0x{Cmd:X2}, returning raw frame", commandId);
-                frame = new RawFrame { CommandId = commandId, Payload = backupPayload };
+                frame = new RawFrame { CommandId = commandId, Payload = payload };
             }
             return true;
         }
@@ -1436,10 +1436,10 @@ public class FrameParser
 
         // Other codecs expect a fixed size. Longer payloads are accepted, and everything after the
         // pack byte goes to the codec.
-        int v2PayloadSize = codec.ReadPayloadSize;
-        if (payload.Length < v2PayloadSize)
+        int readPayloadSize = codec.ReadPayloadSize;
+        if (payload.Length < readPayloadSize)
         {
-            _logger.LogWarning("Parameter config payload too short: {Length} bytes, expected {Expected}", payload.Length, v2PayloadSize);
+            _logger.LogWarning("Parameter config payload too short: {Length} bytes, expected {Expected}", payload.Length, readPayloadSize);
             return response;
         }
 

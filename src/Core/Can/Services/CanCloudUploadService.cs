@@ -88,10 +88,10 @@ public sealed class CanCloudUploadService : ICanCloudUploadService
             // The path is concatenated verbatim after only trailing slashes are removed from the
             // base. The path therefore needs its own leading slash, for example a base ending in
             // "/api" plus "/upload".
-            var baseUri = _config.ApiBaseUrl.TrimEnd('/') + _config.UploadPath;
+            var uploadUri = _config.ApiBaseUrl.TrimEnd('/') + _config.UploadPath;
             // Validate URI (absolute URL only; path is appended as-is)
-            _ = new Uri(baseUri);
-            _uploadUri = baseUri;
+            _ = new Uri(uploadUri);
+            _uploadUri = uploadUri;
         }
         catch (Exception ex)
         {

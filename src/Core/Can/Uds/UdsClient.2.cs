@@ -245,7 +245,7 @@ namespace BMS.Desktop.Core.Can.Uds
             return def.Kind switch
             {
                 DidKind.VAR_ARRAY_U16_MV => ParseCellVoltagesArray(data),
-                DidKind.VAR_ARRAY_U8_TEMP_OFF40 => ParseCellTempsArray(data),
+                DidKind.VAR_ARRAY_U8_TEMP_OFF40 => ParseTemperatureArray(data),
                 DidKind.VAR_BALANCING_STATUS_ALL => ParseBalancingStatusAll(data),
                 DidKind.VARIABLE_DEBUG_INFO => ParseDebugInfoDid(data.ToArray()),
                 _ => throw new NotSupportedException($"DID kind {def.Kind} not supported for variable-length parsing")
@@ -355,9 +355,9 @@ namespace BMS.Desktop.Core.Can.Uds
         }
 
         /// <summary>
-        /// Parse cell temperatures array: each value is 1 byte, offset by -40C (raw 40 = 0C).
+        /// Parse a temperature array (cell, PCB or environment): each value is 1 byte, offset by -40C (raw 40 = 0C).
         /// </summary>
-        private static short[] ParseCellTempsArray(ReadOnlySpan<byte> data)
+        private static short[] ParseTemperatureArray(ReadOnlySpan<byte> data)
         {
             int sensorCount = data.Length;
             var result = new short[sensorCount];

@@ -159,11 +159,11 @@ public class UdsClient : IDisposable
 
     /// <summary>
     /// Change to a specific diagnostic session and return detailed information.
-    /// Returns: Tuple (success, sessionType) where:
+    /// Returns: Tuple (success, ecuMode) where:
     /// - success: indicates if session change succeeded
-    /// - sessionType: the third byte of the positive response, if present
+    /// - ecuMode: the third byte of the positive response, if present
     /// </summary>
-    public async Task<(bool success, byte? sessionType)> ChangeSessionWithModeAsync(byte sessionType)
+    public async Task<(bool success, byte? ecuMode)> ChangeSessionWithModeAsync(byte sessionType)
     {
         // Every single-request service holds this lock for its whole send-and-wait, so only one
         // request/response pair is ever outstanding on the channel.
@@ -230,12 +230,12 @@ public class UdsClient : IDisposable
                         UdsTrace.FormatHex(responseData),
                         responseData.Length);
 
-                    // Positive response: 50 03 (and optionally session type byte). Success iff byte[0]==0x50 and byte[1]==sessionType.
+                    // Positive response: 50 03 (and optionally the ECU mode byte). Success iff byte[0]==0x50 and byte[1]==sessionType.
                     var success = responseData.Length >= 2 && responseData[0] == 0x50 && responseData[1] == sessionType;
                     // The third byte is reported only on success. A two-byte 50 xx reply gives
-                    // success with a null session type.
-                    byte? actualSessionType = success && responseData.Length >= 3 ? responseData[2] : default(byte?);
-                    return (success, actualSessionType);
+                    // success with a null ECU mode.
+                    byte? ecuMode = success && responseData.Length >= 3 ? responseData[2] : default(byte?);
+                    return (success, ecuMode);
                 }
                 finally
                 {
@@ -1184,12 +1184,12 @@ public class UdsClient : IDisposable
             if (!_isInitialized)
                 throw new InvalidOperationException("UDS client not initialized");
 
-            var txPhysReq = UdsTrace.GetPhysicalRequestCanId(_config.TargetAddress);
-            var txPhysResp = UdsTrace.GetPhysicalResponseCanId(_config.TargetAddress);
+            var exitPhysReq = UdsTrace.GetPhysicalRequestCanId(_config.TargetAddress);
+            var exitPhysResp = UdsTrace.GetPhysicalResponseCanId(_config.TargetAddress);
             _logger.LogInformation(
                 "UDS TX: RequestTransferExit - CAN TX=0x{TxCanId:X3} (expect RX 0x{RxCanId:X3})",
-                txPhysReq,
-                txPhysResp);
+                exitPhysReq,
+                exitPhysResp);
 
             // Build request: just SID 0x37, no parameters
             var requestPayload = new byte[] { 0x37 };
@@ -1360,12 +1360,12 @@ public class UdsClient : IDisposable
                     // follow. Only the first two are folded in, because the result is a ushort.
                     // For example, 75 20 04 00 gives a count of 2 and a maxBlockLength of 0x0400 =
                     // 1024.
-                    var lowNibble = (byte)((response[1] >> 4) & 0x0F);
+                    var maxBlockLengthByteCount = (byte)((response[1] >> 4) & 0x0F);
                     // If the count is 0 or the response is shorter than promised, maxBlockLength
                     // stays 0. Callers then receive 0 rather than an exception.
-                    if (lowNibble > 0 && response.Length >= 2 + lowNibble)
+                    if (maxBlockLengthByteCount > 0 && response.Length >= 2 + maxBlockLengthByteCount)
                     {
-                        for (int i = 0; i < lowNibble && i < 2; i++)
+                        for (int i = 0; i < maxBlockLengthByteCount && i < 2; i++)
                         {
                             maxBlockLength = (ushort)((maxBlockLength << 8) | response[2 + i]);
                         }

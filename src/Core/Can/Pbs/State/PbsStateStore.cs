@@ -253,17 +253,17 @@ public sealed class PbsStateStore
         if (block == null) return false;
 
         // Returns the slave the block belongs to and the block index, among 6 voltage blocks.
-        var (slave, sel) = PbsFrameResolver.ResolveSlaveBlock(
+        var (slave, blockIndex) = PbsFrameResolver.ResolveSlaveBlock(
             idSlave, block.PayloadSlaveId, block.BlockIndex, 6);
         LogSlaveFromPayload(node, idSlave, slave);
 
         var s = Slave(node, slave, now);
-        // Block sel=4 writes CellMv[12..14] and sets mask bit 0x10. Cells outside the block keep
+        // Block blockIndex=4 writes CellMv[12..14] and sets mask bit 0x10. Cells outside the block keep
         // their previous values.
-        var offset = sel * 3;
+        var offset = blockIndex * 3;
         for (var i = 0; i < block.Mv.Length; i++)
             s.CellMv[offset + i] = block.Mv[i];
-        s.VoltageMask |= (byte)(1 << sel);
+        s.VoltageMask |= (byte)(1 << blockIndex);
         // This is the time of the latest block, not of a complete set.
         s.VoltageAt = now;
         return true;
@@ -274,16 +274,16 @@ public sealed class PbsStateStore
         var block = PbsDecoders.DecodeCellTemperatureBlock(data);
         if (block == null) return false;
 
-        var (slave, sel) = PbsFrameResolver.ResolveSlaveBlock(
+        var (slave, blockIndex) = PbsFrameResolver.ResolveSlaveBlock(
             idSlave, block.PayloadSlaveId, block.BlockIndex, 2);
         LogSlaveFromPayload(node, idSlave, slave);
 
         var s = Slave(node, slave, now);
-        // Block sel=1 writes TempC[3..5] and sets mask bit 0x02.
-        var offset = sel * 3;
+        // Block blockIndex=1 writes TempC[3..5] and sets mask bit 0x02.
+        var offset = blockIndex * 3;
         for (var i = 0; i < block.TempC.Length; i++)
             s.TempC[offset + i] = block.TempC[i];
-        s.TempMask |= (byte)(1 << sel);
+        s.TempMask |= (byte)(1 << blockIndex);
         s.TempAt = now;
         return true;
     }
