@@ -102,8 +102,7 @@ namespace BMS.Desktop.Infrastructure
                 }
 
                 // Move current log to rotated
-                var currentLogPath = GetRotatedLogPath(1);
-                File.Move(_filePath, currentLogPath);
+                File.Move(_filePath, GetRotatedLogPath(1));
             }
             catch
             {

@@ -2281,8 +2281,7 @@ public class FrameParser
         
         if (payload.Length == 26)
         {
-            byte? productType = _config.DeviceTypeCode;
-            if (productType is null or < 0x03 or > 0x0A)
+            if (_config.DeviceTypeCode is null or < 0x03 or > 0x0A)
                 throw new InvalidOperationException("Extended calibration thresholds require an EV/ESS product type 03–0A");
         }
 

@@ -80,7 +80,7 @@ public static class HistoryRecordParser
         row.PackPower = row.ScaledPackVoltage * row.PackCurrent;
 
         var cellsAt = o + HeaderLength;
-        for (var i = 0; i < Math.Min((int)row.CellCount, cellSlots); i++)
+        for (var i = 0; i < Math.Min(row.CellCount, cellSlots); i++)
         {
             var mv = ReadUInt16(data, cellsAt + i * 2);
             row.CellVoltages.Add(mv);
@@ -96,7 +96,7 @@ public static class HistoryRecordParser
 
         var tempsAt = cellsAt + cellSlots * 2;
         var valid = new List<double>();
-        for (var i = 0; i < Math.Min((int)row.TemperatureSensorCount, tempSlots); i++)
+        for (var i = 0; i < Math.Min(row.TemperatureSensorCount, tempSlots); i++)
         {
             var raw = (short)ReadUInt16(data, tempsAt + i * 2);
             row.Temperatures.Add(raw / 100.0);

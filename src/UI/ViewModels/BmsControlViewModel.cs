@@ -117,9 +117,8 @@ public sealed class BmsControlViewModel : ViewModelBase
         get => _currentState.SetBalancingThresholdMv;
         set
         {
-            var clamped = value > 255 ? (byte)255 : value;
-            if (_currentState.SetBalancingThresholdMv == clamped) return;
-            _currentState = _currentState with { SetBalancingThresholdMv = clamped };
+            if (_currentState.SetBalancingThresholdMv == value) return;
+            _currentState = _currentState with { SetBalancingThresholdMv = value };
             OnPropertyChanged();
             // BalancingThresholdInt shares the same backing value, so its binding must be
             // refreshed too.

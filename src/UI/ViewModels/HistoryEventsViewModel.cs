@@ -358,13 +358,13 @@ public class HistoryEventsViewModel : ViewModelBase
             var norSectors = _udsHistoryService.CommittedNorCount(historyInfo.WI, historyInfo.RI);
             // Same estimate as the serial path, with the UDS figures: 1000 bytes of Ongoing give 5
             // RAM records, and each NOR sector counts as 20.
-            var estimatedNorRecords = (int)norSectors * 20;
+            var estimatedNorRecords = norSectors * 20;
             _estimatedTotalRecords = ramRecords + estimatedNorRecords;
 
             _logger.LogInformation("UDS History: Estimated records - RAM: ~{RamRecords}, NOR sectors: {NorSectors}, Total: ~{Total}",
                 ramRecords, norSectors, _estimatedTotalRecords);
 
-            ResetProgressTracking((historyInfo.Ongoing > 0 ? 1 : 0) + (int)norSectors);
+            ResetProgressTracking((historyInfo.Ongoing > 0 ? 1 : 0) + norSectors);
 
             if (historyInfo.Ongoing > 0)
             {
@@ -790,8 +790,8 @@ public class HistoryEventsViewModel : ViewModelBase
             using var writer = new StreamWriter(stream);
 
             // Find max cells and temps across all records to create appropriate columns
-            var maxCells = FilteredRows.Max(r => Math.Max((int)r.CellCount, Math.Max(r.CellVoltages.Count, r.CellVoltageDisplayValues.Count)));
-            var maxTemps = FilteredRows.Max(r => Math.Max((int)r.TemperatureSensorCount, Math.Max(r.Temperatures.Count, r.TemperatureDisplayValues.Count)));
+            var maxCells = FilteredRows.Max(r => Math.Max(r.CellCount, Math.Max(r.CellVoltages.Count, r.CellVoltageDisplayValues.Count)));
+            var maxTemps = FilteredRows.Max(r => Math.Max(r.TemperatureSensorCount, Math.Max(r.Temperatures.Count, r.TemperatureDisplayValues.Count)));
 
             // Build header with dynamic cell/temp columns
             var headers = new List<string>

@@ -157,7 +157,7 @@ public partial class HistoryView : UserControl
         // columns.
         return list.Max(r =>
             Math.Max(r.TemperatureDisplayValues.Count,
-                Math.Max(r.Temperatures.Count, (int)r.TemperatureSensorCount)));
+                Math.Max(r.Temperatures.Count, r.TemperatureSensorCount)));
     }
 
     private static int GetRequiredCellColumnCount(
@@ -167,7 +167,7 @@ public partial class HistoryView : UserControl
         if (list.Count == 0) return 0;
         return list.Max(r =>
             Math.Max(r.CellVoltageDisplayValues.Count,
-                Math.Max(r.CellVoltages.Count, (int)r.CellCount)));
+                Math.Max(r.CellVoltages.Count, r.CellCount)));
     }
 
     /// <summary>

@@ -156,7 +156,7 @@ namespace BMS.Desktop.UI.Views
             // Takes the largest of the formatted, raw and declared counts, so a column shows up
             // even before its values are formatted.
             return list.Max(r => Math.Max(r.TemperatureDisplayValues.Count,
-                Math.Max(r.Temperatures.Count, (int)r.TemperatureSensorCount)));
+                Math.Max(r.Temperatures.Count, r.TemperatureSensorCount)));
         }
 
         private static int GetRequiredCellColumnCount(System.Collections.Generic.IEnumerable<RealtimeRow> rows)
@@ -164,7 +164,7 @@ namespace BMS.Desktop.UI.Views
             var list = rows as System.Collections.Generic.IList<RealtimeRow> ?? rows.ToList();
             if (list.Count == 0) return 0;
             return list.Max(r => Math.Max(r.CellVoltageDisplayValues.Count,
-                Math.Max(r.CellVoltages.Count, (int)r.CellCount)));
+                Math.Max(r.CellVoltages.Count, r.CellCount)));
         }
 
         private bool PadRowsToFitColumns(RealtimeViewModel vm)

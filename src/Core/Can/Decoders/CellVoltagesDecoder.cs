@@ -21,7 +21,7 @@ public static class CellVoltagesDecoder
         volts[3] = (ushort)CanBitExtractor.Unsigned(data, 52, 13);
         var include = new bool[CellsPerFrame];
         // Flags in bits 12 to 15 map to cells 0 to 3 in order; each is read as one bit.
-        for (int i = 0; i < CellsPerFrame; i++) { int s = (int)CanBitExtractor.Unsigned(data, 12 + i, 1); include[i] = s != 0; }
+        for (int i = 0; i < CellsPerFrame; i++) include[i] = CanBitExtractor.Unsigned(data, 12 + i, 1) != 0;
         logger?.LogDebug("CellVoltagesDecoder: mux={Mux} base={Base} V=[{V0},{V1},{V2},{V3}]mV considered=[{C0},{C1},{C2},{C3}]", mux, base_, volts[0], volts[1], volts[2], volts[3], include[0], include[1], include[2], include[3]);
         return new CellVoltageChunk(mux, base_, volts, include);
     }

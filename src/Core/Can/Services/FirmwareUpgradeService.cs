@@ -494,9 +494,8 @@ namespace BMS.Desktop.Core.Can.Services
 
             try
             {
-                FwStatusFrame result = await tcs.Task.WaitAsync(timeoutCts.Token)
-                                                      .ConfigureAwait(false);
-                return result;
+                return await tcs.Task.WaitAsync(timeoutCts.Token)
+                                     .ConfigureAwait(false);
             }
             catch (OperationCanceledException) when (!ct.IsCancellationRequested)
             {

@@ -283,8 +283,8 @@ namespace BMS.Desktop.Core.Can.State
                 // Only the overlap between the reported count and the fixed buffer is copied. With
                 // _noTasks = 12 the array has 12 entries: indices 0–9 come from the buffer and
                 // 10–11 stay 0. With _noTasks = 4 only the first 4 stored values are returned.
-                Array.Copy(_taskDurations, taskDurations, Math.Min((int)_noTasks, _taskDurations.Length));
-                Array.Copy(_taskErrors,    taskErrors,    Math.Min((int)_noTasks, _taskErrors.Length));
+                Array.Copy(_taskDurations, taskDurations, Math.Min(_noTasks, _taskDurations.Length));
+                Array.Copy(_taskErrors,    taskErrors,    Math.Min(_noTasks, _taskErrors.Length));
 
                 // CommStats dynamic arrays
                 ushort[] uartFails   = new ushort[_noUarts];
@@ -298,15 +298,15 @@ namespace BMS.Desktop.Core.Can.State
                 // The same clamp applies to every bus list. A reported _noCans of 5 gives 5
                 // entries, of which only the first 3 carry stored values. Values stored beyond a
                 // smaller reported count are kept, and they reappear if the count grows again.
-                Array.Copy(_uartFails,     uartFails,     Math.Min((int)_noUarts, _uartFails.Length));
-                Array.Copy(_spiFails,      spiFails,      Math.Min((int)_noSpis,  _spiFails.Length));
+                Array.Copy(_uartFails,     uartFails,     Math.Min(_noUarts, _uartFails.Length));
+                Array.Copy(_spiFails,      spiFails,      Math.Min(_noSpis,  _spiFails.Length));
                 // CAN receive and CAN failure lists share _noCans, so they always have the same
                 // length.
-                Array.Copy(_canRx,         canRxQueueFail,Math.Min((int)_noCans,  _canRx.Length));
-                Array.Copy(_canFails,      canFails,      Math.Min((int)_noCans,  _canFails.Length));
-                Array.Copy(_i2cFails,      i2cFails,      Math.Min((int)_noI2cs,  _i2cFails.Length));
-                Array.Copy(_afeFails,      afeFails,      Math.Min((int)_noAfes,  _afeFails.Length));
-                Array.Copy(_cmuAlerts,     cmuAlerts,     Math.Min((int)_noCmus,  _cmuAlerts.Length));
+                Array.Copy(_canRx,         canRxQueueFail,Math.Min(_noCans,  _canRx.Length));
+                Array.Copy(_canFails,      canFails,      Math.Min(_noCans,  _canFails.Length));
+                Array.Copy(_i2cFails,      i2cFails,      Math.Min(_noI2cs,  _i2cFails.Length));
+                Array.Copy(_afeFails,      afeFails,      Math.Min(_noAfes,  _afeFails.Length));
+                Array.Copy(_cmuAlerts,     cmuAlerts,     Math.Min(_noCmus,  _cmuAlerts.Length));
 
                 // The snapshot receives freshly allocated arrays. Callers may modify them without
                 // affecting the store or other snapshots.

@@ -138,7 +138,7 @@ public sealed class CanReceiver : IDisposable
                 {
                     _logger.LogDebug(
                         "CAN receiver: read error 0x{Error:X8}",
-                        (uint)status);
+                        status);
                 }
 
                 // Longer back-off than the idle case so a persistent error does not flood the log.
@@ -146,7 +146,7 @@ public sealed class CanReceiver : IDisposable
                 continue;
             }
 
-            var rawType = (byte)msg.MSGTYPE;
+            var rawType = msg.MSGTYPE;
             // Frames with either of the top two message-type bits set are treated as error or
             // status frames and never reach handlers.
             bool isError = (rawType & 0xC0) != 0;

@@ -512,7 +512,7 @@ public sealed class CanUdsFirmwareUpgradeService : IDisposable
 
             // The last chunk may be shorter than the configured payload size. Each chunk is copied
             // into a new array so the client never holds a slice of the whole image.
-            var chunkSize = Math.Min((int)_config.FirmwareTransferPayloadBytes, firmware.Length - offset);
+            var chunkSize = Math.Min(_config.FirmwareTransferPayloadBytes, firmware.Length - offset);
             var chunk = new byte[chunkSize];
             Array.Copy(firmware, offset, chunk, 0, chunkSize);
 

@@ -146,13 +146,12 @@ namespace BMS.Desktop.Core.Can.Uds
                 }
 
                 // Parse based on DID kind and trusted length
-                var dataSpan = new ReadOnlySpan<byte>(response, offset, (int)didDef.Length);
+                var dataSpan = new ReadOnlySpan<byte>(response, offset, didDef.Length);
                 // An unsupported Kind throws NotSupportedException out of this method instead of
                 // giving a negative result.
-                object parsedValue = ParseDidValue(didDef, dataSpan);
-                result.Values[receivedDid] = parsedValue;
+                result.Values[receivedDid] = ParseDidValue(didDef, dataSpan);
 
-                offset += (int)didDef.Length;
+                offset += didDef.Length;
             }
 
             return result;
@@ -199,8 +198,7 @@ namespace BMS.Desktop.Core.Can.Uds
 
             // Parse variable-length value
             var dataSpan = new ReadOnlySpan<byte>(response, 3, response.Length - 3);
-            object parsedValue = ParseVariableLengthDid(expectedDid, dataSpan);
-            result.Values[receivedDid] = parsedValue;
+            result.Values[receivedDid] = ParseVariableLengthDid(expectedDid, dataSpan);
 
             return result;
         }
@@ -223,7 +221,7 @@ namespace BMS.Desktop.Core.Can.Uds
 
                 // Two-byte types (big-endian)
                 DidKind.U16 => ParseBigEndianU16(data),
-                DidKind.U16_VOLT_0_1 => (uint)(ParseBigEndianU16(data) * 10u), // 1 bit = 0.1V
+                DidKind.U16_VOLT_0_1 => ParseBigEndianU16(data) * 10u, // 1 bit = 0.1V
                 DidKind.I16_CURR_0_1 => (short)(ParseBigEndianI16(data) * 10), // 1 bit = 0.1A
                 DidKind.U16_MV => ParseBigEndianU16(data),
                 DidKind.U16_KOHM => ParseBigEndianU16(data),

@@ -1300,7 +1300,7 @@ public class UdsClient : IDisposable
             throw new InvalidOperationException($"History info DID mismatch: expected 0x{(ushort)0x408D:X4}, got 0x{did:X4}");
         }
 
-        var packIndex = (byte)response[3];
+        var packIndex = response[3];
         var ongoingBytes = (ushort)((response[4] << 8) | response[5]);
         var writeIndex = (ushort)((response[6] << 8) | response[7]);
         var readIndex = (ushort)((response[8] << 8) | response[9]);

@@ -123,7 +123,7 @@ public class UdsParameterService : IDisposable
         // The standard codec's minimum size depends on element 1, so this reads parameterValues[1]
         // before the length check below; an array of one element or none throws
         // IndexOutOfRangeException here, not ArgumentException.
-        int requiredParameters = codec is StandardParameterWireCodec standardCodec
+        int requiredParameters = codec is StandardParameterWireCodec
             ? StandardParameterWireCodec.GetMinArraySize(parameterValues[1])
             : codec.MinArraySize;
 

@@ -36,7 +36,7 @@ internal static partial class UdsTrace
             // bytes gives PCI 0x03.
             frame[0] = (byte)(0x00 | udsPayload.Length);
             udsPayload.CopyTo(frame.AsSpan(1));
-            return UdsTrace.FormatHex((System.ReadOnlySpan<byte>)frame);
+            return FormatHex(frame);
         }
 
         return $"(FirstFrame, {udsPayload.Length} UDS bytes — ISO-TP segmented)";
