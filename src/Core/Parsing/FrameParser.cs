@@ -1373,7 +1373,7 @@ public class FrameParser
         var codec = ParameterWireCodecFactory.For(_config);
         if (codec is StandardParameterWireCodec)
         {
-            const int MinLength = 198; // pack_number + minimum EV v1 blobs (197 bytes)
+            const int MinLength = StandardParameterWireCodec.MinUartReadPayloadSize; // pack_number + minimum EV v1 blobs (197 bytes)
             if (payload.Length < MinLength)
             {
                 _logger.LogWarning("Parameter config payload too short: {Length} bytes, expected at least {Expected}", payload.Length, MinLength);
@@ -1387,10 +1387,10 @@ public class FrameParser
             {
                 _logger.LogWarning("Parameter config blob size unsupported: {Length} bytes (expected {V1}, {V2}, {V3}, or {V4})",
                     blobSize,
-                    197,
-                    201,
-                    218,
-                    228);
+                    StandardParameterWireCodec.V1PayloadSize,
+                    StandardParameterWireCodec.V2PayloadSize,
+                    StandardParameterWireCodec.V3PayloadSize,
+                    StandardParameterWireCodec.V4PayloadSize);
                 return response;
             }
 
@@ -1400,11 +1400,11 @@ public class FrameParser
             // A v3 report may arrive with a 226-byte blob.
             // v3 readback is read-only, so decode the shared v1–v3 prefix and ignore
             // the 8-byte trailer instead of rejecting the whole snapshot.
-            if (reportedVersion == 3 && blobSize == 226)
+            if (reportedVersion == StandardParameterWireCodec.V3ParameterVersion && blobSize == 226)
             {
                 // Example: a 227-byte payload gives a 226-byte blob, of which 218 bytes are
                 // decoded and 8 ignored.
-                decodeLength = 218;
+                decodeLength = StandardParameterWireCodec.V3PayloadSize;
                 response.IsReadOnlyLayoutMismatch = true;
                 response.IgnoredTrailingByteCount = blobSize - decodeLength;
                 _logger.LogWarning(
@@ -1629,8 +1629,8 @@ public class FrameParser
     private PfFlagsResponse ParsePfFlags(byte[] payload)
     {
         var response = new PfFlagsResponse();
-        if (payload.Length < 4)
-            _logger.LogWarning("PF flags payload too short: {Length} bytes, expected {Expected}", payload.Length, 4);
+        if (payload.Length < PfFlagsResponse.ExpectedPayloadLength)
+            _logger.LogWarning("PF flags payload too short: {Length} bytes, expected {Expected}", payload.Length, PfFlagsResponse.ExpectedPayloadLength);
         if (payload.Length < 1)
             return response;
 
@@ -1650,11 +1650,11 @@ public class FrameParser
     /// </summary>
     private ManufacturerInfoResponse ParseManufacturerInfo(byte[] payload)
     {
-        bool hasPatchVersion = payload.Length >= 73;
-        int expectedLength = hasPatchVersion ? 73 : 72;
-        if (payload.Length < 72)
+        bool hasPatchVersion = payload.Length >= ManufacturerInfoResponse.PayloadLengthV2;
+        int expectedLength = hasPatchVersion ? ManufacturerInfoResponse.PayloadLengthV2 : ManufacturerInfoResponse.PayloadLengthV1;
+        if (payload.Length < ManufacturerInfoResponse.PayloadLengthV1)
         {
-            _logger.LogWarning("Manufacturer info payload too short: {Length} bytes, expected at least {Expected}", payload.Length, 72);
+            _logger.LogWarning("Manufacturer info payload too short: {Length} bytes, expected at least {Expected}", payload.Length, ManufacturerInfoResponse.PayloadLengthV1);
             return new ManufacturerInfoResponse();
         }
         if (payload.Length < expectedLength)

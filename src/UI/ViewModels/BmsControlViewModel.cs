@@ -345,7 +345,7 @@ public sealed class BmsControlViewModel : ViewModelBase
             // success.
             _lastSentUdsMode = requestedMode;
             StatusMessage = "BMS mode sent (CAN-UDS)";
-            _logger.LogInformation("BmsControl: BMS mode {Mode} written via DID 0x{Did:X4}", requestedMode, (ushort)0x4061);
+            _logger.LogInformation("BmsControl: BMS mode {Mode} written via DID 0x{Did:X4}", requestedMode, UdsBmsControlService.DidBmsModeControl);
         }
         catch (Exception ex)
         {

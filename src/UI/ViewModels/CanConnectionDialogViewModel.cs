@@ -42,7 +42,7 @@ namespace BMS.Desktop.UI.ViewModels
             // 0x1C, then the third entry. The last step throws if PcanBaudRateOption.All holds
             // fewer than three options.
             _selectedBaud = BaudRates.FirstOrDefault(b => b.Code == _settings.BaudRate)
-                ?? BaudRates.FirstOrDefault(b => b.Code == 0x1C)
+                ?? BaudRates.FirstOrDefault(b => b.Code == PcanApi.PCAN_BAUD_500K)
                 ?? BaudRates[2];
 
             RefreshCommand = new RelayCommand<object>(_ => RefreshChannels(), _ => !_isRefreshing);

@@ -235,7 +235,7 @@ public class HistoryEventsViewModel : ViewModelBase
                 historyInfo.WI, historyInfo.RI, historyInfo.Ongoing);
 
             // Calculate estimated total records for progress
-            var ramRecords = historyInfo.Ongoing / 77;
+            var ramRecords = historyInfo.Ongoing / HistoryRecordParser.RecordLength;
             var iterator = new HistoryIndexIterator(historyInfo.WI, historyInfo.RI);
             var totalNorSectors = iterator.GetTotalCount();
             // Ongoing is a byte count, so the RAM estimate uses integer division: 770 bytes give
@@ -354,7 +354,7 @@ public class HistoryEventsViewModel : ViewModelBase
                 historyInfo.PackNumber, historyInfo.Ongoing, historyInfo.WI, historyInfo.RI);
 
             // Calculate estimated total records for progress
-            var ramRecords = historyInfo.Ongoing / 200;
+            var ramRecords = historyInfo.Ongoing / UdsHistoryRecordParser.RecordSize;
             var norSectors = _udsHistoryService.CommittedNorCount(historyInfo.WI, historyInfo.RI);
             // Same estimate as the serial path, with the UDS figures: 1000 bytes of Ongoing give 5
             // RAM records, and each NOR sector counts as 20.
@@ -489,11 +489,10 @@ public class HistoryEventsViewModel : ViewModelBase
         var iterator = new HistoryIndexIterator(wi, ri);
         var indices = iterator.GetIndices().ToList();
         var totalSectors = indices.Count;
-        var currentIndexCount = 0;
 
         // The start index is WI minus one, wrapped into 0..2047, so WI = 0 is logged as 2047.
         _logger.LogInformation("Downloading {TotalSectors} NOR sectors from (WI-1)={Start} to RI={End}",
-            totalSectors, (wi - 1 + 2048) % 2048, ri);
+            totalSectors, (wi - 1 + HistoryIndexIterator.RingSize) % HistoryIndexIterator.RingSize, ri);
 
         foreach (var index in indices)
         {
@@ -506,7 +505,6 @@ public class HistoryEventsViewModel : ViewModelBase
                 return;
             }
 
-            currentIndexCount++;
             DownloadStatusMessage = "Downloading flash data...";
 
             try

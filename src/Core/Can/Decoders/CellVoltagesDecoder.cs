@@ -11,7 +11,7 @@ public static class CellVoltagesDecoder
         // Mux is the full byte 0 (start bit 7, length 8); each mux covers four cells, so mux 3
         // starts at cell 12.
         int mux = (int)CanBitExtractor.Unsigned(data, 7, 8);
-        int base_ = mux * 4;
+        int base_ = mux * CellsPerFrame;
         var volts = new ushort[CellsPerFrame];
         // The 13-bit voltages use MSB-first start bits; the include flags at bits 12..15 share
         // byte 1 with the first voltage.

@@ -12,13 +12,13 @@ public static class PbsFrameResolver
         // Unknown.
         switch (id)
         {
-            case 0x18F0F000: return Aggregate(PbsFrameKind.AggregateSystemStatus);
-            case 0x18F0F100: return Aggregate(PbsFrameKind.AggregateOperationInfo);
-            case 0x18F0F200: return Aggregate(PbsFrameKind.AggregateOpLimits);
-            case 0x18F0F300: return Aggregate(PbsFrameKind.AggregateCellVoltageSummary);
-            case 0x18F0F400: return Aggregate(PbsFrameKind.AggregateCellTempSummary);
-            case 0x18F0F500: return Aggregate(PbsFrameKind.AggregateErrorWarning);
-            case 0x18F0FFFF: return new PbsFrameInfo(PbsFrameKind.SerialSeeking, null, null);
+            case PbsCanConfig.AggregateIds.SystemStatus: return Aggregate(PbsFrameKind.AggregateSystemStatus);
+            case PbsCanConfig.AggregateIds.SystemOperationInfo: return Aggregate(PbsFrameKind.AggregateOperationInfo);
+            case PbsCanConfig.AggregateIds.SystemOpLimits: return Aggregate(PbsFrameKind.AggregateOpLimits);
+            case PbsCanConfig.AggregateIds.CellVoltageSummary: return Aggregate(PbsFrameKind.AggregateCellVoltageSummary);
+            case PbsCanConfig.AggregateIds.CellTempSummary: return Aggregate(PbsFrameKind.AggregateCellTempSummary);
+            case PbsCanConfig.AggregateIds.ErrorWarningSummary: return Aggregate(PbsFrameKind.AggregateErrorWarning);
+            case PbsCanConfig.SerialSeekingId: return new PbsFrameInfo(PbsFrameKind.SerialSeeking, null, null);
         }
 
         // For example, 0x18F40312 splits into fn 0xF4, pf 0x03, ps 0x12. That is a cell voltage
@@ -27,29 +27,29 @@ public static class PbsFrameResolver
         byte pf = (byte)(id >> 8);
         byte ps = (byte)id;
 
-        if (ps > 0xFE)
+        if (ps > PbsCanConfig.MaxNodeId)
             return PbsFrameInfo.Unknown;
 
         return fn switch
         {
-            0xF0 when pf == 0xFF => PerPack(PbsFrameKind.Serial, ps),
-            0xF1 => pf switch
+            PbsCanConfig.FamilySerialAndAggregate when pf == 0xFF => PerPack(PbsFrameKind.Serial, ps),
+            PbsCanConfig.FamilyPackStatus => pf switch
             {
                 0x00 => PerPack(PbsFrameKind.EventStatus, ps),
                 0x01 => PerPack(PbsFrameKind.OperationInfo, ps),
                 0x02 => PerPack(PbsFrameKind.OperationLimits, ps),
                 _ => PbsFrameInfo.Unknown,
             },
-            0xF2 => pf switch
+            PbsCanConfig.FamilyCellSummary => pf switch
             {
                 0x00 => PerPack(PbsFrameKind.CellVoltageSummary, ps),
                 0x01 => PerPack(PbsFrameKind.CellTemperatureSummary, ps),
                 _ => PbsFrameInfo.Unknown,
             },
-            0xF3 when pf == 0xFF => PerPack(PbsFrameKind.ErrorWarning, ps),
-            0xF4 when pf <= 0x45 => new PbsFrameInfo(PbsFrameKind.CellVoltageInfo, ps, pf),
-            0xF5 when pf <= 0x45 => new PbsFrameInfo(PbsFrameKind.CellTemperatureInfo, ps, pf),
-            0xF6 when pf == 0xFF => PerPack(PbsFrameKind.SlavePresence, ps),
+            PbsCanConfig.FamilyErrorWarning when pf == 0xFF => PerPack(PbsFrameKind.ErrorWarning, ps),
+            PbsCanConfig.FamilyCellVoltageInfo when pf <= PbsCanConfig.MaxSlaveId => new PbsFrameInfo(PbsFrameKind.CellVoltageInfo, ps, pf),
+            PbsCanConfig.FamilyCellTemperatureInfo when pf <= PbsCanConfig.MaxSlaveId => new PbsFrameInfo(PbsFrameKind.CellTemperatureInfo, ps, pf),
+            PbsCanConfig.FamilySlavePresence when pf == 0xFF => PerPack(PbsFrameKind.SlavePresence, ps),
             _ => PbsFrameInfo.Unknown,
         };
     }
@@ -59,7 +59,7 @@ public static class PbsFrameResolver
     {
         // The payload slave wins when it is at most 0x45. A payload of 0 is accepted only if the
         // ID slave is also 0; otherwise the ID slave is used.
-        byte slave = payloadSlave <= 0x45 && (payloadSlave != 0 || idSlave == 0) ? payloadSlave : idSlave;
+        byte slave = payloadSlave <= PbsCanConfig.MaxSlaveId && (payloadSlave != 0 || idSlave == 0) ? payloadSlave : idSlave;
         // Folds an overflowing block index, so blocksPerSlave must be above 0. For example, with 6
         // blocks per slave, index 8 becomes block 2. Only when both slave sources are 0 does the
         // slave become 1.

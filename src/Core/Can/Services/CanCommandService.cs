@@ -51,7 +51,7 @@ public sealed class CanCommandService : ICanCommandService
             request.DisableInsulationMonitoring);
 
         // The payload is always 8 bytes, so the frame goes out with DLC 8.
-        return SendFrameAsync(0x210u, data, fwTxLog: null);
+        return SendFrameAsync(CanConfig.CanIds.BmsStateRequest, data, fwTxLog: null);
     }
 
     /// <summary>Encodes <see cref="BmsStateRequest"/> into the 8-byte <c>f_BmsStateRequest</c> payload.</summary>

@@ -73,9 +73,9 @@ public sealed class CanTelemetryService : ICanTelemetryService, IDisposable
             try
             {
                 var mfgPayload = CanGetManufacturerInfoRequestBuilder.Build();
-                var mfgOk = await _command.SendFrameAsync(0x713u, mfgPayload).ConfigureAwait(false);
+                var mfgOk = await _command.SendFrameAsync(CanConfig.CanIds.BmsManufacturerInfoRequest, mfgPayload).ConfigureAwait(false);
                 if (!mfgOk)
-                    _logger.LogWarning("CanTelemetryService: GET manufacturer info CAN TX failed (id 0x{Id:X3})", 0x713u);
+                    _logger.LogWarning("CanTelemetryService: GET manufacturer info CAN TX failed (id 0x{Id:X3})", CanConfig.CanIds.BmsManufacturerInfoRequest);
                 else
                     _logger.LogDebug("CanTelemetryService: GET manufacturer info CAN TX sent");
             }
@@ -155,7 +155,7 @@ public sealed class CanTelemetryService : ICanTelemetryService, IDisposable
         switch (id)
         {
             // PackValues — primary snapshot trigger
-            case 0x233:
+            case CanConfig.CanIds.PackValuesP0:
             {
                 // PackValues is the main snapshot trigger; it also refreshes
                 // LastUpdated_PackValues, which the fallback timer uses to decide whether a
@@ -168,7 +168,7 @@ public sealed class CanTelemetryService : ICanTelemetryService, IDisposable
             }
 
             // PackMinimumMaximumValues
-            case 0x231:
+            case CanConfig.CanIds.PackMinimumMaximumValues:
             {
                 var v = PackMinimumMaximumValuesDecoder.Decode(data, _logger);
                 if (v is null) { _logger.LogDebug("CanTelemetryService: skipped null decode for ID 0x{Id:X3}", id); break; }
@@ -177,7 +177,7 @@ public sealed class CanTelemetryService : ICanTelemetryService, IDisposable
             }
 
             // StringStateEstimation
-            case 0x245:
+            case CanConfig.CanIds.StringStateEst:
             {
                 var v = StringStateEstimationDecoder.Decode(data, _logger);
                 if (v is null) { _logger.LogDebug("CanTelemetryService: skipped null decode for ID 0x{Id:X3}", id); break; }
@@ -186,7 +186,7 @@ public sealed class CanTelemetryService : ICanTelemetryService, IDisposable
             }
 
             // PackStateEstimation
-            case 0x235:
+            case CanConfig.CanIds.PackStateEst:
             {
                 var v = PackStateEstimationDecoder.Decode(data, _logger);
                 if (v is null) { _logger.LogDebug("CanTelemetryService: skipped null decode for ID 0x{Id:X3}", id); break; }
@@ -195,7 +195,7 @@ public sealed class CanTelemetryService : ICanTelemetryService, IDisposable
             }
 
             // BmsState
-            case 0x220:
+            case CanConfig.CanIds.BmsState:
             {
                 var v = BmsStateDecoder.Decode(data, _logger);
                 if (v is null) { _logger.LogDebug("CanTelemetryService: skipped null decode for ID 0x{Id:X3}", id); break; }
@@ -204,7 +204,7 @@ public sealed class CanTelemetryService : ICanTelemetryService, IDisposable
             }
 
             // CellVoltages mux
-            case 0x250:
+            case CanConfig.CanIds.CellVoltages:
             {
                 var c = CellVoltagesDecoder.Decode(data, _logger);
                 if (c is null) { _logger.LogDebug("CanTelemetryService: skipped null decode for ID 0x{Id:X3}", id); break; }
@@ -221,7 +221,7 @@ public sealed class CanTelemetryService : ICanTelemetryService, IDisposable
             }
 
             // Temperatures mux
-            case 0x260:
+            case CanConfig.CanIds.CellTemperatures:
             {
                 var c = TemperatureDecoder.Decode(data, _logger);
                 if (c is null) { _logger.LogDebug("CanTelemetryService: skipped null decode for ID 0x{Id:X3}", id); break; }
@@ -236,7 +236,7 @@ public sealed class CanTelemetryService : ICanTelemetryService, IDisposable
             }
 
             // PcbTemperatures mux
-            case 0x270:
+            case CanConfig.CanIds.PcbTemperatures:
             {
                 var c = PcbTemperaturesDecoder.Decode(data, _logger);
                 if (c is null) { _logger.LogDebug("CanTelemetryService: skipped null decode for ID 0x{Id:X3}", id); break; }
@@ -251,7 +251,7 @@ public sealed class CanTelemetryService : ICanTelemetryService, IDisposable
             }
 
             // PackLimits
-            case 0x240:
+            case CanConfig.CanIds.StringState:
             {
                 var v = PackLimitsDecoder.Decode(data, _logger);
                 if (v is null) { _logger.LogDebug("CanTelemetryService: skipped null decode for ID 0x{Id:X3}", id); break; }
@@ -260,7 +260,7 @@ public sealed class CanTelemetryService : ICanTelemetryService, IDisposable
             }
 
             // BalancingStatus mux
-            case 0x223:
+            case CanConfig.CanIds.BalancingStatus:
             {
                 var c = BalancingStatusDecoder.Decode(data, _logger);
                 if (c is null) { _logger.LogDebug("CanTelemetryService: skipped null decode for ID 0x{Id:X3}", id); break; }
@@ -278,7 +278,7 @@ public sealed class CanTelemetryService : ICanTelemetryService, IDisposable
             }
 
             // BmsDebug
-            case 0x6A1:
+            case CanConfig.CanIds.BmsDebugInfo:
             {
                 var d = BmsDebugDecoder.Decode(data, _logger);
                 if (d is null) { _logger.LogDebug("CanTelemetryService: skipped null decode for ID 0x{Id:X3}", id); break; }
@@ -288,7 +288,7 @@ public sealed class CanTelemetryService : ICanTelemetryService, IDisposable
             }
 
             // GET UUID response
-            case 0x706:
+            case CanConfig.CanIds.BmsServiceResponse:
             {
                 // The reassembler reports success only when a full response has been collected;
                 // partial frames, or a completed response without a UUID, end here without
@@ -310,7 +310,7 @@ public sealed class CanTelemetryService : ICanTelemetryService, IDisposable
             }
 
             // GET manufacturer info response
-            case 0x711:
+            case CanConfig.CanIds.BmsManufacturerInfoResponse:
             {
                 // The firmware version is applied only when the reassembled response carries a
                 // device id; a null id drops the whole response.
@@ -342,9 +342,9 @@ public sealed class CanTelemetryService : ICanTelemetryService, IDisposable
                             {
                                 _getUuidSentThisSession = true;
                                 var getUuidPayload = CanGetUuidRequestBuilder.Build(0);
-                                var ok = await _command.SendFrameAsync(0x705u, getUuidPayload).ConfigureAwait(false);
+                                var ok = await _command.SendFrameAsync(CanConfig.CanIds.BmsServiceRequest, getUuidPayload).ConfigureAwait(false);
                                 if (!ok)
-                                    _logger.LogWarning("CanTelemetryService: GET UUID CAN TX failed (id 0x{Id:X3})", 0x705u);
+                                    _logger.LogWarning("CanTelemetryService: GET UUID CAN TX failed (id 0x{Id:X3})", CanConfig.CanIds.BmsServiceRequest);
                                 else
                                     _logger.LogDebug("CanTelemetryService: GET UUID CAN TX sent (after manufacturer info)");
                             }

@@ -155,14 +155,14 @@ public sealed class CanReceiver : IDisposable
             {
                 continue; // silently skip error/status frames
             }
-            bool isExt = (rawType & 0x02) != 0;
+            bool isExt = (rawType & PcanApi.PCAN_MESSAGE_EXTENDED) != 0;
 
             // Resolving the Lazy here creates the upgrade service on the first received frame if
             // nothing else has yet.
             var isUpgrading = _firmwareUpgrade.Value.IsUpgrading;
 
             // Detect UUID_request frame (broadcast ID 0x706) inbound from device
-            if ((msg.ID & 0x7FF) == 0x706u || msg.ID == 0x706u)
+            if ((msg.ID & 0x7FF) == CanConfig.CanIds.BmsServiceResponse || msg.ID == CanConfig.CanIds.BmsServiceResponse)
             {
                 _logger.LogWarning("CAN RX [UUID FRAME DETECTED] id=0x{Id:X} dlc={Len} type={Type} rawType=0x{RawType:X2}",
                     msg.ID, msg.LEN, isExt ? "EXT" : "STD", rawType);
@@ -171,7 +171,7 @@ public sealed class CanReceiver : IDisposable
             if (isUpgrading)
             {
                 // During upgrade, skip heartbeat ID 0x702 (1794) and log the rest at Trace
-                if (msg.ID != 1794u)
+                if (msg.ID != CanConfig.CanIds.FwUpgradeStatus)
                     _logger.LogTrace("CAN RX id=0x{Id:X} dlc={Len} type={Type}", msg.ID, msg.LEN, isExt ? "EXT" : "STD");
             }
             else

@@ -128,7 +128,7 @@ public sealed class UdsBmsControlService
                 UdsTrace.FormatHex(seed));
 
             // Step 2: Compute key from seed
-            var key = UdsClient.ComputeSecurityKey(seed, 0x04);
+            var key = UdsClient.ComputeSecurityKey(seed, SECURITY_LEVEL_CALIBRATION_KEY);
             _logger.LogInformation("[UdsBmsControlService] Computed 4-byte key");
 
             // Step 3: Send key (0x27 0x04)

@@ -1284,7 +1284,7 @@ public class UdsClient : IDisposable
         // The expected layout is 62 40 8D, then pack (1 byte) and three big-endian ushorts, for 10
         // bytes minimum. For example, 62 40 8D 02 01 00 00 10 00 0F gives pack=2, ongoing=256,
         // WI=16, RI=15. Any bytes beyond index 9 are ignored.
-        var response = await ReadDidAsync(0x408D);
+        var response = await ReadDidAsync(UdsDidDefinitions.DID_HISTORY_INFO);
 
         // Expect: 62 40 8D [xx xx xx xx xx xx xx] = 10 bytes minimum
         if (response.Length < 10 || response[0] != 0x62)
@@ -1295,9 +1295,9 @@ public class UdsClient : IDisposable
         var did = (ushort)((response[1] << 8) | response[2]);
         // ReadDidAsync can return any payload whose wait status was OK, so the echoed DID is
         // checked before the fields are trusted.
-        if (did != 0x408D)
+        if (did != UdsDidDefinitions.DID_HISTORY_INFO)
         {
-            throw new InvalidOperationException($"History info DID mismatch: expected 0x{(ushort)0x408D:X4}, got 0x{did:X4}");
+            throw new InvalidOperationException($"History info DID mismatch: expected 0x{UdsDidDefinitions.DID_HISTORY_INFO:X4}, got 0x{did:X4}");
         }
 
         var packIndex = response[3];

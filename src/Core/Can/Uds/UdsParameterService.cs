@@ -289,7 +289,7 @@ public class UdsParameterService : IDisposable
             _logger.LogInformation("[UdsParameterService] Received 4-byte seed: {SeedHex}", UdsTrace.FormatHex(seed));
 
             // Step 2: Compute 4-byte key from seed
-            byte[] key = UdsClient.ComputeSecurityKey(seed, 4);
+            byte[] key = UdsClient.ComputeSecurityKey(seed, SECURITY_LEVEL_CALIBRATION_KEY);
 
             _logger.LogInformation("[UdsParameterService] Computed 4-byte key");
 

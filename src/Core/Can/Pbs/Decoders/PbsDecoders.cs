@@ -172,7 +172,7 @@ public static class PbsDecoders
     {
         if (!Valid(d)) return null;
         ulong serial = 0;
-        for (int i = 0; i < 8; i++)
+        for (int i = 0; i < FrameLength; i++)
             serial = (serial << 8) | d[i];
         return serial;
     }

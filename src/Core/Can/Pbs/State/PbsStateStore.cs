@@ -18,8 +18,8 @@ public sealed class PbsStateStore
         /// 18 cells are six blocks of 3, and 6 temperatures are two blocks of 3. Each mask bit
         /// marks one block received, so a full set is 0x3F for voltages and 0x03 for temperatures.
         /// </summary>
-        public readonly ushort?[] CellMv = new ushort?[18];
-        public readonly double?[] TempC = new double?[6];
+        public readonly ushort?[] CellMv = new ushort?[PbsCanConfig.CellsPerSlave];
+        public readonly double?[] TempC = new double?[PbsCanConfig.TempsPerSlave];
         public byte VoltageMask;
         public byte TempMask;
         public DateTimeOffset? VoltageAt;
@@ -254,13 +254,13 @@ public sealed class PbsStateStore
 
         // Returns the slave the block belongs to and the block index, among 6 voltage blocks.
         var (slave, blockIndex) = PbsFrameResolver.ResolveSlaveBlock(
-            idSlave, block.PayloadSlaveId, block.BlockIndex, 6);
+            idSlave, block.PayloadSlaveId, block.BlockIndex, PbsCanConfig.CellVoltageBlocksPerSlave);
         LogSlaveFromPayload(node, idSlave, slave);
 
         var s = Slave(node, slave, now);
-        // Block blockIndex=4 writes CellMv[12..14] and sets mask bit 0x10. Cells outside the block keep
+        // Block 4 writes CellMv[12..14] and sets mask bit 0x10. Cells outside the block keep
         // their previous values.
-        var offset = blockIndex * 3;
+        var offset = blockIndex * PbsCanConfig.CellsPerBlock;
         for (var i = 0; i < block.Mv.Length; i++)
             s.CellMv[offset + i] = block.Mv[i];
         s.VoltageMask |= (byte)(1 << blockIndex);
@@ -275,12 +275,12 @@ public sealed class PbsStateStore
         if (block == null) return false;
 
         var (slave, blockIndex) = PbsFrameResolver.ResolveSlaveBlock(
-            idSlave, block.PayloadSlaveId, block.BlockIndex, 2);
+            idSlave, block.PayloadSlaveId, block.BlockIndex, PbsCanConfig.TempBlocksPerSlave);
         LogSlaveFromPayload(node, idSlave, slave);
 
         var s = Slave(node, slave, now);
-        // Block blockIndex=1 writes TempC[3..5] and sets mask bit 0x02.
-        var offset = blockIndex * 3;
+        // Block 1 writes TempC[3..5] and sets mask bit 0x02.
+        var offset = blockIndex * PbsCanConfig.TempsPerBlock;
         for (var i = 0; i < block.TempC.Length; i++)
             s.TempC[offset + i] = block.TempC[i];
         s.TempMask |= (byte)(1 << blockIndex);
