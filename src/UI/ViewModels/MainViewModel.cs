@@ -262,7 +262,7 @@ namespace BMS.Desktop.UI.ViewModels
             get => _isConnected;
             set
             {
-                // The first calls above this comment pass IsConnected down to every child view.
+                // The first calls below this comment pass IsConnected down to every child view.
                 // The connection state carries the transport, so IsCanTransport must be set before
                 // IsConnected changes.
                 if (SetProperty(ref _isConnected, value))

@@ -3,8 +3,8 @@ using BMS.Desktop.Core.Can;
 namespace BMS.Desktop.Core.Can.Models;
 
 /// <summary>
-/// Progress snapshot emitted by CanService during a CAN firmware upgrade.
-/// Subscribe via <see cref="CanService.FirmwareUpgradeProgressChanged"/>.
+/// Progress snapshot emitted by FirmwareUpgradeService during a CAN firmware upgrade.
+/// Subscribe via <see cref="IFirmwareUpgradeService.UpgradeProgressChanged"/>.
 /// </summary>
 public sealed class FirmwareUpgradeProgress
 {

@@ -12,7 +12,7 @@ using Peak.Can.Uds;
 namespace BMS.Desktop.Core.Can.Uds;
 
 /// <summary>
-/// UDS/ISO-TP client wrapper around PEAK's Uds.dll (uds_2013 API).
+/// UDS/ISO-TP client wrapper around PEAK's PCAN-UDS.dll (uds_2013 API).
 /// Provides raw UDS diagnostics services (DID read/write, etc.)
 /// layered on top of an existing ISO-TP CAN channel.
 /// </summary>

@@ -91,7 +91,7 @@ public class EvDebugInfoResponse : IParsedFrame
     public ushort ExternalFlashFailCounter { get; set; }
 
     /// <summary>
-    /// Number of AFEs (Alternated Front-end / BQ76952)
+    /// Number of AFEs (Analog Front-End / BQ76952)
     /// </summary>
     public byte NumberOfAfes { get; set; }
 

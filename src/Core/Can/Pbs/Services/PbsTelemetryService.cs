@@ -54,7 +54,7 @@ public sealed class PbsTelemetryService : IDisposable
     }
 
     // -----------------------------------------------------------------------
-    // 协议解析（在 ReceiveLoop 线程上快速执行）
+    // 协议解析（在 ReadLoop 线程上快速执行）
     // -----------------------------------------------------------------------
 
     private void OnFrameReceived(uint id, byte[] data)
