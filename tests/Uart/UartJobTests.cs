@@ -63,6 +63,34 @@ public sealed class UartJobTests : IDisposable
         Assert.Equal((byte?)2, snapshot.BmsState);
     }
 
+    [Fact]
+    public async Task A_DaYa_snapshot_with_the_permanent_fault_bit_is_published_only_with_its_PF_flags()
+    {
+        Get<BmsCommunicationConfig>().BoardType = BoardType.DaYaV1;
+        _bms.On(0x20, Frame(0x20,
+            1, 1, 0x0C, 0xE4, 1, 0x00, 0x19, 0xFF, 0x6A, 0x00, 0x00, 0x19, 0xD2,
+            0x00, 0x64, 0x00, 0xC8, 0x00, 0x0A, 80, 99, 0x00, 0x00,
+            0, 0, 0, 0x40, 0, 0,    // warnings; protections bit 22
+            0, 0, 0, 0, 2, 0, 0));
+        var telemetry = Get<TelemetryService>();
+        DashboardSnapshotResponse? publishedDuringPfFetch = null;
+        _bms.On(0x46, _ =>
+        {
+            publishedDuringPfFetch = telemetry.LatestSnapshot;
+            return new[] { Frame(0x46, 1, 0x01, 0x00, 0x00) };
+        });
+        var received = new TaskCompletionSource<DashboardSnapshotResponse?>();
+        telemetry.SnapshotReceived += s => received.TrySetResult(s);
+
+        telemetry.Start(TimeSpan.FromMinutes(1));
+        var snapshot = await received.Task.WaitAsync(TimeSpan.FromSeconds(3));
+        telemetry.Stop();
+
+        Assert.Null(publishedDuringPfFetch);
+        Assert.Contains("Short-circuit protection fault", snapshot!.ActivePermanentFaults);
+        Assert.Same(snapshot, telemetry.LatestSnapshot);
+    }
+
     private static byte[] FrameWithCrc(params byte[] bytes) => [.. bytes, Crc8.ComputeCrc(bytes)];
 
     [Fact]

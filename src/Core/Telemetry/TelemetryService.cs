@@ -108,7 +108,6 @@ public class TelemetryService : IDisposable
                     var snapshot = await _bmsClient.GetDashboardSnapshotAsync(SelectedPackSubIndex);
                     stopwatch.Stop();
 
-                    LatestSnapshot = snapshot;
                     _successfulRequests++;
                     // Latency is summed only for successes, which matches the divisor in the
                     // health summary. The PF fetch below runs after the stopwatch stops, so its
@@ -122,6 +121,10 @@ public class TelemetryService : IDisposable
                     {
                         await EnrichWithPfFlagsAsync(snapshot, SelectedPackSubIndex);
                     }
+
+                    // Published only once enriched: a UI delivery still pending reads
+                    // LatestSnapshot and must not see its fault lists while they are appended.
+                    LatestSnapshot = snapshot;
 
                     if (snapshot is not null)
                     {

@@ -194,7 +194,8 @@ public static class PbsDecoders
     }
 
     // ---------- Operation Information (aggregate) ----------
-    // Byte 0-1: SOC *0.01 %. Byte 2-3: aggregate current *0.1 A. Byte 4-5: PCC *0.1 V.
+    // Byte 0-1: total voltage *0.01 V. Byte 2-3: aggregate current *0.1 A. Byte 4-5: available
+    // capacity *0.1 Ah.
 
     public static PbsAggregateOperationInfo? DecodeAggregateOperationInfo(byte[] d)
     {
